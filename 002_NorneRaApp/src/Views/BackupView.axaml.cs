@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
+using NorneRa.Core;
+using NorneRa.Core.Models;
+
+namespace NorneRa.App.Views;
+
+public partial class BackupView : UserControl
+{
+    /// <summary>
+    /// Avalonia needs a public parameterless constructor to create this view from markup.
+    /// </summary>
+    public BackupView()
+    {
+        // Loads the paired XAML; named controls stay null until this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,5 @@
+namespace NorneRa.App.Views;
+
+using Avalonia.Controls;
+
+public partial class SoundsView : UserControl;
