@@ -54,7 +54,7 @@ public static class AutoSortPlanner
 
             switch (m.Kind)
             {
-                case SoundMatchKind.Exact or SoundMatchKind.Contains or SoundMatchKind.Guessed:
+                case SoundMatchKind.Exact or SoundMatchKind.Similar or SoundMatchKind.Guessed:
                 {
                     AutoSortGroups.Group destination = AutoSortGroups.Apply(m.Category, m.SubCategory);
                     (string CatKey, string SubKey) idKey = (destination.Category.ToLowerInvariant(), destination.SubCategory.ToLowerInvariant());

@@ -200,7 +200,7 @@ public sealed class SoundMatcher
         {
             Destination only = hits.First();
             return new SoundMatch(
-                similarTo is null ? SoundMatchKind.Matched : SoundMatchKind.Fuzzy,
+                similarTo is null ? SoundMatchKind.Exact : SoundMatchKind.Similar,
                 only.Category,
                 only.SubCategory,
                 similarTo);
@@ -375,7 +375,7 @@ public sealed class SoundMatcher
             hits.Add(s.Destination);
         }
 
-        // A non-null name here is what turns a single hit into SoundMatchKind.Fuzzy rather than
+        // A non-null name here is what turns a single hit into SoundMatchKind.Similar rather than
         // Matched.
         return (hits, top.Name);
     }
@@ -435,14 +435,14 @@ public sealed class SoundMatcher
     /// </summary>
     private static string Strip(string name) => CatalogPrefix.IsMatch(name) ? name[4..] : name;
 
-    private static string Normalize(string name) => name.SanitizeName(MaxNameLength).Trim().ToLowerInvariant();
+    private static string Normalize(string name) => NameRules.SanitizeName(name, MaxNameLength).Trim().ToLowerInvariant();
 
     private static string FullKey(string name) => Normalize(name);
 
     private static string StrippedKey(string name) => Normalize(Strip(name));
 
     private static string CleanName(string? name) =>
-        string.IsNullOrWhiteSpace(name) ? string.Empty : name.SanitizeName(100);
+        string.IsNullOrWhiteSpace(name) ? string.Empty : NameRules.SanitizeName(name, 100);
 
     private static HashSet<Destination>? Lookup(Dictionary<string, HashSet<Destination>> index, string key) =>
         index.TryGetValue(key, out HashSet<Destination>? set) ? set : null;

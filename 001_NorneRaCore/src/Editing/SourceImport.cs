@@ -84,7 +84,7 @@ public static partial class SourceImport
         // A name that sanitizes to empty still gets a usable placeholder.
         if (name.Length == 0) name = "Sound";
 
-        var kind = profile.IsPlayable(extension) ? SourceFileKind.Playable : SourceFileKind.Unsupported;
+        var kind = profile.IsPlayable(extension) ? SourceFileKind.Ready : SourceFileKind.Unsupported;
         return new SourceFile(path, fileName, name, extension, sizeBytes, kind);
     }
 

@@ -16,12 +16,12 @@ public static class FoxCastCommandSets
             "M", "FOXMOTION",
             "Fade audio between the internal and external speaker to suggest movement, at this speed. Goes directly after a sound.",
             new[] { new FoxCastArgSpec("Speed", Min: 0, Max: 4) },
-            FollowsVerb: "S"),
+            MustFollow: "S"),
         new FoxCastCommandSpec(
             "B", "FOXPITCH",
             "Bend the pitch of the sound before it: 0 is lower, 10 is normal, 19 is higher. Goes directly after a sound.",
             new[] { new FoxCastArgSpec("Pitch", Min: 0, Max: 19) },
-            FollowsVerb: "S"),
+            MustFollow: "S"),
     };
 
     // "Play sound" is identical in every family apart from how many sounds the unit has.
@@ -31,15 +31,15 @@ public static class FoxCastCommandSets
         new[]
         {
             new FoxCastArgSpec("Sound", Min: 0, Max: maxSound),
-            new FoxCastArgSpec("Times", Min: 1, Max: 100, true, DefaultValue: 1),
+            new FoxCastArgSpec("Times", Min: 1, Max: 100, true, Default: 1),
         });
 
     // The three ways a sequence ends - identical in every family down to the letter and the labels.
     private static FoxCastCommandSpec[] Endings() => new[]
     {
-        new FoxCastCommandSpec("J", "Jukebox", "End: play the next sequence on the device.", Arguments: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
-        new FoxCastCommandSpec("R", "Repeat",  "End: play this sequence again until interrupted.", Arguments: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
-        new FoxCastCommandSpec("Q", "Quit",    "End: go silent.", Arguments: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
+        new FoxCastCommandSpec("J", "Jukebox", "End: play the next sequence on the device.", Args: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
+        new FoxCastCommandSpec("R", "Repeat",  "End: play this sequence again until interrupted.", Args: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
+        new FoxCastCommandSpec("Q", "Quit",    "End: go silent.", Args: System.Array.Empty<FoxCastArgSpec>(), IsEnding: true),
     };
 
     // The Fury and the Legacy: sound, volume, pause, decoy and the endings. A sequence starts
@@ -53,15 +53,15 @@ public static class FoxCastCommandSets
                 new[]
                 {
                     new FoxCastArgSpec("Sound", Min: 0, Max: maxSound),
-                    new FoxCastArgSpec("Times", Min: 1, Max: 100, true, DefaultValue: 1),
+                    new FoxCastArgSpec("Times", Min: 1, Max: 100, true, Default: 1),
                 }),
             new FoxCastCommandSpec("V", "Volume", "Set the volume level.",
                 new[] { new FoxCastArgSpec("Level", Min: 0, Max: 40) }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 0, Max: 99999) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
             new FoxCastCommandSpec("D", "Decoy", "Turn the decoy on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
         }.Concat(Endings()).ToArray(),
         AllowedFirstCommands = new[] { "V", "P" },
         StartWithCommands = new[] { "V" },
@@ -80,11 +80,11 @@ public static class FoxCastCommandSets
                 new[] { new FoxCastArgSpec("Level", Min: 0, Max: 40) }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 0, Max: 99999) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
         }.Concat(FoxEffects()).Concat(new[]
         {
             new FoxCastCommandSpec("D", "Decoy", "Turn the decoy on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
         }).Concat(Endings()).ToArray(),
         AllowedFirstCommands = new[] { "V", "P" },
         StartWithCommands = new[] { "V" },
@@ -104,17 +104,17 @@ public static class FoxCastCommandSets
                 new[] { new FoxCastArgSpec("Level", Min: 0, Max: 40) }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 1, Max: 600) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
             new FoxCastCommandSpec("H", "Long pause", "Stay silent for this many minutes.",
                 new[] { new FoxCastArgSpec("Minutes", Min: 1, Max: 1440) },
-                ArgumentUnit: FoxCastTime.Minutes),
+                Time: FoxCastTime.Minutes),
             new FoxCastCommandSpec("W", "Random pause", "Stay silent for a random number of minutes between the two values.",
                 new[]
                 {
                     new FoxCastArgSpec("From (minutes)", Min: 1, Max: 120),
                     new FoxCastArgSpec("To (minutes)", Min: 2, Max: 120),
                 },
-                ProducesValues: true, ArgumentUnit: FoxCastTime.RandomMinutes),
+                SecondMustExceedFirst: true, Time: FoxCastTime.RandomMinutes),
         }.Concat(FoxEffects()).Concat(new[]
         {
             new FoxCastCommandSpec("L", "Loop start", "Repeat the steps up to the loop end for this many minutes. Loops can't be nested.",
@@ -123,9 +123,9 @@ public static class FoxCastCommandSets
             new FoxCastCommandSpec("E", "Loop end", "The end of the steps a loop repeats.",
                 Array.Empty<FoxCastArgSpec>(), false, null, FoxCastLoopRole.End),
             new FoxCastCommandSpec("A", "Aux line", "Turn the auxiliary signal line on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
             new FoxCastCommandSpec("D", "Decoy", "Turn the decoy on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
         }).Concat(Endings()).ToArray(),
         AllowedFirstCommands = new[] { "V", "P" },
         StartWithCommands = new[] { "V" },
@@ -145,14 +145,14 @@ public static class FoxCastCommandSets
                 new[]
                 {
                     new FoxCastArgSpec("Sound", Min: 0, Max: 74),
-                    new FoxCastArgSpec("Times", Min: 1, Max: 99, true, DefaultValue: 1),
+                    new FoxCastArgSpec("Times", Min: 1, Max: 99, true, Default: 1),
                 }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 1, Max: 600) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
             new FoxCastCommandSpec("M", "Long pause", "Stay silent for this many minutes.",
                 new[] { new FoxCastArgSpec("Minutes", Min: 1, Max: 1440) },
-                ArgumentUnit: FoxCastTime.Minutes),
+                Time: FoxCastTime.Minutes),
             new FoxCastCommandSpec("L", "Loop start", "Repeat the steps up to the loop end for this many minutes. Loops can't be nested.",
                 new[] { new FoxCastArgSpec("Minutes", Min: 1, Max: 1440) },
                 false, null, FoxCastLoopRole.Start),
@@ -179,32 +179,32 @@ public static class FoxCastCommandSets
                 new[]
                 {
                     new FoxCastArgSpec("Sound", Min: 0, Max: maxSound),
-                    new FoxCastArgSpec("Times", Min: 1, Max: maxRepeat, true, DefaultValue: 1),
+                    new FoxCastArgSpec("Times", Min: 1, Max: maxRepeat, true, Default: 1),
                 }),
             new FoxCastCommandSpec("V", "Volume", "Set the volume level.",
                 new[] { new FoxCastArgSpec("Level", Min: 0, Max: maxVolume) }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 1, Max: 600) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
             new FoxCastCommandSpec("M", "Long pause", "Stay silent for this many minutes.",
                 new[] { new FoxCastArgSpec("Minutes", Min: 1, Max: 1440) },
-                ArgumentUnit: FoxCastTime.Minutes),
+                Time: FoxCastTime.Minutes),
             new FoxCastCommandSpec("W", "Random pause", "Stay silent for a random number of minutes between the two values.",
                 new[]
                 {
                     new FoxCastArgSpec("From (minutes)", Min: 1, Max: 120),
                     new FoxCastArgSpec("To (minutes)", Min: 2, Max: 120),
                 },
-                ProducesValues: true, ArgumentUnit: FoxCastTime.RandomMinutes),
+                SecondMustExceedFirst: true, Time: FoxCastTime.RandomMinutes),
             new FoxCastCommandSpec("L", "Loop start", "Repeat the steps up to the loop end for this many minutes. Loops can't be nested.",
                 new[] { new FoxCastArgSpec("Minutes", Min: 1, Max: 1440) },
                 false, null, FoxCastLoopRole.Start),
             new FoxCastCommandSpec("E", "Loop end", "The end of the steps a loop repeats.",
                 Array.Empty<FoxCastArgSpec>(), false, null, FoxCastLoopRole.End),
             new FoxCastCommandSpec("A", "Aux line", "Turn the auxiliary signal line on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
             new FoxCastCommandSpec("D", "Decoy", "Turn the decoy on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
         }.Concat(Endings()).ToArray(),
         AllowedFirstCommands = new[] { "V", "P" },
         StartWithCommands = new[] { "V" },
@@ -223,18 +223,18 @@ public static class FoxCastCommandSets
                 new[]
                 {
                     new FoxCastArgSpec("Sound", Min: 0, Max: 999),
-                    new FoxCastArgSpec("Times", Min: 1, Max: 100, true, DefaultValue: 1),
+                    new FoxCastArgSpec("Times", Min: 1, Max: 100, true, Default: 1),
                 }),
             new FoxCastCommandSpec("V", "Volume", "Set the volume level.",
                 new[] { new FoxCastArgSpec("Level", Min: 0, Max: 40) }),
             new FoxCastCommandSpec("P", "Pause", "Stay silent for about this many seconds.",
                 new[] { new FoxCastArgSpec("Seconds", Min: 0, Max: 99999) },
-                ArgumentUnit: FoxCastTime.Seconds),
+                Time: FoxCastTime.Seconds),
             new FoxCastCommandSpec("M", "FOXMOTION", "Fade audio between the internal and external speaker to suggest movement, at this speed. Goes directly after a sound.",
                 new[] { new FoxCastArgSpec("Speed", Min: 0, Max: 4) },
-                FollowsVerb: "S"),
+                MustFollow: "S"),
             new FoxCastCommandSpec("D", "Decoy", "Turn the decoy on (1) or off (0).",
-                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, WordLabels: new[] { "Off", "On" }) }),
+                new[] { new FoxCastArgSpec("On/off", Min: 0, Max: 1, Labels: new[] { "Off", "On" }) }),
             new FoxCastCommandSpec("J", "Jukebox", "End: play the next sequence on the device.",
                 Array.Empty<FoxCastArgSpec>(), IsEnding: true),
             new FoxCastCommandSpec("R", "Repeat", "End: play this sequence again until interrupted.",

@@ -35,7 +35,7 @@ public static class FoxCastValidator
             int dropped = lines.Count - 1 - ending;
             findings.Add(new FoxCastFinding(
                 IssueSeverity.Warning,
-                IssueCode.FoxCastTrailingCommands,
+                IssueCode.FoxCastCommandsAfterEnding,
                 $"{dropped} command{(dropped == 1 ? "" : "s")} after the ending {(dropped == 1 ? "is" : "are")} ignored by the device.",
                 ending + 1));
         }

@@ -32,8 +32,8 @@ public static class SlotList
                 var multiple = here.Count > 1;
                 var format = FormatStatus(snapshot.Profile, file.Extension);
                 // An unsupported format outranks a conflict, so a slot shared by two files where
-                // one is unsupported shows Unsupported for that file and Conflict for the other.
-                var statusOverride = format != SlotStatus.Ok ? format : multiple ? SlotStatus.Conflict : SlotStatus.Ok;
+                // one is unsupported shows Unsupported for that file and DuplicateNumber for the other.
+                var statusOverride = format != SlotStatus.Ok ? format : multiple ? SlotStatus.DuplicateNumber : SlotStatus.Ok;
                 // A file missing from FileSizes shows no size rather than zero.
                 var size = snapshot.FileSizes.TryGetValue(file.FileName, out var bytes) ? (long?)bytes : null;
                 rows.Add(new SlotRow(number, file, size, statusOverride, false, null, false, multiple));

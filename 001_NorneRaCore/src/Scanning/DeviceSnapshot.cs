@@ -5,23 +5,6 @@ using NorneRa.Core.Sounds;
 
 namespace NorneRa.Core.Scanning;
 
-/// <summary>Codes that can appear on a <see cref="DeviceIssue"/>.</summary>
-public enum IssueCode
-{
-    /// <summary>
-    /// Issues may carry a file name, a sound number, both or neither, depending on the code.
-    /// </summary>
-    InvalidSoundName,
-    DuplicateSoundNumber,
-    UnknownSoundTable,
-    TruncatedSoundTable,
-    OrphanedFoxCast,
-    OrphanedCategory,
-    UnreadableFoxCast,
-    UnreadableCategories,
-    ForeignFileTypes,
-}
-
 /// <summary>A problem found while scanning a device.</summary>
 public sealed record DeviceIssue(
     IssueSeverity Severity,

@@ -46,5 +46,7 @@ public enum IssueCode
     FoxCastTooManySteps,
     FoxCastNotLoaded,
     FoxCastLoopProblem,
-    FoxCastValuesOutOfOrder
+    FoxCastValuesOutOfOrder,
+    /// <summary>The free space on the device couldn't be checked.</summary>
+    StorageCheckFailed
 }
