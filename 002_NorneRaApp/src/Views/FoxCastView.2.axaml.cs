@@ -27,7 +27,7 @@ public partial class FoxCastView : UserControl
             {
                 Classes = { "slotNumber" },
                 VerticalAlignment = VerticalAlignment.Center,
-                [!TextBlock.TextProperty] = new Binding("Number"),
+                [!TextBlock.TextProperty] = new Binding("SlotText"),
             };
             Grid.SetColumn(number, 0);
             // The "empty" class follows IsEmpty; the same binding is applied to the name below so
@@ -60,10 +60,10 @@ public partial class FoxCastView : UserControl
                 },
             };
             Grid.SetColumn(badge, 2);
-            badge.BindClass("error", new Binding("HasError"), null!);
-            // Binds "!HasError" as the inverse of the "error" class, so a visible badge always
+            badge.BindClass("error", new Binding("IsBadgeError"), null!);
+            // Binds "!IsBadgeError" as the inverse of the "error" class, so a visible badge always
             // carries exactly one of "error" or "new".
-            badge.BindClass("new", new Binding("!HasError"), null!);
+            badge.BindClass("new", new Binding("!IsBadgeError"), null!);
             row.Children.Add(badge);
 
             return row;
@@ -84,7 +84,7 @@ public partial class FoxCastView : UserControl
                 Classes = { "ghost", "palette" },
                 Margin = new Thickness(0, 0, 6, 6),
                 [!Button.IsEnabledProperty] = new Binding("IsEnabled"),
-                [!ToolTip.TipProperty] = new Binding("ToolTip"),
+                [!ToolTip.TipProperty] = new Binding("Tooltip"),
             };
             // Lets the tooltip appear while IsEnabled is false, so a disabled button can still
             // explain itself.
@@ -111,7 +111,7 @@ public partial class FoxCastView : UserControl
                     icon,
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Label"),
+                        [!TextBlock.TextProperty] = new Binding("Name"),
                     },
                 },
             };
@@ -130,13 +130,13 @@ public partial class FoxCastView : UserControl
                 Classes = { "ghost", "palette" },
                 Margin = new Thickness(0, 0, 6, 0),
                 [!Button.IsEnabledProperty] = new Binding("IsEnabled"),
-                [!ToolTip.TipProperty] = new Binding("ToolTip"),
+                [!ToolTip.TipProperty] = new Binding("Tooltip"),
             };
             ToolTip.SetShowOnDisabled(b, true);
             b.Click += PaletteButton_OnClick;
             b.Content = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Label"),
+                [!TextBlock.TextProperty] = new Binding("Name"),
             };
             return b;
         });

@@ -76,7 +76,7 @@ public partial class FoxCastView : UserControl
         // styling.
         row.BindClass("ignored", new Binding("IsIgnored"), null);
         row.BindClass("problem", new Binding("HasProblem"), null);
-        row.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+        row.Bind(ToolTip.TipProperty, new Binding("Problem"));
 
         var grid = new Grid
         {
@@ -90,7 +90,7 @@ public partial class FoxCastView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(index, 0);
-        index.Bind(TextBlock.TextProperty, new Binding("Index"));
+        index.Bind(TextBlock.TextProperty, new Binding("NumberText"));
         index.Bind(TextBlock.ForegroundProperty, index.GetResourceObservable("TextMutedBrush"));
         grid.Children.Add(index);
 
@@ -101,7 +101,7 @@ public partial class FoxCastView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(title, 1);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Keyword"));
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("AccentOrangeBrush"));
         grid.Children.Add(title);
 
@@ -113,8 +113,8 @@ public partial class FoxCastView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(sound, 2);
-        sound.Bind(TextBlock.TextProperty, new Binding("SoundName"));
-        sound.Bind(TextBlock.ForegroundProperty, new Binding("IsSoundMissing")
+        sound.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        sound.Bind(TextBlock.ForegroundProperty, new Binding("IsMissingSound")
         {
             Converter = SoundMissingBrushConverter.Instance
         });

@@ -10,6 +10,13 @@ public partial class FoxCastView : UserControl
     public FoxCastView()
     {
         InitializeComponent();
+        SequencesListBox.ItemTemplate = CreateSlotTemplate();
+        StepsListBox.ItemTemplate = StepRowTemplate;
+        FindingsItemsControl.ItemTemplate = IssueRowTemplate;
+        StepPaletteItemsControl.ItemsPanel = CreateFavoritesPanelTemplate();
+        StepPaletteItemsControl.ItemTemplate = CreateFavoriteButtonTemplate();
+        EndingPaletteItemsControl.ItemsPanel = CreatePalettePanelTemplate();
+        EndingPaletteItemsControl.ItemTemplate = CreatePaletteButtonTemplate();
     }
 
     private FoxCastViewModel? ViewModel => DataContext as FoxCastViewModel;
