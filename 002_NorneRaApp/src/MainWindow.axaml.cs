@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             "Unsaved changes",
             "You have changes that haven't been saved to the device. Close anyway and discard them?",
             "Discard and close",
-            isDangerous: true);
+            destructive: true);
 
         if (ok)
         {

@@ -243,7 +243,7 @@ public sealed class DeviceSession : IDeviceSession
             result = await Task.Run(() =>
             {
                 var saved = SaveExecutor.Execute(layout.Profile, device.RootPath, plan, progress,
-                    availableBytes: device.FreeBytes);
+                    availableFreeBytes: device.FreeBytes);
 
                 // FAT sticks end up with AppleDouble sidecars that fill the text files.
                 NorneRa.Core.Devices.MacOsMetadataCleaner.Clean(device.RootPath);

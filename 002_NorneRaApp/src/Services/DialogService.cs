@@ -24,27 +24,27 @@ public sealed class DialogService : IDialogService
 
     public Task<string?> ShowTextInputAsync(
         string title,
-        string description,
-        string confirmButtonText,
-        string? initialValue = null,
+        string message,
+        string confirmLabel,
+        string? initialText = null,
         int maxLength = 0,
         Func<string, string?>? validate = null,
-        string? placeholder = null)
+        string? watermark = null)
     {
         var owner = Owner;
         if (owner is null)
             return Task.FromResult<string?>(null);
 
         var dialog = new TextInputDialog();
-        dialog.Configure(title, description, confirmButtonText, initialValue, maxLength, validate, placeholder);
+        dialog.Configure(title, message, confirmLabel, initialText, maxLength, validate, watermark);
 
         return dialog.ShowDialog<string?>(owner);
     }
 
     public Task<int?> ShowChoiceAsync(string title,
-        string description,
+        string message,
         IReadOnlyList<string> options,
-        string confirmButtonText,
+        string confirmLabel,
         int? selectedIndex = null,
         bool searchable = false)
     {
@@ -53,19 +53,19 @@ public sealed class DialogService : IDialogService
             return Task.FromResult<int?>(null);
 
         var dialog = new ChoiceDialog();
-        dialog.Configure(title, description, options, confirmButtonText, selectedIndex, searchable);
+        dialog.Configure(title, message, options, confirmLabel, selectedIndex, searchable);
 
         return dialog.ShowDialog<int?>(owner);
     }
 
-    public async Task<bool> ShowConfirmAsync(string title, string message, string confirmButtonText, bool destructive = false)
+    public async Task<bool> ShowConfirmAsync(string title, string message, string confirmLabel, bool destructive = false)
     {
         var owner = Owner;
         if (owner is null)
             return false;
 
         var dialog = new ConfirmDialog();
-        dialog.Configure(title, message, confirmButtonText, destructive);
+        dialog.Configure(title, message, confirmLabel, destructive);
 
         return await dialog.ShowDialog<bool>(owner);
     }

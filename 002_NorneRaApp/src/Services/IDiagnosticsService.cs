@@ -9,5 +9,5 @@ public interface IDiagnosticsService
 {
     string BuildReport();
     Task<bool> CopyTextAsync(string text);
-    string OpenLogFolder();
+    string? OpenLogFolder();
 }

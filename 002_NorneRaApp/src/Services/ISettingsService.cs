@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Styling;
 using NorneRa.Core.AutoSort;
-using NorneRa.Core.Updater;
 
 namespace NorneRa.App.Services;
 

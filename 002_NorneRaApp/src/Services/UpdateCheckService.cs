@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using NorneRa.App.Models;
+using NorneRa.App.Utils;
 
 namespace NorneRa.App.Services;
 

@@ -373,7 +373,7 @@ public partial class BackupViewModel : ViewModelBase, IDisposable
                              "Your other files on the device are not touched. This cannot be undone." +
                              (_session.IsDirty ? " Your unsaved changes will be discarded too." : "") + " Continue?";
         if (!await _dialogs.ShowConfirmAsync("Restore from Backup", confirmMessage, "Restore",
-                isDestructive: true))
+                destructive: true))
             return;
 
         IsRestoring = true;

@@ -116,7 +116,7 @@ public partial class CategoryEntryViewModel : ViewModelBase
     public string? BadgeText => _entry.Status switch
     {
         SlotStatus.Unsupported => "UNSUPPORTED",
-        SlotStatus.Duplicate => "DUPLICATE #",
+        SlotStatus.DuplicateNumber => "DUPLICATE #",
         _ => null,
     };
     public bool HasBadge => BadgeText != null;
@@ -125,14 +125,14 @@ public partial class CategoryEntryViewModel : ViewModelBase
     /// True when the slot is flagged as unsupported or as a duplicate.
     /// </summary>
     public bool IsBadgeError => _entry.Status is
-        SlotStatus.Unsupported or SlotStatus.Duplicate;
+        SlotStatus.Unsupported or SlotStatus.DuplicateNumber;
 
     /// <summary>
     /// True when this row shares its number with another slot but is
     /// not flagged as a duplicate, so the tooltip points at both.
     /// </summary>
     public bool HasDuplicateBadge =>
-        _entry.IsDuplicate && _entry.Status != SlotStatus.Duplicate;
+        _entry.IsDuplicate && _entry.Status != SlotStatus.DuplicateNumber;
 
     /// <summary>
     /// The hover text for the badge, spelling out what the device does

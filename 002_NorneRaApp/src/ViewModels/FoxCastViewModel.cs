@@ -324,7 +324,7 @@ public partial class FoxCastViewModel : ViewModelBase
 
         Findings = items;
         HasFindings = items.Count > 0;
-        HasIgnoredLines = findings.Any(f => f.Code == IssueCode.IgnoredTrailingCommand);
+        HasIgnoredLines = findings.Any(f => f.Code == IssueCode.FoxCastCommandsAfterEnding);
 
         (StepPalette, EndingPalette) = BuildPalette(layout, slotIndex);
     }
@@ -478,7 +478,7 @@ public partial class FoxCastViewModel : ViewModelBase
 
     // --- Sequence commands -----------------------------------------------
 
-    [RelayCommand(CanExecute = nameof(CanNewSequence))]
+    [RelayCommand(CanExecute = nameof(CanEdit))]
     private async Task NewSequenceAsync()
     {
         if (Layout is not { } layout) return;

@@ -8,7 +8,7 @@ namespace NorneRa.App.ViewModels;
 public sealed record FormatToken(string Text, bool IsSeparator);
 
 /// <summary>One issue row: severity, message and file.</summary>
-public sealed record IssueItem(IssueSeverity Severity, string Message, string File)
+public sealed record IssueItem(IssueSeverity Severity, string Message, string? File = null)
 {
     /// <summary>Severity word in upper case.</summary>
     public string SeverityLabel => SeverityWord(Severity, 1).ToUpperInvariant();
@@ -19,9 +19,9 @@ public sealed record IssueItem(IssueSeverity Severity, string Message, string Fi
     /// </summary>
     public static string SeverityWord(IssueSeverity severity, int count)
     {
-        // Note is spelled out here; every other severity uses its enum name lower-cased, so
+        // Info is spelled out as "note"; every other severity uses its enum name lower-cased, so
         // renaming an enum member changes the shown word.
-        var word = severity == IssueSeverity.Note ? "note" : severity.ToString().ToLowerInvariant();
+        var word = severity == IssueSeverity.Info ? "note" : severity.ToString().ToLowerInvariant();
         return count == 1 ? word : word + "s";
     }
 }

@@ -168,6 +168,14 @@ public partial class MainWindowViewModel : ViewModelBase
         };
     }
 
+    /// <summary>Ctrl+F9: opens Settings and copies the diagnostics report for support.</summary>
+    [RelayCommand]
+    private Task OpenDiagnosticsAsync()
+    {
+        NavigateTo(NavSection.Settings);
+        return _settingsViewModel.CopyDiagnosticsCommand.ExecuteAsync(null);
+    }
+
     [RelayCommand]
     private Task AutoSortAsync()
     {

@@ -42,20 +42,20 @@ public sealed class SlotRowViewModel
     public string? BadgeText => _row.Status switch
     {
         SlotStatus.Unsupported => "UNSUPPORTED",
-        SlotStatus.SourceMissing => "DUPLICATE #",
+        SlotStatus.DuplicateNumber => "DUPLICATE #",
         _ => null,
     };
 
     public bool HasBadge => BadgeText != null;
 
     /// <summary>A slot that also duplicates another slot's sound (non-blocking).</summary>
-    public bool HasDuplicateBadge => _row.IsDuplicate && _row.Status != SlotStatus.SourceMissing;
+    public bool HasDuplicateBadge => _row.IsDuplicate && _row.Status != SlotStatus.DuplicateNumber;
 
     public bool IsBadgeError =>
-        _row.Status is SlotStatus.Unsupported or SlotStatus.SourceMissing;
+        _row.Status is SlotStatus.Unsupported or SlotStatus.DuplicateNumber;
 
     public bool IsNew => _row.IsNew;
-    public bool IsMoved => _row.IsMoved;
+    public bool IsMoved => _row.OriginalNumber is not null;
     /// <summary>
     /// An OriginalNumber of 5 gives "was 005". A row with no OriginalNumber gets an empty string.
     /// </summary>

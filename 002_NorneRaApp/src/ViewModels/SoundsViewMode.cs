@@ -5,7 +5,6 @@ using NorneRa.App.Services;
 using NorneRa.Core.AutoSort;
 using NorneRa.Core.Printing;
 using NorneRa.Core.Scanning;
-using NorneRa.Core.Updater;
 
 namespace NorneRa.App.ViewModels;
 

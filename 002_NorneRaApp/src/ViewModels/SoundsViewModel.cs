@@ -1342,7 +1342,7 @@ public partial class SoundsViewModel : ViewModelBase
         {
             string? first = null;
             for (var i = 0; i < sounds.Count; i++)
-                first ??= l.DropOnCategory(category, sounds[i], ref inserted, position + i);
+                first ??= l.DropOnCategory(category, sounds[i], out inserted, position + i);
             return first;
         }
 
@@ -1408,7 +1408,8 @@ public partial class SoundsViewModel : ViewModelBase
 
         // Unlike EditAsync, this notifies and refreshes even on failure, since part of a batch may
         // have been applied.
-        if (edit(layout) is { } error)
+        var error = edit(layout);
+        if (error is not null)
             problems.Add(error);
 
         _session.NotifyEdited(this);

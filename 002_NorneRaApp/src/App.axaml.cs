@@ -1,0 +1,64 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Microsoft.Extensions.DependencyInjection;
+using NorneRa.App.Services;
+using NorneRa.App.ViewModels;
+
+namespace NorneRa.App;
+
+public partial class App : Application
+{
+    /// <summary>The app's services and view models, built once at start-up.</summary>
+    public static IServiceProvider Services { get; private set; } = null!;
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        Services = ConfigureServices();
+
+        // The remote's update is offered whenever its stick appears.
+        if (Services.GetService<ITx1000UpdateService>() is { } tx1000)
+            Services.GetRequiredService<IDeviceDetectionService>().Tx1000RemoteConnected +=
+                (_, remote) => _ = tx1000.OfferAsync(remote);
+
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = new MainWindow
+            {
+                DataContext = Services.GetRequiredService<MainWindowViewModel>(),
+            };
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Every service and view model, each registered once as a singleton.</summary>
+    private static ServiceProvider ConfigureServices()
+    {
+        var services = new ServiceCollection();
+
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IDeviceDetectionService, DeviceDetectionService>();
+        services.AddSingleton<IDeviceEjectService, DeviceEjectService>();
+        services.AddSingleton<IDeviceSession, DeviceSession>();
+        services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
+        services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
+        services.AddSingleton<ISoundStoreCredentialStore, SoundStoreCredentialStore>();
+        services.AddSingleton<ISoundStoreApiService>(_ =>
+            new SoundStoreApiService(SoundStoreApiService.DefaultBaseUrl, new HttpClient()));
+        // ITx1000UpdateService, ISoundLibraryService and ILabelPrintService register here once
+        // written; the view models and the session take them when they are.
+
+        services.AddSingleton<SoundsViewModel>();
+        services.AddSingleton<FoxCastViewModel>();
+        services.AddSingleton<BackupViewModel>();
+        services.AddSingleton<SoundStoreViewModel>();
+        services.AddSingleton<SettingsViewModel>();
+        services.AddSingleton<MainWindowViewModel>();
+
+        return services.BuildServiceProvider();
+    }
+}
