@@ -1,0 +1,24 @@
+using NorneRa.App.Services;
+using NorneRa.App.ViewModels;
+
+namespace NorneRa.Tests.App;
+
+/// <summary>Settings kept in their JSON file across a restart.</summary>
+public sealed class SettingsTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("nornera-settings-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public void The_ui_scale_survives_a_restart_and_an_unreadable_file_gives_the_defaults()
+    {
+        new SettingsViewModel(new SettingsService(_folder)).SetUiScaleLargeCommand.Execute(null);
+
+        var restarted = new SettingsViewModel(new SettingsService(_folder));
+        Assert.True(restarted.IsUiScaleLarge);
+
+        File.WriteAllText(Path.Combine(_folder, "settings.json"), "{ not json");
+        Assert.Equal(1.0, new SettingsService(_folder).Current.UiScale);
+    }
+}
