@@ -8,5 +8,5 @@ namespace NorneRa.App.Services;
 /// </summary>
 public interface ILabelPrintService
 {
-    Task<string> PrintAsync(LabelSheet sheet);
+    Task<string?> PrintAsync(LabelSheet sheet);
 }
