@@ -4,7 +4,7 @@ using NorneRa.Core.Printing;
 namespace NorneRa.App.Services;
 
 /// <summary>
-/// Prints a label sheet and returns a status string describing the outcome.
+/// Prints a label sheet; returns null once printed, otherwise the error to show.
 /// </summary>
 public interface ILabelPrintService
 {

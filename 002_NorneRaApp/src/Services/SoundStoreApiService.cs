@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using NorneRa.App.Models;
 
@@ -24,7 +25,9 @@ public sealed class SoundStoreApiService(string baseUrl, HttpClient httpClient) 
     {
         try
         {
-            using var response = await httpClient.PostAsJsonAsync(Url("login"), new { username, password }, Json);
+            // Sent with its length rather than chunked, so any plain HTTP server reads it.
+            using var body = new StringContent(JsonSerializer.Serialize(new { username, password }, Json), Encoding.UTF8, "application/json");
+            using var response = await httpClient.PostAsync(Url("login"), body);
             if (response.IsSuccessStatusCode)
             {
                 var login = await response.Content.ReadFromJsonAsync<LoginReply>(Json);
