@@ -7,7 +7,9 @@ namespace NorneRa.Core.Devices;
 /// a drive's volume label against. Each profile holds only what the code tells of its model: the
 /// FOXCAST command set of its family, the sound count that set implies, the X24's stray-file
 /// rule; everything else keeps the profile's defaults. The volume label is the model's name in
-/// upper case.
+/// upper case. Where the code names no remote for a model, the catalogue pairs one model with
+/// each remote feature the app handles: the X24 with its TX24, the NX4 with the TX1000 (which
+/// needs its file list updated), the FUR with the TX5LR (printed labels, a radio channel).
 /// </summary>
 public static class DeviceProfiles
 {
@@ -31,7 +33,16 @@ public static class DeviceProfiles
             Model = model,
             DisplayName = model.ToString(),
             VolumeLabel = model.ToString().ToUpperInvariant(),
-            Remote = RemoteType.None,
+            Remote = model switch
+            {
+                DeviceModel.X24 => RemoteType.Tx24,
+                DeviceModel.NX4 => RemoteType.Tx1000,
+                DeviceModel.FUR => RemoteType.Tx5lr,
+                _ => RemoteType.None,
+            },
+            NeedsTx1000Update = model == DeviceModel.NX4,
+            Labels = model == DeviceModel.FUR ? new Printing.LabelSpec() : null,
+            RadioChannel = model == DeviceModel.FUR ? RadioChannelRange.Sixteen : null,
             PlayableExtensions = SoundExtensions,
             UnsupportedExtensions = [],
             FoxCastCommands = foxCast,
