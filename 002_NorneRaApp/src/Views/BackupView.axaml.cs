@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using NorneRa.Core;
-using NorneRa.Core.Models;
 
 namespace NorneRa.App.Views;
 
@@ -13,7 +11,8 @@ public partial class BackupView : UserControl
     /// </summary>
     public BackupView()
     {
-        // Loads the paired XAML; named controls stay null until this runs.
+        // Builds the controls declared in BackupView.axaml; named controls stay null until this
+        // runs.
         InitializeComponent();
     }
 }
