@@ -47,6 +47,7 @@ public partial class App : Application
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
         services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
         services.AddSingleton<ISoundStoreCredentialStore, SoundStoreCredentialStore>();
+        services.AddSingleton<ITx1000UpdateService, Tx1000UpdateService>();
         services.AddSingleton<ISoundStoreApiService>(_ =>
             new SoundStoreApiService(SoundStoreApiService.DefaultBaseUrl, new HttpClient()));
         // ITx1000UpdateService, ISoundLibraryService and ILabelPrintService register here once

@@ -26,12 +26,16 @@ public static class DeviceProfiles
             DeviceModel.NX4 => FoxCastCommandSets.Nx4(),
             _ => FoxCastCommandSet.None,
         };
+        // The code names no model's remote; the Fury stands for the units paired with a TX1000,
+        // whose sound list the app keeps up to date after each save or restore.
+        var remote = model == DeviceModel.FUR ? RemoteType.Tx1000 : RemoteType.None;
         return new DeviceProfile
         {
             Model = model,
             DisplayName = model.ToString(),
             VolumeLabel = model.ToString().ToUpperInvariant(),
-            Remote = RemoteType.None,
+            Remote = remote,
+            NeedsTx1000Update = remote == RemoteType.Tx1000,
             PlayableExtensions = SoundExtensions,
             UnsupportedExtensions = [],
             FoxCastCommands = foxCast,
