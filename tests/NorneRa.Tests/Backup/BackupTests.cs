@@ -5,7 +5,7 @@ using NorneRa.Core.Tx1000;
 
 namespace NorneRa.Tests.Backup;
 
-/// <summary>Backup, cancel, restore and the TX1000 update, from the Backup page on a stand-in FUR (a TX1000 unit).</summary>
+/// <summary>Backup, cancel, restore and the TX1000 update, from the Backup page on a stand-in NX4 (a TX1000 unit).</summary>
 public sealed class BackupTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-backup-").FullName;
@@ -18,11 +18,11 @@ public sealed class BackupTests : IDisposable
 
     public BackupTests()
     {
-        _device = Directory.CreateDirectory(Path.Combine(_root, "FUR 0042")).FullName;
+        _device = Directory.CreateDirectory(Path.Combine(_root, "NX4 0042")).FullName;
         Write("000 Coyote Howl.wav");
         Write("001 Red Fox.wav");
         Write("categories.txt", "Fox\r\n001\r\n");
-        Write("S00 Morning.seq", "V 20\r\nS 0\r\nQ\r\n");
+        Write("S00 Morning.seq", "S 0\r\nQ\r\n");
         Write("notes.txt", "not a managed file");
         _detection = new DeviceDetectionService(_device);
         _store = new Tx1000PendingStore(Path.Combine(_root, "appdata", "Tx1000"));
@@ -62,13 +62,13 @@ public sealed class BackupTests : IDisposable
         var destination = Path.Combine(_root, "backups");
         page.BackupDestinationPath = destination;
         page.IncludeModelAndTimestamp = true;
-        Assert.StartsWith(Path.Combine(destination, "FUR"), page.ResolvedPathPreview);
+        Assert.StartsWith(Path.Combine(destination, "NX4"), page.ResolvedPathPreview);
         Assert.Equal(destination, new SettingsService(Path.Combine(_root, "appdata")).Current.BackupDestinationPath);
 
         await page.PerformBackupCommand.ExecuteAsync(null);
         Assert.False(page.BackupResultIsError);
         Assert.StartsWith("4 files backed up", page.BackupResultMessage);
-        var backup = Assert.Single(Directory.GetDirectories(Path.Combine(destination, "FUR")));
+        var backup = Assert.Single(Directory.GetDirectories(Path.Combine(destination, "NX4")));
         Assert.Equal(["000 Coyote Howl.wav", "001 Red Fox.wav", "categories.txt", "S00 Morning.seq"], Files(backup));
 
         File.Delete(Path.Combine(_device, "001 Red Fox.wav"));
