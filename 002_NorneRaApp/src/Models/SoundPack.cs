@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace NorneRa.App.Models;
 
 /// <summary>
@@ -9,4 +11,14 @@ public sealed record SoundPack(
     string PurchaseDate,
     string InvoiceNumber,
     int DownloadCount,
-    IReadOnlyList<string> Files);
+    IReadOnlyList<string> Files)
+{
+    /// <summary>The name the store lists the pack under: its id.</summary>
+    public string Name => DlcId;
+
+    /// <summary>The purchase date as "Mar 5, 2026", or as the server wrote it when it is no date.</summary>
+    public string PurchasedDisplay =>
+        DateTime.TryParse(PurchaseDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
+            ? date.ToString("MMM d, yyyy", CultureInfo.InvariantCulture)
+            : PurchaseDate;
+}
