@@ -45,12 +45,15 @@ public partial class App : Application
         services.AddSingleton<IDeviceEjectService, DeviceEjectService>();
         services.AddSingleton<IDeviceSession, DeviceSession>();
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
-        services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
+        services.AddSingleton<IUpdateCheckService>(_ =>
+            new UpdateCheckService(VendorUrl(UpdateCheckService.EndpointUrl), UpdateCheckService.CreateClient()));
+        services.AddSingleton<ISoundLibraryService>(_ =>
+            new SoundLibraryService(VendorUrl(SoundLibraryService.EndpointUrl), SoundLibraryService.DefaultCachePath, new HttpClient()));
         services.AddSingleton<ISoundStoreCredentialStore, SoundStoreCredentialStore>();
         services.AddSingleton<ISoundStoreApiService>(_ =>
-            new SoundStoreApiService(SoundStoreApiService.DefaultBaseUrl, new HttpClient()));
-        // ITx1000UpdateService, ISoundLibraryService and ILabelPrintService register here once
-        // written; the view models and the session take them when they are.
+            new SoundStoreApiService(VendorUrl(SoundStoreApiService.DefaultBaseUrl), new HttpClient()));
+        // ITx1000UpdateService and ILabelPrintService register here once written; the view models
+        // and the session take them when they are.
 
         services.AddSingleton<SoundsViewModel>();
         services.AddSingleton<FoxCastViewModel>();
@@ -61,4 +64,13 @@ public partial class App : Application
 
         return services.BuildServiceProvider();
     }
+
+    /// <summary>
+    /// The vendor address <paramref name="url"/> with its scheme, host and port replaced by
+    /// NORNERA_VENDOR_URL when that is set (e.g. the local stand-in server in stubs/).
+    /// </summary>
+    private static string VendorUrl(string url) =>
+        Environment.GetEnvironmentVariable("NORNERA_VENDOR_URL") is { Length: > 0 } vendor
+            ? new Uri(new Uri(vendor), new Uri(url).PathAndQuery).ToString()
+            : url;
 }
