@@ -50,6 +50,7 @@ public partial class App : Application
         services.AddSingleton<ISoundLibraryService>(_ =>
             new SoundLibraryService(VendorUrl(SoundLibraryService.EndpointUrl), SoundLibraryService.DefaultCachePath, new HttpClient()));
         services.AddSingleton<ISoundStoreCredentialStore, SoundStoreCredentialStore>();
+        services.AddSingleton<ITx1000UpdateService, Tx1000UpdateService>();
         services.AddSingleton<ISoundStoreApiService>(_ =>
             new SoundStoreApiService(VendorUrl(SoundStoreApiService.DefaultBaseUrl), new HttpClient()));
         // ITx1000UpdateService and ILabelPrintService register here once written; the view models
