@@ -39,7 +39,7 @@ public sealed class VendorServer : IAsyncDisposable
     /// <summary>Starts the server on <paramref name="url"/> (e.g. http://127.0.0.1:0) over the files in <paramref name="dataFolder"/>.</summary>
     public static async Task<VendorServer> StartAsync(string url, string dataFolder)
     {
-        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = dataFolder });
         builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         VendorServer server = new(builder.Build(), dataFolder);
