@@ -30,7 +30,7 @@ public partial class SoundsView : UserControl
     /// DataContext, so the item must expose SlotNumber, DisplayName, IsSelected, IsMissing, IsNew,
     /// HasStatus, HasError, StatusText, StatusToolTip, IsDuplicate and DurationText.
     /// </summary>
-    private Control BuildCategoryRow(object? item, INameScope scope)
+    private Control BuildCategoryEntryRow()
     {
         var row = new Border();
         row.Classes.Add("treeRow");

@@ -6,8 +6,15 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -34,7 +41,7 @@ public partial class SoundsView : UserControl
 
     // Drag-over auto-scroll: a timer scrolls a list while the pointer hovers near its
     // top or bottom edge.
-    private readonly DispatcherTimer _autoScrollTimer = new() { Interval = TimeSpan.FromMilliseconds(30) };
+    private DispatcherTimer? _autoScrollTimer = new() { Interval = TimeSpan.FromMilliseconds(30) };
     private ScrollViewer? _autoScrollTarget;
     private double _autoScrollDelta;
 
@@ -53,6 +60,15 @@ public partial class SoundsView : UserControl
     public SoundsView()
     {
         InitializeComponent();
+
+        // The row templates are built in code: the slot row (XamlClosure_6), the category row
+        // (BuildCategoryRow) and the format chips.
+        var templateServices = new TemplateServices(this);
+        SlotListBox.ItemTemplate = new FuncDataTemplate<SlotRowViewModel>(
+            (_, _) => (Control)XamlClosure_6.Build_6(templateServices)!, supportsRecycling: true);
+        CategoryTreeItems.ItemTemplate = new FuncDataTemplate<CategoryNodeViewModel>((_, _) => BuildCategoryRow());
+        PlayableFormatsItems.ItemsPanel = TokenChipsPanelTemplate;
+        PlayableFormatsItems.ItemTemplate = TokenChipTemplate;
 
         // Any pointer release, even one a row already handled, ends a pending drag and
         // stops the drag-over auto-scroll.
@@ -514,4 +530,303 @@ public partial class SoundsView : UserControl
 
     /// <summary>Clears a row's drop highlight when the drag leaves it, whatever path the pointer took.</summary>
     private void DropTarget_OnDragLeave(object? sender, DragEventArgs e) => SetDropTarget(sender, false);
+
+    /// <summary>
+    /// In-process formats carry live objects and arrays only within this app; external drops cannot
+    /// supply them.
+    /// </summary>
+    private static readonly DataFormat<string[]> SourceFilePathsFormat =
+        DataFormat.CreateInProcessFormat<string[]>("nornera-source-file-paths");
+    private static readonly DataFormat<int[]> DeviceSoundNumbersFormat =
+        DataFormat.CreateInProcessFormat<int[]>("nornera-device-sound-numbers");
+    private static readonly DataFormat<SlotRowViewModel> SlotDragFormat =
+        DataFormat.CreateInProcessFormat<SlotRowViewModel>("nornera-slot");
+    private static readonly DataFormat<CategoryEntryViewModel> CategoryEntryDragFormat =
+        DataFormat.CreateInProcessFormat<CategoryEntryViewModel>("nornera-category-entry");
+    private static readonly DataFormat<CategoryNodeViewModel> CategoryDragFormat =
+        DataFormat.CreateInProcessFormat<CategoryNodeViewModel>("nornera-category");
+
+    private static void SetDropTarget(object? sender, bool isTarget)
+    {
+        if (sender is Control c)
+            c.Classes.Set("dropTarget", isTarget);
+    }
+
+    /// <summary>
+    /// Walks up from the hit visual, so drops on nested children still count as over the classed
+    /// control.
+    /// </summary>
+    private static bool IsOverClass(DragEventArgs e, string className) =>
+        e.Source is Visual v && v.GetSelfAndVisualAncestors().OfType<Control>().Any(c => c.Classes.Contains(className));
+
+    private void AutoScroll_OnDragLeave(object? sender, DragEventArgs e) => StopAutoScroll();
+
+    private void UpdateAutoScroll(ScrollViewer scrollViewer, double y, double viewportHeight)
+    {
+        // Speed grows linearly toward the edge: with a 40 zone and y = 10, delta is -0.75 of the
+        // max speed; outside both zones it is 0.
+        double delta = y < AutoScrollEdgeZone
+            ? -AutoScrollMaxSpeedPerTick * Math.Clamp(1 - y / AutoScrollEdgeZone, 0, 1)
+            : y > viewportHeight - AutoScrollEdgeZone
+                ? AutoScrollMaxSpeedPerTick * Math.Clamp(1 - (viewportHeight - y) / AutoScrollEdgeZone, 0, 1)
+                : 0;
+
+        if (delta == 0)
+        {
+            StopAutoScroll();
+            return;
+        }
+
+        _autoScrollDelta = delta;
+        _autoScrollTarget = scrollViewer;
+        // One timer serves every list; later calls only retarget it and change its speed.
+        if (_autoScrollTimer is not null) return;
+
+        // About 60 ticks per second, so speed is per tick, not per drag event.
+        _autoScrollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        _autoScrollTimer.Tick += (_, _) =>
+        {
+            if (_autoScrollTarget is null) return;
+            // Clamped to 0 when content is shorter than the viewport, so the offset never goes
+            // negative.
+            double max = Math.Max(0, _autoScrollTarget.Extent.Height - _autoScrollTarget.Viewport.Height);
+            _autoScrollTarget.Offset = _autoScrollTarget.Offset.WithY(
+                Math.Clamp(_autoScrollTarget.Offset.Y + _autoScrollDelta, 0, max));
+        };
+        _autoScrollTimer.Start();
+    }
+
+    private void StopAutoScroll()
+    {
+        _autoScrollTimer?.Stop();
+        // Nulling lets the next edge hit create a fresh timer instead of reusing a stopped one.
+        _autoScrollTimer = null;
+        _autoScrollTarget = null;
+    }
+
+
+    /// <summary>
+    /// Hooks drop and drag-over on the tree itself so files dragged in from outside land on the
+    /// explorer; double-tap is wired here rather than in the markup.
+    /// </summary>
+    private void ConfigureWindowsDrag(Avalonia.Controls.TreeView treeView)
+    {
+        treeView.AddHandler(DragDrop.DropEvent, CategoryArea_OnDrop);
+        treeView.AddHandler(DragDrop.DragOverEvent, CategoryArea_OnDragOver);
+        treeView.DoubleTapped += CategoryRow_OnDoubleTapped;
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        // Without the sounds view model no shortcut applies, so the key goes to the base handler
+        // unchanged.
+        if (DataContext is not SoundsViewModel viewModel)
+        {
+            base.OnKeyDown(e);
+            return;
+        }
+
+        switch (e.Key)
+        {
+            case Key.Delete:
+                // A shortcut is consumed only when its command can run; otherwise the key falls
+                // through to base handling below.
+                if (viewModel.RemoveCommand.CanExecute(null))
+                {
+                    viewModel.RemoveCommand.Execute(null);
+                    e.Handled = true;
+                    return;
+                }
+                break;
+
+            // F2 renames the selected sound, or the selected category.
+            case Key.F2:
+                if (viewModel.RenameCommand.CanExecute(null))
+                {
+                    viewModel.RenameCommand.Execute(null);
+                    e.Handled = true;
+                    return;
+                }
+                break;
+        }
+
+        base.OnKeyDown(e);
+    }
+
+
+    // Horizontal strip that lays out the format-token chips.
+    private static readonly FuncTemplate<Panel?> TokenChipsPanelTemplate = new(() =>
+    {
+        var panel = new StackPanel();
+        // Template priority lets a style or local value still override orientation and spacing,
+        // since template-priority values rank below both.
+        panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
+        panel.SetValue(StackPanel.SpacingProperty, 7d, BindingPriority.Template);
+        return panel;
+    });
+
+    // A single format-token chip; separators get the "sep" class.
+    private static readonly FuncDataTemplate<object> TokenChipTemplate = new((_, _) =>
+    {
+        // The template ignores its item and relies on bindings resolving against DataContext.
+        var chip = new TextBlock();
+        chip.Classes.Add("fmtToken");
+        // The binding toggles "sep" on each change of IsSeparator, so a chip switches between
+        // plain and separator styling without being rebuilt.
+        chip.BindClass("sep", new Binding("IsSeparator"), null!);
+        chip.Bind(TextBlock.TextProperty, new Binding("Text"));
+        chip.FontSize = 12;
+        chip.FontWeight = FontWeight.SemiBold;
+        return chip;
+    });
+
+
+    private partial class XamlClosure_6
+    {
+        /// <summary>
+        /// Builds one slot row; all bindings are relative to the row's data context, so each row
+        /// reflects the slot item it is templated for.
+        /// </summary>
+        public static object? Build_6(IServiceProvider serviceProvider)
+        {
+            // The root object is the SoundsView, which owns the pointer and drag handlers wired
+            // below; the cast fails if the template is hosted under another root.
+            var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
+            var view = (SoundsView)rootProvider.RootObject;
+
+            // Columns are slot number, name, badges, duration and size; the badge column is Auto,
+            // so the name column gives up width when badges show and its text is trimmed with an
+            // ellipsis.
+            var row = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("52,*,Auto,70,80"),
+                Margin = new Thickness(8, 0, 8, 0),
+                Height = 30
+            };
+            row.Classes.Add("slotRow");
+            row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            // Direct plus Bubble means presses on the child text blocks and badges still reach the
+            // row handler, so the whole row acts as one drag source.
+            row.AddHandler(InputElement.PointerPressedEvent, view.SlotRow_OnPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            row.AddHandler(InputElement.PointerMovedEvent, view.SlotRow_OnPointerMoved, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            // Without AllowDrop the row never raises DragOver or Drop, so the handlers below would
+            // not fire.
+            DragDrop.SetAllowDrop(row, true);
+            row.AddHandler(DragDrop.DragOverEvent, view.SlotRow_OnDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            // DragLeave goes to a handler shared with other drop targets, so leaving a row runs
+            // the same cleanup as leaving those targets.
+            row.AddHandler(DragDrop.DragLeaveEvent, view.DropTarget_OnDragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            row.AddHandler(DragDrop.DropEvent, view.SlotRow_OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+
+            var slotNumber = new TextBlock();
+            row.Children.Add(slotNumber);
+            Grid.SetColumn(slotNumber, 0);
+            slotNumber.Bind(TextBlock.TextProperty, new Binding("NumberText"));
+            slotNumber.Classes.Add("slotNumber");
+            // The "empty" class is toggled from IsEmpty so styles can dim both the number and the
+            // name of an unused slot.
+            slotNumber.BindClass("empty", new Binding("IsEmpty"), null!);
+            slotNumber.VerticalAlignment = VerticalAlignment.Center;
+
+            var namePanel = new StackPanel();
+            row.Children.Add(namePanel);
+            Grid.SetColumn(namePanel, 1);
+            namePanel.Orientation = Orientation.Horizontal;
+            namePanel.VerticalAlignment = VerticalAlignment.Center;
+
+            var slotName = new TextBlock();
+            namePanel.Children.Add(slotName);
+            slotName.Bind(TextBlock.TextProperty, new Binding("Name"));
+            slotName.Classes.Add("slotName");
+            slotName.BindClass("empty", new Binding("IsEmpty"), null!);
+            slotName.BindClass("renamed", new Binding("IsRenamed"), null!);
+            slotName.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            var movedFrom = new TextBlock();
+            namePanel.Children.Add(movedFrom);
+            movedFrom.Classes.Add("movedFrom");
+            movedFrom.Bind(TextBlock.TextProperty, new Binding("MovedFromText"));
+            // The moved-from note takes no space unless IsMoved is true, since hidden children are
+            // skipped by the StackPanel layout.
+            movedFrom.Bind(Visual.IsVisibleProperty, new Binding("IsMoved"));
+
+            var badges = new StackPanel();
+            row.Children.Add(badges);
+            Grid.SetColumn(badges, 2);
+            badges.Orientation = Orientation.Horizontal;
+            badges.Spacing = 6;
+            badges.Margin = new Thickness(8, 0, 8, 0);
+            badges.VerticalAlignment = VerticalAlignment.Center;
+
+            var newBadge = new Border();
+            badges.Children.Add(newBadge);
+            newBadge.Classes.Add("badge");
+            newBadge.Classes.Add("new");
+            newBadge.Bind(Visual.IsVisibleProperty, new Binding("IsNew"));
+            newBadge.Child = new TextBlock
+            {
+                Text = "NEW",
+                FontSize = 9,
+                FontWeight = FontWeight.SemiBold
+            };
+
+            var statusBadge = new Border();
+            badges.Children.Add(statusBadge);
+            statusBadge.Classes.Add("badge");
+            // The status badge shares the "badge" class and adds "error" only while IsBadgeError
+            // is true; the duplicate badge always carries "error".
+            statusBadge.BindClass("error", new Binding("IsBadgeError"), null!);
+            statusBadge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            var statusText = new TextBlock();
+            statusBadge.Child = statusText;
+            statusText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            statusText.FontSize = 9;
+            statusText.FontWeight = FontWeight.SemiBold;
+
+            var duplicateBadge = new Border();
+            badges.Children.Add(duplicateBadge);
+            duplicateBadge.Classes.Add("badge");
+            duplicateBadge.Classes.Add("error");
+            duplicateBadge.Bind(Visual.IsVisibleProperty, new Binding("HasDuplicateBadge"));
+            duplicateBadge.Child = new TextBlock
+            {
+                Text = "DUPLICATE #",
+                FontSize = 9,
+                FontWeight = FontWeight.SemiBold
+            };
+
+            var firstDetail = new TextBlock();
+            row.Children.Add(firstDetail);
+            Grid.SetColumn(firstDetail, 3);
+            firstDetail.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+            firstDetail.FontSize = 11;
+            firstDetail.VerticalAlignment = VerticalAlignment.Center;
+            // The brush is looked up once while the row is built, so a later change to
+            // TextSecondaryBrush does not reach existing rows.
+            firstDetail.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
+
+            var secondDetail = new TextBlock();
+            row.Children.Add(secondDetail);
+            Grid.SetColumn(secondDetail, 4);
+            secondDetail.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+            secondDetail.FontSize = 11;
+            secondDetail.VerticalAlignment = VerticalAlignment.Center;
+            secondDetail.HorizontalAlignment = HorizontalAlignment.Right;
+            secondDetail.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
+
+            return row;
+        }
+    }
+
+    /// <summary>
+    /// What a row template built in code asks of its surroundings, as compiled markup would give
+    /// it: the view as the root object, and the view then the application to look resources up in.
+    /// </summary>
+    private sealed class TemplateServices(SoundsView view) : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public IEnumerable<object> Parents => Application.Current is { } app ? [view, app] : [view];
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+    }
 }

@@ -1,5 +1,0 @@
-namespace NorneRa.App.Views;
-
-using Avalonia.Controls;
-
-public partial class SoundsView : UserControl;
