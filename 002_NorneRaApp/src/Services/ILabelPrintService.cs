@@ -4,9 +4,9 @@ using NorneRa.Core.Printing;
 namespace NorneRa.App.Services;
 
 /// <summary>
-/// Prints a label sheet and returns a status string describing the outcome.
+/// Prints a label sheet; returns null once printed, otherwise the error to show.
 /// </summary>
 public interface ILabelPrintService
 {
-    Task<string> PrintAsync(LabelSheet sheet);
+    Task<string?> PrintAsync(LabelSheet sheet);
 }
