@@ -139,8 +139,9 @@ public partial class SoundsView : UserControl
         if (sender is ListBox listBox && ViewModel is { } viewModel)
         {
             // SelectedItems can be null; an empty set is then passed, which clears the
-            // view-model's selection.
-            viewModel.SetSelectedSourceFiles(listBox.SelectedItems?.OfType<SourceFileItemViewModel>() ?? Array.Empty<SourceFileItemViewModel>());
+            // view-model's selection. While the list is being replaced it still holds the old
+            // rows: only rows of the current list count.
+            viewModel.SetSelectedSourceFiles(listBox.SelectedItems?.OfType<SourceFileItemViewModel>().Where(viewModel.SourceFiles.Contains) ?? Array.Empty<SourceFileItemViewModel>());
         }
     }
 
@@ -149,7 +150,7 @@ public partial class SoundsView : UserControl
     {
         if (sender is ListBox listBox && ViewModel is { } viewModel)
         {
-            viewModel.SetSelectedDeviceSounds(listBox.SelectedItems?.OfType<SlotRowViewModel>() ?? Array.Empty<SlotRowViewModel>());
+            viewModel.SetSelectedDeviceSounds(listBox.SelectedItems?.OfType<SlotRowViewModel>().Where(viewModel.DeviceSounds.Contains) ?? Array.Empty<SlotRowViewModel>());
         }
     }
 
