@@ -4,9 +4,10 @@ using NorneRa.Core.Printing;
 namespace NorneRa.App.Services;
 
 /// <summary>
-/// Prints a label sheet and returns a status string describing the outcome.
+/// Prints a label sheet.
 /// </summary>
 public interface ILabelPrintService
 {
-    Task<string> PrintAsync(LabelSheet sheet);
+    /// <summary>Sends the sheet to be printed; null when it went, else the error to show.</summary>
+    Task<string?> PrintAsync(LabelSheet sheet);
 }

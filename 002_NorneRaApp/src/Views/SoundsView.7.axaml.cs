@@ -107,7 +107,7 @@ namespace NorneRa.App.Views
             };
             Grid.SetColumn(nameText, 2);
             nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-            nameText.BindClass("leading", new Binding("IsLeading"), null!);
+            nameText.BindClass("leading", new Binding("IsLeadingGroup"), null!);
             nameText.SetValue(TextBlock.ForegroundProperty, this.FindResource("TextPrimaryBrush"));
             grid.Children.Add(nameText);
 
@@ -142,7 +142,7 @@ namespace NorneRa.App.Views
             problemBadge.Classes.Add("badge");
             problemBadge.Classes.Add("error");
             problemBadge.Bind(IsVisibleProperty, new Binding("HasProblems"));
-            // The problem badge shows only a summary from ProblemBadgeText, so the tooltip points
+            // The problem badge shows only a summary from ProblemText, so the tooltip points
             // to the opened category for the individual sounds.
             ToolTip.SetTip(problemBadge, "Open the category to see which sounds have a problem");
             var problemText = new TextBlock
@@ -150,7 +150,7 @@ namespace NorneRa.App.Views
                 FontSize = 9,
                 FontWeight = FontWeight.SemiBold
             };
-            problemText.Bind(TextBlock.TextProperty, new Binding("ProblemBadgeText"));
+            problemText.Bind(TextBlock.TextProperty, new Binding("ProblemText"));
             problemBadge.Child = problemText;
             badges.Children.Add(problemBadge);
 
@@ -185,7 +185,7 @@ namespace NorneRa.App.Views
 
             var entries = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<CategoryEntryViewModel>((_, _) => BuildCategoryEntryRow())
+                ItemTemplate = new FuncDataTemplate<CategoryEntryViewModel>(BuildCategoryEntryRow)
             };
             entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
             body.Children.Add(entries);

@@ -27,10 +27,9 @@ public partial class SoundsView : UserControl
 {
     /// <summary>
     /// Builds one category entry row; every binding is by property name against the row's
-    /// DataContext, so the item must expose SlotNumber, DisplayName, IsSelected, IsMissing, IsNew,
-    /// HasStatus, HasError, StatusText, StatusToolTip, IsDuplicate and DurationText.
+    /// DataContext, a <see cref="ViewModels.CategoryEntryViewModel"/>.
     /// </summary>
-    private Control BuildCategoryRow(object? item, INameScope scope)
+    private Control BuildCategoryEntryRow(object? item, INameScope scope)
     {
         var row = new Border();
         row.Classes.Add("treeRow");
@@ -61,7 +60,7 @@ public partial class SoundsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(number, 0);
-        number.Bind(TextBlock.TextProperty, new Binding("SlotNumber"));
+        number.Bind(TextBlock.TextProperty, new Binding("NumberText"));
         number.Classes.Add("slotNumber");
         grid.Children.Add(number);
 
@@ -71,7 +70,7 @@ public partial class SoundsView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         name.Classes.Add("slotName");
         name.BindClass("missing", new Binding("IsMissing"), null);
         grid.Children.Add(name);
@@ -86,7 +85,7 @@ public partial class SoundsView : UserControl
         Grid.SetColumn(badges, 2);
         // The tooltip sits on the whole badge panel, so hovering any visible badge shows the
         // status text.
-        badges.Bind(ToolTip.TipProperty, new Binding("StatusToolTip"));
+        badges.Bind(ToolTip.TipProperty, new Binding("ProblemTooltip"));
         grid.Children.Add(badges);
 
         var newBadge = new Border();
@@ -103,23 +102,23 @@ public partial class SoundsView : UserControl
 
         var statusBadge = new Border();
         statusBadge.Classes.Add("badge");
-        // The status badge takes the error style only while HasError is true, whereas the
+        // The status badge takes the error style only while IsBadgeError is true, whereas the
         // duplicate badge always carries it.
-        statusBadge.BindClass("error", new Binding("HasError"), null);
-        statusBadge.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        statusBadge.BindClass("error", new Binding("IsBadgeError"), null);
+        statusBadge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
         var statusText = new TextBlock
         {
             FontSize = 9,
             FontWeight = FontWeight.SemiBold
         };
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
         statusBadge.Child = statusText;
         badges.Children.Add(statusBadge);
 
         var duplicateBadge = new Border();
         duplicateBadge.Classes.Add("badge");
         duplicateBadge.Classes.Add("error");
-        duplicateBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDuplicate"));
+        duplicateBadge.Bind(Visual.IsVisibleProperty, new Binding("HasDuplicateBadge"));
         duplicateBadge.Child = new TextBlock
         {
             Text = "DUPLICATE #",
@@ -134,7 +133,7 @@ public partial class SoundsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(detail, 3);
-        detail.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Format"));
         // When the brush resource is not found, the duration keeps the inherited foreground
         // instead of failing.
         if (this.TryFindResource("TextSecondaryBrush", out var brush) && brush is IBrush secondary)
