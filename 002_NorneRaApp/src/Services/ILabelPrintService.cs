@@ -4,10 +4,9 @@ using NorneRa.Core.Printing;
 namespace NorneRa.App.Services;
 
 /// <summary>
-/// Prints a label sheet.
+/// Prints a label sheet; returns null once printed, otherwise the error to show.
 /// </summary>
 public interface ILabelPrintService
 {
-    /// <summary>Sends the sheet to be printed; null when it went, else the error to show.</summary>
     Task<string?> PrintAsync(LabelSheet sheet);
 }
