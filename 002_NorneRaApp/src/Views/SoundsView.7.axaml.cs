@@ -185,7 +185,7 @@ namespace NorneRa.App.Views
 
             var entries = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<CategoryEntryViewModel>(BuildCategoryEntryRow)
+                ItemTemplate = new FuncDataTemplate<CategoryEntryViewModel>((_, _) => BuildCategoryEntryRow())
             };
             entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
             body.Children.Add(entries);

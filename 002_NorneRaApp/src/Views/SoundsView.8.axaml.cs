@@ -29,7 +29,7 @@ public partial class SoundsView : UserControl
     /// Builds one category entry row; every binding is by property name against the row's
     /// DataContext, a <see cref="ViewModels.CategoryEntryViewModel"/>.
     /// </summary>
-    private Control BuildCategoryEntryRow(object? item, INameScope scope)
+    private Control BuildCategoryEntryRow()
     {
         var row = new Border();
         row.Classes.Add("treeRow");
