@@ -45,6 +45,7 @@ public partial class App : Application
         services.AddSingleton<IDeviceEjectService, DeviceEjectService>();
         services.AddSingleton<IDeviceSession, DeviceSession>();
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
+        services.AddSingleton<ILabelPrintService, LabelPrintService>();
         services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
         services.AddSingleton<ISoundStoreCredentialStore, SoundStoreCredentialStore>();
         services.AddSingleton<ISoundStoreApiService>(_ =>
