@@ -1459,7 +1459,7 @@ public partial class SoundsViewModel : ViewModelBase
     /// a dropped folder becomes (or reuses) a category of that name and its files go in. Each new
     /// folder category lands after the one before it.
     /// </summary>
-    public async Task DropPathsOnCategoryAsync(IReadOnlyList<string> paths, CategoryNodeViewModel node, CategoryEntryViewModel? entry)
+    public async Task DropPathsOnCategoryAsync(IReadOnlyList<string> paths, CategoryNodeViewModel? node, CategoryEntryViewModel? entry)
     {
         if (_layout is not { } layout) return;
         var batch = SourceImport.ExpandDrop(layout.Profile, paths);

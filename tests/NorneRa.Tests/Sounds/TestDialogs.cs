@@ -6,13 +6,15 @@ namespace NorneRa.Tests.Sounds;
 /// <summary>
 /// Answers the dialogs a page asks for: confirms with yes, the folder picker with <see cref="Folder"/>,
 /// a text input with <see cref="Text"/> (refused, as the real dialog does, when its check fails),
-/// and keeps every alert and refusal in <see cref="Messages"/>.
+/// the label preview with print after keeping its <see cref="Sheet"/>, and keeps every alert and refusal in
+/// <see cref="Messages"/>.
 /// </summary>
 internal sealed class TestDialogs : IDialogService
 {
     public string? Folder { get; set; }
     public string? Text { get; set; }
     public List<string> Messages { get; } = [];
+    public LabelSheet? Sheet { get; private set; }
 
     public Task<string?> ShowTextInputAsync(string title, string message, string confirmLabel, string? initialText = null,
         int maxLength = 0, Func<string, string?>? validate = null, string? watermark = null)
@@ -39,5 +41,9 @@ internal sealed class TestDialogs : IDialogService
     public Task<int?> ShowChoiceAsync(string title, string message, IReadOnlyList<string> options, string confirmLabel,
         int? selectedIndex = null, bool searchable = false) => throw new NotSupportedException();
 
-    public Task<bool> ShowLabelPreviewAsync(LabelSheet sheet) => throw new NotSupportedException();
+    public Task<bool> ShowLabelPreviewAsync(LabelSheet sheet)
+    {
+        Sheet = sheet;
+        return Task.FromResult(true);
+    }
 }
