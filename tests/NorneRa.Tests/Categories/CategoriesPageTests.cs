@@ -5,9 +5,7 @@ using NorneRa.Core.Categories;
 using NorneRa.Core.Devices;
 using NorneRa.Core.FoxCast;
 using NorneRa.Core.Printing;
-#if VENDOR
 using NorneRa.Stubs;
-#endif
 using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.Categories;
@@ -159,7 +157,6 @@ public sealed class CategoriesPageTests : IDisposable
         Assert.Empty(CategoriesFile.Parse(File.ReadAllText(CategoriesPath)).Categories);
     }
 
-#if VENDOR
     [Fact]
     public async Task Auto_sort_plans_from_the_stand_in_catalogue_and_the_saved_file_has_one_category_an_animal()
     {
@@ -176,7 +173,6 @@ public sealed class CategoriesPageTests : IDisposable
         Assert.Equal([[0, 1, 2], [3, 4, 5]], saved.Select(c => c.SoundNumbers.Order().ToArray()));
         Assert.Equal(Names(vm), saved.Select(c => c.Name));
     }
-#endif
 
     [Fact]
     public async Task Print_labels_previews_the_sheet_writes_a_pdf_and_opens_it_in_the_viewer()
