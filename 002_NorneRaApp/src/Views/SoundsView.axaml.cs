@@ -705,7 +705,7 @@ public partial class SoundsView : UserControl
                 Height = 30
             };
             row.Classes.Add("slotRow");
-            row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            row.Bind(ToolTip.TipProperty, new Binding("FileName"));
             // Direct plus Bubble means presses on the child text blocks and badges still reach the
             // row handler, so the whole row acts as one drag source.
             row.AddHandler(InputElement.PointerPressedEvent, view.SlotRow_OnPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
