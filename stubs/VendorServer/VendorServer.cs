@@ -14,7 +14,7 @@ namespace NorneRa.Stubs;
 
 /// <summary>
 /// The running stand-in server. Purchases live only in memory: the store answers unpaid until
-/// <see cref="AddPurchase"/> or <c>POST /test/purchases</c> adds one.
+/// a test's own <see cref="AddPurchase"/> call adds one.
 /// </summary>
 public sealed class VendorServer : IAsyncDisposable
 {
@@ -120,9 +120,6 @@ public sealed class VendorServer : IAsyncDisposable
         });
 
         // Only for tests: a purchase made without paying, so that a download can be tried.
-        _app.MapPost("/test/purchases", (Dictionary<string, string> body) =>
-            AddPurchase(body.GetValueOrDefault("username") ?? "", body.GetValueOrDefault("dlcId") ?? "")
-                ? Results.Ok() : Results.NotFound());
     }
 
     private static IResult Unauthorized() =>
