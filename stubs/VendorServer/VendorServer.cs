@@ -118,8 +118,6 @@ public sealed class VendorServer : IAsyncDisposable
             Interlocked.Increment(ref purchase.DownloadCount);
             return Results.File(zip.ToArray(), "application/zip", dlcId + ".zip");
         });
-
-        // Only for tests: a purchase made without paying, so that a download can be tried.
     }
 
     private static IResult Unauthorized() =>
