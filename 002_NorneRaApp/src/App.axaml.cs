@@ -54,8 +54,6 @@ public partial class App : Application
         services.AddSingleton<ITx1000UpdateService, Tx1000UpdateService>();
         services.AddSingleton<ISoundStoreApiService>(_ =>
             new SoundStoreApiService(VendorUrl(SoundStoreApiService.DefaultBaseUrl), new HttpClient()));
-        // ITx1000UpdateService and ILabelPrintService register here once written; the view models
-        // and the session take them when they are.
 
         services.AddSingleton<SoundsViewModel>();
         services.AddSingleton<FoxCastViewModel>();
