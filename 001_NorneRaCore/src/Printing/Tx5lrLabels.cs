@@ -17,6 +17,12 @@ public static class Tx5lrLabels
     /// <summary>Sound lines on one label.</summary>
     public const int LinesPerLabel = 30;
 
+    /// <summary>A Letter page's height in points: the labels that don't fit one page continue this much further down.</summary>
+    public const double PageHeight = 792;
+
+    /// <summary>Sound-list labels on one page: two rows of three below the unit label.</summary>
+    private const int LabelsPerPage = 6;
+
     private const double Margin = 36, Gap = 9, Padding = 8, TitleSize = 8, LineSize = 6.5, LineHeight = 7.4;
     private const int Columns = 3;
 
@@ -35,7 +41,7 @@ public static class Tx5lrLabels
         for (var i = 0; i < pages.Count; i++)
         {
             var x = Margin + i % Columns * (LabelWidth + Gap);
-            var y = Margin + 36 + Gap + i / Columns * (LabelHeight + Gap);
+            var y = i / LabelsPerPage * PageHeight + Margin + 36 + Gap + i % LabelsPerPage / Columns * (LabelHeight + Gap);
             rects.Add(new LabelRect(x, y, LabelWidth, LabelHeight));
             var heading = pages.Count == 1 ? title : $"{title} ({i + 1}/{pages.Count})";
             texts.Add(new LabelText(heading, x + Padding, y + Padding + TitleSize, TitleSize, LabelFont.Bold));

@@ -201,6 +201,16 @@ public sealed class CategoriesPageTests : IDisposable
         Assert.StartsWith("No PDF viewer was found", Assert.Single(_dialogs.Messages));
     }
 
+    [Fact]
+    public void Labels_that_do_not_fit_a_letter_page_continue_on_the_next()
+    {
+        var sheet = Tx5lrLabels.Build(Profile, Enumerable.Range(0, 200).Select(i => (i, "Call")).ToList(), "1");
+
+        Assert.Equal(8, sheet.Rects.Count);
+        Assert.All(sheet.Rects, r => Assert.Equal(Math.Floor(r.Y / Tx5lrLabels.PageHeight),
+            Math.Floor((r.Y + r.Height + 36) / Tx5lrLabels.PageHeight)));
+    }
+
     /// <summary>Runs <paramref name="action"/> with PATH holding only an <c>xdg-open</c> of the given script, or none.</summary>
     private async Task WithViewerAsync(string? script, Func<Task> action)
     {
