@@ -14,7 +14,7 @@ namespace NorneRa.Stubs;
 
 /// <summary>
 /// The running stand-in server. Purchases live only in memory: the store answers unpaid until
-/// <see cref="AddPurchase"/> or <c>POST /test/purchases</c> adds one.
+/// a test's own <see cref="AddPurchase"/> call adds one.
 /// </summary>
 public sealed class VendorServer : IAsyncDisposable
 {
@@ -39,7 +39,7 @@ public sealed class VendorServer : IAsyncDisposable
     /// <summary>Starts the server on <paramref name="url"/> (e.g. http://127.0.0.1:0) over the files in <paramref name="dataFolder"/>.</summary>
     public static async Task<VendorServer> StartAsync(string url, string dataFolder)
     {
-        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = dataFolder });
         builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         VendorServer server = new(builder.Build(), dataFolder);
@@ -118,11 +118,6 @@ public sealed class VendorServer : IAsyncDisposable
             Interlocked.Increment(ref purchase.DownloadCount);
             return Results.File(zip.ToArray(), "application/zip", dlcId + ".zip");
         });
-
-        // Only for tests: a purchase made without paying, so that a download can be tried.
-        _app.MapPost("/test/purchases", (Dictionary<string, string> body) =>
-            AddPurchase(body.GetValueOrDefault("username") ?? "", body.GetValueOrDefault("dlcId") ?? "")
-                ? Results.Ok() : Results.NotFound());
     }
 
     private static IResult Unauthorized() =>

@@ -3,6 +3,7 @@ using NorneRa.App.Services;
 using NorneRa.App.ViewModels;
 using NorneRa.Core.Devices;
 using NorneRa.Core.FoxCast;
+using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.FoxCast;
 

@@ -1,6 +1,6 @@
 using NorneRa.App.Services;
 
-namespace NorneRa.Tests.FoxCast;
+namespace NorneRa.Tests.Sounds;
 
 /// <summary>A device that is plugged in from the start: the folder and profile a test gives.</summary>
 internal sealed class TestDetection(ConnectedDevice device) : IDeviceDetectionService

@@ -1,18 +1,21 @@
 using NorneRa.App.Services;
 using NorneRa.Core.Printing;
 
-namespace NorneRa.Tests.FoxCast;
+namespace NorneRa.Tests.Sounds;
 
 /// <summary>
-/// Answers the dialogs the FOXCAST page asks for: confirms with yes, a choice with <see cref="Choice"/>,
-/// a text input with <see cref="Text"/> (refused, as the real dialog does, when its check fails),
-/// and keeps every alert and refusal in <see cref="Messages"/>.
+/// Answers the dialogs a page asks for: confirms with yes, the folder picker with <see cref="Folder"/>,
+/// a choice with <see cref="Choice"/>, a text input with <see cref="Text"/> (refused, as the real dialog does, when its check fails),
+/// the label preview with print after keeping its <see cref="Sheet"/>, and keeps every alert and refusal in
+/// <see cref="Messages"/>.
 /// </summary>
 internal sealed class TestDialogs : IDialogService
 {
+    public string? Folder { get; set; }
     public string? Text { get; set; }
     public int? Choice { get; set; }
     public List<string> Messages { get; } = [];
+    public LabelSheet? Sheet { get; private set; }
 
     public Task<string?> ShowTextInputAsync(string title, string message, string confirmLabel, string? initialText = null,
         int maxLength = 0, Func<string, string?>? validate = null, string? watermark = null)
@@ -25,9 +28,6 @@ internal sealed class TestDialogs : IDialogService
         return Task.FromResult(Text);
     }
 
-    public Task<int?> ShowChoiceAsync(string title, string message, IReadOnlyList<string> options, string confirmLabel,
-        int? selectedIndex = null, bool searchable = false) => Task.FromResult(Choice);
-
     public Task<bool> ShowConfirmAsync(string title, string message, string confirmLabel, bool destructive = false) =>
         Task.FromResult(true);
 
@@ -37,7 +37,14 @@ internal sealed class TestDialogs : IDialogService
         return Task.CompletedTask;
     }
 
-    public Task<string?> PickFolderAsync(string title, string? startFolderPath = null) => throw new NotSupportedException();
+    public Task<string?> PickFolderAsync(string title, string? startFolderPath = null) => Task.FromResult(Folder);
 
-    public Task<bool> ShowLabelPreviewAsync(LabelSheet sheet) => throw new NotSupportedException();
+    public Task<int?> ShowChoiceAsync(string title, string message, IReadOnlyList<string> options, string confirmLabel,
+        int? selectedIndex = null, bool searchable = false) => Task.FromResult(Choice);
+
+    public Task<bool> ShowLabelPreviewAsync(LabelSheet sheet)
+    {
+        Sheet = sheet;
+        return Task.FromResult(true);
+    }
 }
