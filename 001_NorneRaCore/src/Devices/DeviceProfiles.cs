@@ -9,7 +9,8 @@ namespace NorneRa.Core.Devices;
 /// rule; everything else keeps the profile's defaults. The volume label is the model's name in
 /// upper case. Where the code names no remote for a model, the catalogue pairs one model with
 /// each remote feature the app handles: the X24 with its TX24, the NX4 with the TX1000 (which
-/// needs its file list updated), the FUR with the TX5LR (printed labels, a radio channel).
+/// needs its file list updated), the FUR with the TX5LR (printed labels, a radio channel) and with sequences numbered
+/// without gaps.
 /// </summary>
 public static class DeviceProfiles
 {
@@ -43,6 +44,7 @@ public static class DeviceProfiles
             NeedsTx1000Update = model == DeviceModel.NX4,
             Labels = model == DeviceModel.FUR ? new Printing.LabelSpec() : null,
             RadioChannel = model == DeviceModel.FUR ? RadioChannelRange.Sixteen : null,
+            RequiresContiguousSequences = model == DeviceModel.FUR,
             PlayableExtensions = SoundExtensions,
             UnsupportedExtensions = [],
             FoxCastCommands = foxCast,
