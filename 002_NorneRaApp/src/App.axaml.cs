@@ -19,9 +19,9 @@ public partial class App : Application
         Services = ConfigureServices();
 
         // The remote's update is offered whenever its stick appears.
-        if (Services.GetService<ITx1000UpdateService>() is { } tx1000)
-            Services.GetRequiredService<IDeviceDetectionService>().Tx1000RemoteConnected +=
-                (_, remote) => _ = tx1000.OfferAsync(remote);
+        var tx1000 = Services.GetRequiredService<ITx1000UpdateService>();
+        Services.GetRequiredService<IDeviceDetectionService>().Tx1000RemoteConnected +=
+            (_, remote) => _ = tx1000.OfferAsync(remote);
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {

@@ -26,16 +26,17 @@ public static class Tx5lrLabels
     private const double Margin = 36, Gap = 9, Padding = 8, TitleSize = 8, LineSize = 6.5, LineHeight = 7.4;
     private const int Columns = 3;
 
-    /// <summary>The label sheet for <paramref name="sounds"/> (slot number and name), titled with the unit's ID.</summary>
+    /// <summary>The label sheet for <paramref name="sounds"/> (slot number and name): the unit's ID on the unit
+    /// label, the model's name over each sound list.</summary>
     public static LabelSheet Build(DeviceProfile profile, IReadOnlyList<(int Number, string Name)> sounds, string unitId)
     {
         var rects = new List<LabelRect>();
         var texts = new List<LabelText>();
-        var title = $"{profile.DisplayName} {unitId}";
+        var title = profile.DisplayName;
 
         // The unit label: one line, the unit's ID, to stick on the unit itself.
         rects.Add(new LabelRect(Margin, Margin, LabelWidth, 36));
-        texts.Add(new LabelText(title, Margin + Padding, Margin + 22, 11, LabelFont.Bold));
+        texts.Add(new LabelText(unitId, Margin + Padding, Margin + 22, 11, LabelFont.Bold));
 
         var pages = sounds.Chunk(LinesPerLabel).ToList();
         for (var i = 0; i < pages.Count; i++)
