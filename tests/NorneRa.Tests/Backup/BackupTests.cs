@@ -1,7 +1,7 @@
 using NorneRa.App.Services;
 using NorneRa.App.ViewModels;
-using NorneRa.Core.Printing;
 using NorneRa.Core.Tx1000;
+using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.Backup;
 
@@ -11,7 +11,7 @@ public sealed class BackupTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-backup-").FullName;
     private readonly string _device;
     private readonly DeviceDetectionService _detection;
-    private readonly Dialogs _dialogs = new();
+    private readonly TestDialogs _dialogs = new();
     private readonly Tx1000PendingStore _store;
     private readonly Tx1000UpdateService _tx1000;
     private readonly DeviceSession _session;
@@ -121,25 +121,10 @@ public sealed class BackupTests : IDisposable
 
         _dialogs.Confirm = true;
         await _tx1000.OfferAsync(new RemoteDrive(remote));
-        Assert.Equal("TX1000 updated", _dialogs.LastAlert);
+        Assert.Contains("new sound list", _dialogs.Messages.Last());
         Assert.Equal("V2 2 1\n000 Lone Howl\n001 Red Fox\nFILELIST END\nS00 Morning\nSEQLIST END\n",
             File.ReadAllText(Path.Combine(remote, Tx1000Update.SoundListFileName)));
         Assert.Equal("Fox\r\n001\r\n", File.ReadAllText(Path.Combine(remote, "categories.txt")));
         Assert.False(_store.HasPending);
-    }
-
-    /// <summary>Answers every question as the test sets it; a folder picker returns <see cref="Folder"/>.</summary>
-    private sealed class Dialogs : IDialogService
-    {
-        public bool Confirm { get; set; } = true;
-        public string? Folder { get; set; }
-        public string? LastAlert { get; private set; }
-
-        public Task<string?> ShowTextInputAsync(string title, string description, string confirmButtonText, string? initialValue = null, int maxLength = 0, Func<string, string?>? validate = null, string? placeholder = null) => Task.FromResult<string?>(null);
-        public Task<int?> ShowChoiceAsync(string title, string description, IReadOnlyList<string> options, string confirmButtonText, int? selectedIndex = null, bool searchable = false) => Task.FromResult<int?>(null);
-        public Task<bool> ShowConfirmAsync(string title, string message, string confirmButtonText, bool isDestructive = false) => Task.FromResult(Confirm);
-        public Task ShowAlertAsync(string title, string message) { LastAlert = title; return Task.CompletedTask; }
-        public Task<string?> PickFolderAsync(string title, string? startFolderPath = null) => Task.FromResult(Folder);
-        public Task<bool> ShowLabelPreviewAsync(LabelSheet sheet) => Task.FromResult(false);
     }
 }

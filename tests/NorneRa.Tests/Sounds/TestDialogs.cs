@@ -4,7 +4,7 @@ using NorneRa.Core.Printing;
 namespace NorneRa.Tests.Sounds;
 
 /// <summary>
-/// Answers the dialogs a page asks for: confirms with yes, the folder picker with <see cref="Folder"/>,
+/// Answers the dialogs a page asks for: confirms with <see cref="Confirm"/> (yes unless a test says no), the folder picker with <see cref="Folder"/>,
 /// a choice with <see cref="Choice"/>, a text input with <see cref="Text"/> (refused, as the real dialog does, when its check fails),
 /// the label preview with print after keeping its <see cref="Sheet"/>, and keeps every alert and refusal in
 /// <see cref="Messages"/>.
@@ -13,6 +13,7 @@ internal sealed class TestDialogs : IDialogService
 {
     public string? Folder { get; set; }
     public string? Text { get; set; }
+    public bool Confirm { get; set; } = true;
     public int? Choice { get; set; }
     public List<string> Messages { get; } = [];
     public LabelSheet? Sheet { get; private set; }
@@ -29,7 +30,7 @@ internal sealed class TestDialogs : IDialogService
     }
 
     public Task<bool> ShowConfirmAsync(string title, string message, string confirmLabel, bool destructive = false) =>
-        Task.FromResult(true);
+        Task.FromResult(Confirm);
 
     public Task ShowAlertAsync(string title, string message)
     {
