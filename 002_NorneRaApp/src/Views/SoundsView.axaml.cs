@@ -799,7 +799,7 @@ public partial class SoundsView : UserControl
             var firstDetail = new TextBlock();
             row.Children.Add(firstDetail);
             Grid.SetColumn(firstDetail, 3);
-            firstDetail.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+            firstDetail.Bind(TextBlock.TextProperty, new Binding("Format"));
             firstDetail.FontSize = 11;
             firstDetail.VerticalAlignment = VerticalAlignment.Center;
             // The brush is looked up once while the row is built, so a later change to
