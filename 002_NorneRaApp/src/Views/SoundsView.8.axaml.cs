@@ -134,7 +134,7 @@ public partial class SoundsView : UserControl
         };
         Grid.SetColumn(detail, 3);
         detail.Bind(TextBlock.TextProperty, new Binding("Format"));
-        // When the brush resource is not found, the duration keeps the inherited foreground
+        // When the brush resource is not found, the format keeps the inherited foreground
         // instead of failing.
         if (this.TryFindResource("TextSecondaryBrush", out var brush) && brush is IBrush secondary)
         {

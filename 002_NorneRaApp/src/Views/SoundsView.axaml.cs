@@ -41,7 +41,7 @@ public partial class SoundsView : UserControl
 
     // Drag-over auto-scroll: a timer scrolls a list while the pointer hovers near its
     // top or bottom edge.
-    private DispatcherTimer? _autoScrollTimer = new() { Interval = TimeSpan.FromMilliseconds(30) };
+    private DispatcherTimer? _autoScrollTimer;
     private ScrollViewer? _autoScrollTarget;
     private double _autoScrollDelta;
 
@@ -695,7 +695,7 @@ public partial class SoundsView : UserControl
             var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             var view = (SoundsView)rootProvider.RootObject;
 
-            // Columns are slot number, name, badges, duration and size; the badge column is Auto,
+            // Columns are slot number, name, badges, format and size; the badge column is Auto,
             // so the name column gives up width when badges show and its text is trimmed with an
             // ellipsis.
             var row = new Grid
