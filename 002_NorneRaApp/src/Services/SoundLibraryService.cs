@@ -13,8 +13,9 @@ namespace NorneRa.App.Services;
 /// </summary>
 public sealed class SoundLibraryService : ISoundLibraryService, IDisposable
 {
-    /// <summary>The vendor's sound catalogue: a JSON array of fileName, category, subCategory, displayName.</summary>
-    public const string EndpointUrl = "https://www.vendor.example/api/1.0/sounds/catalogue";
+    /// <summary>The vendor's sound catalogue, on the host of the update feed: a JSON array of fileName,
+    /// category, subCategory, displayName.</summary>
+    public static string EndpointUrl => new Uri(new Uri(UpdateCheckService.EndpointUrl), "/api/1.0/sounds/catalogue").ToString();
 
     private const string OnlineDescription = "the online sound library";
 
