@@ -284,7 +284,7 @@ public sealed class SavePlan
             // removed. The warning only appears when this save changes the gap pattern, so gaps
             // that were already there stay quiet.
             IReadOnlyList<NumberRange> after = FoxCastNotes.FindGaps(
-                layout.Sequences.Where(s => s != null).Select(s => s!.OriginalSlot!.Value)
+                layout.Sequences.Where(s => s?.OriginalSlot != null).Select(s => s!.OriginalSlot!.Value)
                     .Concat(layout.RemovedSequences.Where(s => s.OriginalSlot != null).Select(s => s.OriginalSlot!.Value)));
 
             if (before.Count > 0 && !before.SequenceEqual(after))

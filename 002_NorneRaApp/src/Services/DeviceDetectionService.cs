@@ -61,7 +61,9 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
         {
             if (remote is null && Tx1000Update.IsRemoteLabel(label))
                 remote = new RemoteDrive(root);
-            else if (device is null && DeviceProfiles.All.FirstOrDefault(p => p.MatchesVolumeLabel(label)) is { } profile)
+            // The first device, unless the one already connected is still there: that one stays.
+            else if (DeviceProfiles.All.FirstOrDefault(p => p.MatchesVolumeLabel(label)) is { } profile
+                     && (device is null || (root == CurrentDevice?.RootPath && profile == CurrentDevice.Profile)))
                 device = new ConnectedDevice(profile, root, drive, UnitIdOf(profile, label!));
         }
 

@@ -54,7 +54,7 @@ public sealed class SoundStoreCredentialStore : ISoundStoreCredentialStore
     {
         try
         {
-            File.Delete(_filePath);
+            if (File.Exists(_filePath)) File.Delete(_filePath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

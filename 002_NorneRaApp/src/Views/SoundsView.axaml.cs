@@ -38,6 +38,9 @@ public partial class SoundsView : UserControl
     private PointerPressedEventArgs? _dragPressArgs;
     private Point _dragStartPoint;
     private object? _dragCandidate;
+    // The list's selection as the press found it: with toggle selection the press itself then
+    // takes a selected row out of it.
+    private List<object>? _dragPressSelection;
 
     // Drag-over auto-scroll: a timer scrolls a list while the pointer hovers near its
     // top or bottom edge.
@@ -169,6 +172,7 @@ public partial class SoundsView : UserControl
             _dragPressArgs = e;
             _dragStartPoint = e.GetPosition(this);
             _dragCandidate = control.DataContext;
+            _dragPressSelection = control.FindAncestorOfType<ListBox>()?.SelectedItems?.Cast<object>().ToList();
         }
     }
 
@@ -267,10 +271,10 @@ public partial class SoundsView : UserControl
 
     /// <summary>The items a drag carries: the whole multi-selection when it contains the row that
     /// was grabbed, otherwise just the row, which then becomes the selection.</summary>
-    private static List<T> DraggedItems<T>(ListBox listBox, T candidate)
+    private List<T> DraggedItems<T>(ListBox listBox, T candidate)
     {
         // SelectedItems may be null; an empty list then falls through to the single-row case.
-        var selected = listBox.SelectedItems?.OfType<T>().ToList() ?? new List<T>();
+        var selected = _dragPressSelection?.OfType<T>().ToList() ?? new List<T>();
         // A grab on a row outside the multi-selection drags that row alone and replaces the
         // selection, so the list and view-model never show a selection other than what is dragged.
         // With no selection at all, the row alone is dragged.
@@ -278,6 +282,11 @@ public partial class SoundsView : UserControl
         {
             listBox.SelectedItem = candidate;
             selected = [candidate];
+        }
+        else
+        {
+            // The press toggled the grabbed row out of the selection; the drag puts it back.
+            listBox.Selection.Select(listBox.Items.IndexOf(candidate));
         }
         return selected;
     }
