@@ -1,9 +1,11 @@
 using NorneRa.App.Services;
 using NorneRa.Core.Devices;
+using NorneRa.Tests.Categories;
 
 namespace NorneRa.Tests.App;
 
 /// <summary>Detection, session loading and eject over stand-in drive folders.</summary>
+[Collection(nameof(PathChanges))]
 public sealed class DeviceDetectionTests : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
@@ -11,18 +13,20 @@ public sealed class DeviceDetectionTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-drives-").FullName;
     private readonly string _device;
     private readonly string _remote;
+    private readonly string _second;
     private readonly DeviceDetectionService _detection;
 
     public DeviceDetectionTests()
     {
         _device = Path.Combine(_root, "X24 0042");
         _remote = Path.Combine(_root, "TX1000");
+        _second = Path.Combine(_root, "FUR");
         var other = Path.Combine(_root, "MUSIC");
         Directory.CreateDirectory(_device);
         Directory.CreateDirectory(other);
         File.WriteAllText(Path.Combine(_device, "000 Coyote Howl.wav"), "RIFF");
         File.WriteAllText(Path.Combine(other, "001 Song.wav"), "RIFF");
-        _detection = new DeviceDetectionService(string.Join(Path.PathSeparator, other, _device, _remote));
+        _detection = new DeviceDetectionService(string.Join(Path.PathSeparator, other, _second, _device, _remote));
     }
 
     public void Dispose()
@@ -61,6 +65,24 @@ public sealed class DeviceDetectionTests : IDisposable
         await gone;
         Assert.Null(_detection.CurrentDevice);
         Assert.Null(session.Snapshot);
+    }
+
+    [Fact]
+    public async Task The_connected_device_stays_while_its_drive_is_there_and_another_is_taken_once_it_is_gone()
+    {
+        var connected = Next<ConnectedDevice>(done => _detection.DeviceConnected += (_, d) => done(d));
+        _detection.Start();
+        await connected;
+        var disconnects = 0;
+        _detection.DeviceDisconnected += (_, _) => disconnects++;
+
+        Directory.CreateDirectory(_second);
+        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        Assert.Equal((DeviceModel.X24, 0), (_detection.CurrentDevice!.Profile.Model, disconnects));
+
+        var next = Next<ConnectedDevice>(done => _detection.DeviceConnected += (_, d) => done(d));
+        Directory.Delete(_device, recursive: true);
+        Assert.Equal(DeviceModel.FUR, (await next).Profile.Model);
     }
 
     [Fact]

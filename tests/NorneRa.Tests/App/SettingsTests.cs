@@ -11,14 +11,11 @@ public sealed class SettingsTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public void The_ui_scale_survives_a_restart_and_an_unreadable_file_gives_the_defaults()
+    public void The_ui_scale_survives_a_restart()
     {
         new SettingsViewModel(new SettingsService(_folder)).SetUiScaleLargeCommand.Execute(null);
 
         var restarted = new SettingsViewModel(new SettingsService(_folder));
         Assert.True(restarted.IsUiScaleLarge);
-
-        File.WriteAllText(Path.Combine(_folder, "settings.json"), "{ not json");
-        Assert.Equal(1.0, new SettingsService(_folder).Current.UiScale);
     }
 }

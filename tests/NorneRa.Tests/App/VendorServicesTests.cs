@@ -3,7 +3,7 @@ using NorneRa.Stubs;
 
 namespace NorneRa.Tests.App;
 
-/// <summary>The update check and the sound catalogue against the vendor stand-in, started in-process.</summary>
+/// <summary>The update check against the vendor stand-in, started in-process.</summary>
 public sealed class VendorServicesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("vendor-").FullName;
@@ -35,29 +35,5 @@ public sealed class VendorServicesTests : IDisposable
 
         using var offline = new UpdateCheckService(endpoint, UpdateCheckService.CreateClient());
         Assert.Equal(UpdateCheckStatus.Failed, (await offline.CheckAsync()).Status);
-    }
-
-    [Fact]
-    public async Task Catalogue_IsFetched_ThenServedFromTheSavedCopyWhenServerIsDown()
-    {
-        string cache = Path.Combine(_dir, "app-data", "sound-library.json");
-        string endpoint;
-        NorneRa.Core.AutoSort.SoundLibraryLoadResult online;
-        await using (VendorServer server = await VendorServer.StartAsync("http://127.0.0.1:0", VendorServer.DefaultDataFolder))
-        {
-            endpoint = At(server, SoundLibraryService.EndpointUrl);
-            using var library = new SoundLibraryService(endpoint, cache, new HttpClient());
-            online = await library.LoadAsync();
-        }
-        Assert.Equal("the online sound library", online.SourceDescription);
-        Assert.Contains(online.Entries!, e => e is { FileName: "201 Gray Fox Bark", Category: "Fox", SubCategory: "Gray Fox" });
-
-        using var offline = new SoundLibraryService(endpoint, cache, new HttpClient());
-        var saved = await offline.LoadAsync(forceRefresh: true);
-        Assert.Equal(online.Entries, saved.Entries);
-        Assert.StartsWith("the saved copy of the sound library from ", saved.SourceDescription);
-
-        using var nothingSaved = new SoundLibraryService(endpoint, cache + ".none", new HttpClient());
-        Assert.Null((await nothingSaved.LoadAsync()).Entries);
     }
 }

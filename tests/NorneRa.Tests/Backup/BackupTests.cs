@@ -44,12 +44,9 @@ public sealed class BackupTests : IDisposable
     /// <summary>The page with the device connected and scanned.</summary>
     private async Task<BackupViewModel> Page()
     {
-        var loaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        _session.Loaded += (_, _) => loaded.TrySetResult();
         var page = new BackupViewModel(_session, _detection, _dialogs,
             new SettingsService(Path.Combine(_root, "appdata")), _tx1000);
-        _detection.Start();
-        await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await StandInDrive.ConnectAsync(_detection, _session);
         return page;
     }
 

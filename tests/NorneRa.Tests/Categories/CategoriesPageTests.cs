@@ -1,43 +1,29 @@
+using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.Input;
 using NorneRa.App.Services;
 using NorneRa.App.ViewModels;
 using NorneRa.Core.Categories;
-using NorneRa.Core.Devices;
-using NorneRa.Core.FoxCast;
 using NorneRa.Core.Printing;
 using NorneRa.Stubs;
 using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.Categories;
 
-/// <summary>The Sounds page's categories, auto-sort and labels through <see cref="SoundsViewModel"/>, the real session and
-/// core, on a temp device of six sounds for two animals whose categories file files three of them.</summary>
+/// <summary>The Sounds page's categories, auto-sort and labels through <see cref="SoundsViewModel"/>, the real detection,
+/// session and core, on a stand-in FUR of six sounds for two animals whose categories file files three of them.</summary>
 [Collection(nameof(PathChanges))]
 public sealed class CategoriesPageTests : IDisposable
 {
-    private static readonly DeviceProfile Profile = new()
-    {
-        Model = DeviceModel.X24,
-        DisplayName = "Test caller",
-        Remote = RemoteType.Tx5lr,
-        VolumeLabel = "TST",
-        PlayableExtensions = [".wav"],
-        UnsupportedExtensions = [],
-        FoxCastCommands = FoxCastCommandSet.None,
-        SlotCount = 20,
-        Labels = new LabelSpec(),
-    };
-
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-categories-").FullName;
     private readonly string _device;
     private readonly string _source;
     private readonly TestDialogs _dialogs = new();
-    private readonly TestDetection _detection;
+    private readonly DeviceDetectionService _detection;
     private readonly DeviceSession _session;
 
     public CategoriesPageTests()
     {
-        _device = Directory.CreateDirectory(Path.Combine(_root, "TST")).FullName;
+        _device = Directory.CreateDirectory(Path.Combine(_root, "FUR")).FullName;
         _source = Directory.CreateDirectory(Path.Combine(_root, "calls", "Crows")).Parent!.FullName;
         string[] sounds = ["Coyote Lone Howl", "Coyote Challenge Howl", "Coyote Group Howl", "Gray Fox Bark", "Red Fox Scream", "Fox Pup Distress"];
         for (var i = 0; i < sounds.Length; i++)
@@ -46,18 +32,22 @@ public sealed class CategoriesPageTests : IDisposable
         foreach (var name in new[] { "Turkey Gobble.wav", "Crows/Crow Fight.wav", "Crows/Crow Distress.wav" })
             File.WriteAllText(Path.Combine(_source, name), "RIFF");
 
-        _detection = new TestDetection(new ConnectedDevice(Profile, _device, new DriveInfo(_device), null));
+        _detection = new DeviceDetectionService(_device);
         _session = new DeviceSession(_detection, _dialogs);
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        _detection.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
     private string CategoriesPath => Path.Combine(_device, "categories.txt");
 
     private async Task<SoundsViewModel> LoadAsync(ILabelPrintService? printer = null, ISoundLibraryService? library = null)
     {
         var vm = new SoundsViewModel(_session, _detection, _dialogs, _source, printer, library);
-        await _session.LoadAsync();
+        await StandInDrive.ConnectAsync(_detection, _session);
         vm.ShowCategoriesCommand.Execute(null);
         return vm;
     }
@@ -158,36 +148,51 @@ public sealed class CategoriesPageTests : IDisposable
     }
 
     [Fact]
-    public async Task Auto_sort_plans_from_the_stand_in_catalogue_and_the_saved_file_has_one_category_an_animal()
+    public async Task Auto_sort_plans_from_the_stand_in_catalogue_then_from_its_saved_copy_and_says_when_there_is_neither()
     {
         File.Delete(CategoriesPath);
-        await using var server = await VendorServer.StartAsync("http://127.0.0.1:0", VendorServer.DefaultDataFolder);
-        using var library = new SoundLibraryService(server.Url + new Uri(SoundLibraryService.EndpointUrl).PathAndQuery,
-            Path.Combine(_root, "library.json"), new HttpClient());
+        var cache = Path.Combine(_root, "library.json");
+        var server = await VendorServer.StartAsync("http://127.0.0.1:0", VendorServer.DefaultDataFolder);
+        var endpoint = server.Url + new Uri(SoundLibraryService.EndpointUrl).PathAndQuery;
+        using var library = new SoundLibraryService(endpoint, cache, new HttpClient());
         var vm = await LoadAsync(library: library);
 
         await Run(vm.AutoSortCommand);
+        Assert.Contains("using the online sound library", _dialogs.Question);
         await Run(vm.SaveCommand);
-
         var saved = CategoriesFile.Parse(File.ReadAllText(CategoriesPath)).Categories;
         Assert.Equal([[0, 1, 2], [3, 4, 5]], saved.Select(c => c.SoundNumbers.Order().ToArray()));
         Assert.Equal(Names(vm), saved.Select(c => c.Name));
+
+        await server.DisposeAsync();
+        await Run(vm.AutoSortCommand);
+        Assert.Contains("using the saved copy of the sound library", _dialogs.Question);
+        File.Delete(cache);
+        await Run(vm.AutoSortCommand);
+        Assert.StartsWith("The sound library couldn't be downloaded", Assert.Single(_dialogs.Messages));
     }
 
     [Fact]
-    public async Task Print_labels_previews_the_sheet_writes_a_pdf_and_opens_it_in_the_viewer()
+    public async Task Print_labels_previews_the_sheet_writes_a_pdf_of_a_page_for_every_six_labels_and_opens_it()
     {
+        for (var i = 6; i < 200; i++)
+            File.WriteAllText(Path.Combine(_device, $"{i:D3} Call.wav"), "RIFF");
         var opened = Path.Combine(_root, "opened.txt");
         var vm = await LoadAsync(new LabelPrintService());
 
         await WithViewerAsync($"#!/bin/sh\necho \"$1\" > '{opened}'\n", () => Run(vm.PrintLabelsCommand));
 
-        Assert.Contains(_dialogs.Sheet!.Texts, t => t.Text == "005 Fox Pup Distress");
+        var sheet = _dialogs.Sheet!;
+        Assert.Contains(sheet.Texts, t => t.Text == "005 Fox Pup Distress");
+        Assert.Equal(8, sheet.Rects.Count);
+        Assert.All(sheet.Rects, r => Assert.Equal(Math.Floor(r.Y / Tx5lrLabels.PageHeight),
+            Math.Floor((r.Y + r.Height + 36) / Tx5lrLabels.PageHeight)));
         for (var i = 0; i < 50 && !File.Exists(opened); i++)
             await Task.Delay(100);
         var pdf = File.ReadAllText(File.ReadAllText(opened).Trim());
         Assert.StartsWith("%PDF-", pdf);
         Assert.Contains("(005 Fox Pup Distress) Tj", pdf);
+        Assert.Equal(2, Regex.Count(pdf, "/Type /Page "));
         Assert.Empty(_dialogs.Messages);
     }
 
@@ -199,16 +204,6 @@ public sealed class CategoriesPageTests : IDisposable
         await WithViewerAsync(null, () => Run(vm.PrintLabelsCommand));
 
         Assert.StartsWith("No PDF viewer was found", Assert.Single(_dialogs.Messages));
-    }
-
-    [Fact]
-    public void Labels_that_do_not_fit_a_letter_page_continue_on_the_next()
-    {
-        var sheet = Tx5lrLabels.Build(Profile, Enumerable.Range(0, 200).Select(i => (i, "Call")).ToList(), "1");
-
-        Assert.Equal(8, sheet.Rects.Count);
-        Assert.All(sheet.Rects, r => Assert.Equal(Math.Floor(r.Y / Tx5lrLabels.PageHeight),
-            Math.Floor((r.Y + r.Height + 36) / Tx5lrLabels.PageHeight)));
     }
 
     /// <summary>Runs <paramref name="action"/> with PATH holding only an <c>xdg-open</c> of the given script, or none.</summary>

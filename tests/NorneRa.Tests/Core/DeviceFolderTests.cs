@@ -11,6 +11,7 @@ public sealed class DeviceFolderTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-core-").FullName;
 
+    // Invented: no real profile refuses a sound format or uses this FOXCAST family.
     private static readonly DeviceProfile Profile = new()
     {
         Model = DeviceModel.X24,
@@ -29,7 +30,7 @@ public sealed class DeviceFolderTests : IDisposable
     private DeviceSnapshot Scan() => DeviceScanner.Scan(Profile, DeviceContentsReader.Read(Profile, _root));
 
     [Fact]
-    public void Scan_reads_sounds_categories_and_sequences_and_flags_a_misnamed_file()
+    public void Scan_reads_sounds_categories_and_sequences_and_flags_a_misnamed_file_and_a_refused_format()
     {
         Write("000 Coyote Howl.wav");
         Write("001 Red Fox.mp3");
@@ -49,6 +50,8 @@ public sealed class DeviceFolderTests : IDisposable
         Assert.Contains(IssueCode.CategoryReferencesMissingSound, codes);
         Assert.Equal("Crow Fight.wav", snapshot.Issues.Single(i => i.Code == IssueCode.UnnumberedAudioFile).File);
         Assert.Equal(SlotStatus.Unsupported, SlotList.Build(snapshot)[2].Status);
+        Assert.Null(SourceImport.ToLayoutSound(Profile, SourceImport.Describe(Profile, "Old Call.ogg", 4), out var refusal));
+        Assert.Equal("Test caller doesn't support .ogg files (\"Old Call.ogg\").", refusal);
     }
 
     [Fact]

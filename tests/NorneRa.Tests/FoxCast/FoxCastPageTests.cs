@@ -1,28 +1,32 @@
 using CommunityToolkit.Mvvm.Input;
 using NorneRa.App.Services;
 using NorneRa.App.ViewModels;
-using NorneRa.Core.Devices;
-using NorneRa.Core.FoxCast;
 using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.FoxCast;
 
-/// <summary>The FOXCAST page's jobs through <see cref="FoxCastViewModel"/>, the real session and core, on a temp
-/// X24 holding two sounds (2 s and 3 s) and "S00 Morning.seq", whose last line comes after its ending.</summary>
+/// <summary>The FOXCAST page's jobs through <see cref="FoxCastViewModel"/>, the real detection, session and core, on a
+/// stand-in X24 holding two sounds (2 s and 3 s) and "S00 Morning.seq", whose last line comes after its ending.</summary>
 public sealed class FoxCastPageTests : IDisposable
 {
-    private static readonly DeviceProfile X24 = DeviceProfiles.All.Single(p => p.Model == DeviceModel.X24);
-    private readonly string _device = Directory.CreateTempSubdirectory("nornera-foxcast-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("nornera-foxcast-").FullName;
+    private string _device;
     private readonly TestDialogs _dialogs = new();
+    private DeviceDetectionService? _detection;
 
     public FoxCastPageTests()
     {
+        _device = Directory.CreateDirectory(Path.Combine(_root, "X24")).FullName;
         Wav("000 Coyote Howl.wav", 2);
         Wav("001 Fox Squall.wav", 3);
         Write("S00 Morning.seq", "V 20\r\nS 0\r\nP 5\r\nQ\r\nS 1\r\n");
     }
 
-    public void Dispose() => Directory.Delete(_device, recursive: true);
+    public void Dispose()
+    {
+        _detection?.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
     private void Write(string name, string text) => File.WriteAllText(Path.Combine(_device, name), text);
 
@@ -36,13 +40,20 @@ public sealed class FoxCastPageTests : IDisposable
         w.Write(new byte[size]);
     }
 
-    /// <summary>Scans the device into a new page, with S00 selected where the model has sequences.</summary>
-    private async Task<FoxCastViewModel> Open(DeviceProfile? profile = null)
+    /// <summary>Plugs the device in as the model <paramref name="label"/> names into a new page, with S00 selected
+    /// where the model has sequences.</summary>
+    private async Task<FoxCastViewModel> Open(string label = "X24")
     {
-        var detection = new TestDetection(new ConnectedDevice(profile ?? X24, _device, new DriveInfo(_device), null));
-        var session = new DeviceSession(detection, _dialogs);
+        if (label != "X24")
+        {
+            var renamed = Path.Combine(_root, label);
+            Directory.Move(_device, renamed);
+            _device = renamed;
+        }
+        _detection = new DeviceDetectionService(_device);
+        var session = new DeviceSession(_detection, _dialogs);
         var vm = new FoxCastViewModel(session, _dialogs);
-        await session.LoadAsync();
+        await StandInDrive.ConnectAsync(_detection, session);
         vm.SelectedSequence = vm.Sequences.FirstOrDefault();
         return vm;
     }
@@ -59,7 +70,7 @@ public sealed class FoxCastPageTests : IDisposable
     [Fact]
     public async Task A_model_without_foxcast_shows_why_instead_of_the_editor()
     {
-        var vm = await Open(DeviceProfiles.All.Single(p => p.Model == DeviceModel.XR6));
+        var vm = await Open("XR6");
 
         Assert.True(vm.ShowUnsupported);
         Assert.False(vm.ShowEditor);
@@ -80,12 +91,7 @@ public sealed class FoxCastPageTests : IDisposable
     public async Task A_model_that_needs_sequences_without_gaps_says_so_and_closing_them_renumbers()
     {
         Write("S02 Dusk.seq", "V 10\r\nS 1\r\nR\r\n");
-        var vm = await Open(new DeviceProfile
-        {
-            Model = DeviceModel.X24, DisplayName = "Test caller", Remote = RemoteType.None, VolumeLabel = "TST",
-            PlayableExtensions = [".wav"], UnsupportedExtensions = [], FoxCastCommands = FoxCastCommandSets.X24,
-            RequiresContiguousSequences = true,
-        });
+        var vm = await Open("FUR");
         Assert.Contains("S01 is missing", vm.SequenceGapMessage);
 
         await Run(vm.CloseSequenceGapsCommand);
@@ -246,6 +252,20 @@ public sealed class FoxCastPageTests : IDisposable
         Assert.False(vm.IsDirty);
         Assert.StartsWith("Saved to the X24", vm.LastSaveMessage);
         Assert.Null(vm.Sequences[0].BadgeText);
+    }
+
+    [Fact]
+    public async Task A_new_sequence_is_saved_on_a_model_that_needs_sequences_without_gaps_with_a_warning_of_the_gap()
+    {
+        var vm = await Open("FUR");
+        vm.SelectedSequence = vm.Sequences[2];
+        _dialogs.Text = "Dawn";
+        await Run(vm.NewSequenceCommand);
+
+        await Run(vm.SaveCommand);
+
+        Assert.True(File.Exists(Path.Combine(_device, "S02 Dawn.seq")));
+        Assert.Contains("S01 is missing", _dialogs.Question);
     }
 
     [Fact]

@@ -1,56 +1,46 @@
 using CommunityToolkit.Mvvm.Input;
 using NorneRa.App.Services;
 using NorneRa.App.ViewModels;
-using NorneRa.Core.Devices;
-using NorneRa.Core.FoxCast;
 using NorneRa.Core.Scanning;
 
 namespace NorneRa.Tests.Sounds;
 
-/// <summary>The Sounds page's jobs through <see cref="SoundsViewModel"/>, the real session and core, on a temp device
-/// holding three sounds and a gap, with a source folder of two WAV files, one the device can't play and a text file.</summary>
+/// <summary>The Sounds page's jobs through <see cref="SoundsViewModel"/>, the real detection, session and core, on a
+/// stand-in FUR holding three sounds and a gap, with a source folder of three sound files and a text file.</summary>
 public sealed class SoundsPageTests : IDisposable
 {
-    private static readonly DeviceProfile Profile = new()
-    {
-        Model = DeviceModel.X24,
-        DisplayName = "Test caller",
-        Remote = RemoteType.Tx1000,
-        VolumeLabel = "TST",
-        PlayableExtensions = [".wav"],
-        UnsupportedExtensions = [".ogg"],
-        FoxCastCommands = FoxCastCommandSet.None,
-        RadioChannel = RadioChannelRange.Sixteen,
-        SlotCount = 10,
-    };
-
     private readonly string _root = Directory.CreateTempSubdirectory("nornera-sounds-").FullName;
     private readonly string _device;
     private readonly string _source;
     private readonly TestDialogs _dialogs = new();
+    private readonly DeviceDetectionService _detection;
     private readonly DeviceSession _session;
     private readonly SoundsViewModel _vm;
 
     public SoundsPageTests()
     {
-        _device = Directory.CreateDirectory(Path.Combine(_root, "TST")).FullName;
+        _device = Directory.CreateDirectory(Path.Combine(_root, "FUR")).FullName;
         _source = Directory.CreateDirectory(Path.Combine(_root, "calls")).FullName;
         foreach (var name in new[] { "000 Coyote Howl.wav", "001 Red Fox.wav", "003 Crow.wav" })
             File.WriteAllText(Path.Combine(_device, name), "RIFF");
         foreach (var name in new[] { "Gray Fox.wav", "Snow Goose.wav", "Old Call.ogg", "notes.txt" })
             File.WriteAllText(Path.Combine(_source, name), "RIFF");
 
-        var detection = new TestDetection(new ConnectedDevice(Profile, _device, new DriveInfo(_device), null));
-        _session = new DeviceSession(detection, _dialogs);
-        _vm = new SoundsViewModel(_session, detection, _dialogs, _source);
+        _detection = new DeviceDetectionService(_device);
+        _session = new DeviceSession(_detection, _dialogs);
+        _vm = new SoundsViewModel(_session, _detection, _dialogs, _source);
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        _detection.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
-    /// <summary>Scans the device and shows the Sound List with the source folder read.</summary>
+    /// <summary>Plugs the device in and shows the Sound List with the source folder read.</summary>
     private async Task LoadAsync()
     {
-        await _session.LoadAsync();
+        await StandInDrive.ConnectAsync(_detection, _session);
         _vm.ShowSoundListCommand.Execute(null);
     }
 
@@ -112,12 +102,11 @@ public sealed class SoundsPageTests : IDisposable
         Assert.Equal("Insert 2 files at 001", _vm.InsertButtonText);
         await Run(_vm.InsertCommand);
 
-        Assert.Equal(["Coyote Howl", "Gray Fox", "Red Fox", "Crow"], Names(4));
+        Assert.Equal(["Coyote Howl", "Gray Fox", "Old Call", "Red Fox", "Crow"], Names(5));
         Assert.True(_vm.SlotRows[1].IsNew);
-        Assert.Contains(_dialogs.Messages, m => m.Contains("Old Call.ogg"));
 
         await _vm.DropPathsOnSlotAsync([Path.Combine(_source, "Snow Goose.wav"), Path.Combine(_source, "notes.txt")], 0);
-        Assert.Equal(["Snow Goose", "Coyote Howl", "Gray Fox", "Red Fox", "Crow"], Names(5));
+        Assert.Equal(["Snow Goose", "Coyote Howl", "Gray Fox", "Old Call", "Red Fox", "Crow"], Names(6));
     }
 
     [Fact]
@@ -180,7 +169,7 @@ public sealed class SoundsPageTests : IDisposable
         Assert.Equal(["000 Lone Howl.wav", "001 Red Fox.wav", "002 Gray Fox.wav", "003 Crow.wav"], DeviceFiles());
         Assert.False(_vm.IsDirty);
         Assert.Equal("4 sounds · no categories.txt", _vm.DeviceSummary);
-        Assert.StartsWith("Saved to the Test caller", _vm.LastSaveMessage);
+        Assert.StartsWith("Saved to the FUR", _vm.LastSaveMessage);
         _vm.DismissLastSaveMessageCommand.Execute(null);
         Assert.False(_vm.HasLastSaveMessage);
 

@@ -4,7 +4,8 @@ using NorneRa.Core.Printing;
 namespace NorneRa.Tests.Sounds;
 
 /// <summary>
-/// Answers the dialogs a page asks for: confirms with <see cref="Confirm"/> (yes unless a test says no), the folder picker with <see cref="Folder"/>,
+/// Answers the dialogs a page asks for: confirms with <see cref="Confirm"/> (yes unless a test says no) after keeping the
+/// <see cref="Question"/>, the folder picker with <see cref="Folder"/>,
 /// a choice with <see cref="Choice"/>, a text input with <see cref="Text"/> (refused, as the real dialog does, when its check fails),
 /// the label preview with print after keeping its <see cref="Sheet"/>, and keeps every alert and refusal in
 /// <see cref="Messages"/>.
@@ -17,6 +18,7 @@ internal sealed class TestDialogs : IDialogService
     public int? Choice { get; set; }
     public List<string> Messages { get; } = [];
     public LabelSheet? Sheet { get; private set; }
+    public string? Question { get; private set; }
 
     public Task<string?> ShowTextInputAsync(string title, string message, string confirmLabel, string? initialText = null,
         int maxLength = 0, Func<string, string?>? validate = null, string? watermark = null)
@@ -29,8 +31,11 @@ internal sealed class TestDialogs : IDialogService
         return Task.FromResult(Text);
     }
 
-    public Task<bool> ShowConfirmAsync(string title, string message, string confirmLabel, bool destructive = false) =>
-        Task.FromResult(Confirm);
+    public Task<bool> ShowConfirmAsync(string title, string message, string confirmLabel, bool destructive = false)
+    {
+        Question = message;
+        return Task.FromResult(Confirm);
+    }
 
     public Task ShowAlertAsync(string title, string message)
     {
