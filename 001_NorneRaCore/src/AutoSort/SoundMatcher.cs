@@ -376,7 +376,7 @@ public sealed class SoundMatcher
         }
 
         // A non-null name here is what turns a single hit into SoundMatchKind.Similar rather than
-        // Matched.
+        // Exact.
         return (hits, top.Name);
     }
 

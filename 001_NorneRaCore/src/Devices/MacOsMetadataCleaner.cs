@@ -2,8 +2,8 @@ namespace NorneRa.Core.Devices;
 
 /// <summary>
 /// Removes the sidecar files a Mac leaves on a stick: "._name" resource forks, ".DS_Store",
-/// and the ".Spotlight-V100", ".Trashes" and ".fseventsd" folders. The device would otherwise
-/// see them as files it doesn't know.
+/// and the ".Spotlight-V100", ".Trashes", ".fseventsd" and ".TemporaryItems" folders. The device
+/// would otherwise see them as files it doesn't know.
 /// </summary>
 public static class MacOsMetadataCleaner
 {
@@ -13,8 +13,6 @@ public static class MacOsMetadataCleaner
     /// deleted is left where it is.</summary>
     public static void Clean(string root)
     {
-        if (!Directory.Exists(root))
-            return;
         foreach (var folder in Folders.Select(f => Path.Combine(root, f)).Where(Directory.Exists))
             TryDelete(() => Directory.Delete(folder, recursive: true));
         foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))

@@ -19,4 +19,8 @@ public sealed record SlotRow(
     bool IsNew,
     int? OriginalNumber,
     bool IsRenamed,
-    bool IsDuplicate);
+    bool IsDuplicate)
+{
+    /// <summary>The sound came here from another slot.</summary>
+    public bool IsMoved => OriginalNumber is not null;
+}

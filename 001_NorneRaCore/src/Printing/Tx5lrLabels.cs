@@ -9,13 +9,13 @@ namespace NorneRa.Core.Printing;
 public static class Tx5lrLabels
 {
     /// <summary>Label width in points (2.5 in).</summary>
-    public const double LabelWidth = 180;
+    private const double LabelWidth = 180;
 
     /// <summary>Label height in points (3.5 in).</summary>
-    public const double LabelHeight = 252;
+    private const double LabelHeight = 252;
 
     /// <summary>Sound lines on one label.</summary>
-    public const int LinesPerLabel = 30;
+    private const int LinesPerLabel = 30;
 
     /// <summary>A Letter page's height in points: the labels that don't fit one page continue this much further down.</summary>
     public const double PageHeight = 792;

@@ -55,7 +55,7 @@ public sealed class SlotRowViewModel
         _row.Status is SlotStatus.Unsupported or SlotStatus.DuplicateNumber;
 
     public bool IsNew => _row.IsNew;
-    public bool IsMoved => _row.OriginalNumber is not null;
+    public bool IsMoved => _row.IsMoved;
     /// <summary>
     /// An OriginalNumber of 5 gives "was 005". A row with no OriginalNumber gets an empty string.
     /// </summary>

@@ -11,8 +11,7 @@ public partial class BackupView : UserControl
     /// </summary>
     public BackupView()
     {
-        // Builds the controls declared in BackupView.axaml; named controls stay null until this
-        // runs.
+        // Loads the paired XAML; named controls stay null until this runs.
         InitializeComponent();
     }
 }
