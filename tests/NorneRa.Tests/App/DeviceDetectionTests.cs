@@ -1,6 +1,7 @@
 using NorneRa.App.Services;
 using NorneRa.Core.Devices;
 using NorneRa.Tests.Categories;
+using NorneRa.Tests.Sounds;
 
 namespace NorneRa.Tests.App;
 
@@ -46,9 +47,7 @@ public sealed class DeviceDetectionTests : IDisposable
     public async Task A_labelled_folder_connects_loads_the_session_and_disconnects_when_removed()
     {
         var session = new DeviceSession(_detection, new DialogService());
-        var loaded = Next<bool>(done => session.Loaded += (_, _) => done(true));
-        _detection.Start();
-        await loaded;
+        await StandInDrive.ConnectAsync(_detection, session);
 
         var device = _detection.CurrentDevice!;
         Assert.Equal(DeviceModel.X24, device.Profile.Model);
