@@ -227,7 +227,3 @@ public sealed class CategoriesPageTests : IDisposable
         }
     }
 }
-
-/// <summary>Tests that change PATH run alone.</summary>
-[CollectionDefinition(nameof(PathChanges), DisableParallelization = true)]
-public sealed class PathChanges;
