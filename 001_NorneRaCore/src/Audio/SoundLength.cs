@@ -108,7 +108,7 @@ public static class SoundLength
         int position = 12;
 
         // Declared chunk sizes are untrusted: keep the walk inside both the buffer and the file.
-        while (position + 8 <= head.Length)
+        while (position <= head.Length - 8)
         {
             string id = Encoding.ASCII.GetString(head, position, 4);
             // Reading the size needs 8 bytes, which the loop condition guarantees.

@@ -188,7 +188,7 @@ public static class AutoSortPlanner
             AmbiguousCount = ambiguous,
             UnmatchedCount = missed,
             GuessedCount = anyway,
-            SimilarMatches = similar.Select(s => new SimilarMatch(s.Sound, s.Guessed, s.Target.Name)).ToList(),
+            SimilarMatches = similar.Select(s => new SimilarMatch(s.Sound, s.Guessed, s.Target.Final.Name)).ToList(),
             Merges = merges,
             CouldNotFit = overflow,
             Warnings = warnings,
@@ -225,6 +225,12 @@ public static class AutoSortPlanner
         public List<string> Labels { get; }
         public string? FixedName { get; init; }
         public string Name { get; set; }
+
+        /// <summary>The catch-all this group was pooled into, if any.</summary>
+        public Bucket? PooledInto { get; set; }
+
+        /// <summary>The group that holds this group's sounds in the finished layout.</summary>
+        public Bucket Final => PooledInto?.Final ?? this;
     }
 
     /// <summary>
@@ -317,6 +323,7 @@ public static class AutoSortPlanner
         {
             target.Sounds.AddRange(b.Sounds);
             target.Labels.AddRange(b.Labels);
+            b.PooledInto = target;
             // Bucket does not override Equals, so this removes that exact instance.
             list.Remove(b);
         }

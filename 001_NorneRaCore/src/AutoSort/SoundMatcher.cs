@@ -35,8 +35,8 @@ public sealed class SoundMatcher
     /// <summary>Per-subcategory renames applied during matching, keyed by "category\x01subcategory".</summary>
     private static readonly Dictionary<string, string> SubCategoryAliases = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Rabbits & Hares\x01Cottontail Rabbits"] = "Cottontail",
-        ["Domestic\x01Common Birds"] = "Farm Animals",
+        ["Rabbits & Hares\u0001Cottontail Rabbits"] = "Cottontail",
+        ["Domestic\u0001Common Birds"] = "Farm Animals",
     };
 
     /// <summary>

@@ -20,7 +20,7 @@ namespace NorneRa.Core.Categories;
 /// </remarks>
 public static partial class CategoriesFile
 {
-    [GeneratedRegex(@"^\d{3}$")]
+    [GeneratedRegex(@"^[0-9]{3}$")]
     private static partial Regex SoundNumberLine();
 
     [GeneratedRegex(@"^\d+$")]

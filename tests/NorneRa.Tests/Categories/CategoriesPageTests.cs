@@ -173,6 +173,27 @@ public sealed class CategoriesPageTests : IDisposable
     }
 
     [Fact]
+    public async Task Auto_sort_names_the_pool_a_similar_match_lands_in_and_applies_the_library_subcategory_renames()
+    {
+        foreach (var name in new[] { "006 Bobcat Growl", "007 Bobcat Kitten Distres", "008 Chicken Cluck" })
+            File.WriteAllText(Path.Combine(_device, $"{name}.wav"), "RIFF");
+        var cache = Path.Combine(_root, "library.json");
+        File.WriteAllText(cache, """
+            [{"fileName": "Bobcat Growl", "category": "Bobcat", "subCategory": "Adult"},
+             {"fileName": "Bobcat Kitten Distress", "category": "Bobcat", "subCategory": "Kitten"},
+             {"fileName": "Chicken Cluck", "category": "Domestic", "subCategory": "Common Birds"},
+             {"fileName": "Cow Moo", "category": "Farm Animals", "subCategory": ""}]
+            """);
+        using var library = new SoundLibraryService("", cache, new HttpClient());
+        var vm = await LoadAsync(library: library);
+
+        await Run(vm.AutoSortCommand);
+
+        Assert.Contains("\"Bobcat Kitten Distres\" as \"Bobcat Kitten Distress\" (in Bobcat)", _dialogs.Question);
+        Assert.Equal(["Chicken Cluck"], Entries(vm, "Farm Animals"));
+    }
+
+    [Fact]
     public async Task Print_labels_previews_the_sheet_writes_a_pdf_of_a_page_for_every_six_labels_and_opens_it()
     {
         for (var i = 6; i < 200; i++)
