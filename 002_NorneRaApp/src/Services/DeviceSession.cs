@@ -85,7 +85,8 @@ public sealed class DeviceSession : IDeviceSession
             var snapshot = await Task.Run(() =>
                 DeviceScanner.Scan(device.Profile, DeviceContentsReader.Read(device.Profile, device.RootPath)));
 
-            Apply(snapshot);
+            // A device unplugged or replaced during the scan is not shown again.
+            if (_detection.CurrentDevice == device) Apply(snapshot);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -787,9 +787,9 @@ public partial class SoundsViewModel : ViewModelBase
                 (plan.SimilarCount > 0 ? $" ({plan.SimilarCount} by a similar name)" : "") + ".",
             $"• {plan.UnsortedCount} not recognised (free or third-party sounds), so they go to \"Unsorted\"."
         };
-        // Index 3 places this right after the "not recognised" line, which it qualifies.
+        // Index 4 places this right after the "not recognised" line, which it qualifies.
         if (plan.GuessedCount > 0)
-            lines.Insert(3, $"• {plan.GuessedCount} of those not in the library were placed by the animal named in the sound's name.");
+            lines.Insert(4, $"• {plan.GuessedCount} of those not in the library were placed by the animal named in the sound's name.");
 
         if (plan.SimilarMatches.Count > 0)
         {
