@@ -6,8 +6,8 @@ namespace NorneRa.Core.Audio;
 /// <summary>
 /// Length lookup for real and scrambled sound files. Only the header reads are unusual: a
 /// scrambled file looks like noise until its bytes are put back, and the length is either at
-/// the front (WAV) or the back (OGG). Callers hand in bounded reads, so nothing here loads a
-/// whole file the way <c>SoundFile.Read</c> would.
+/// the front (WAV) or the back (OGG). Read takes only a bounded head and, for OGG, tail, so a
+/// whole file is never loaded.
 /// </summary>
 public static class SoundLength
 {
@@ -75,7 +75,7 @@ public static class SoundLength
             : $"{total / 3600}:{total % 3600 / 60:D2}:{total % 60:D2}";
     }
 
-    // ---- scramble forms (PROTOCOL.md, "Sound files") ------------------------------
+    // ---- scramble forms ------------------------------
 
     private static byte NibbleSwap(byte b) => (byte)(b << 4 | b >> 4);
 
@@ -113,17 +113,17 @@ public static class SoundLength
             string id = Encoding.ASCII.GetString(head, position, 4);
             // Reading the size needs 8 bytes, which the loop condition guarantees.
             uint size = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(position + 4));
-            int data = position + 8;
+            int bodyStart = position + 8;
 
             // The byte rate sits 8 bytes into "fmt ", so 12 bytes are needed to read it; a "data"
             // chunk seen before "fmt " leaves the rate at 0 and gives null.
-            if (id == "fmt " && data + 12 <= head.Length)
-                byteRate = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(data + 8));
+            if (id == "fmt " && bodyStart + 12 <= head.Length)
+                byteRate = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(bodyStart + 8));
             else if (id == "data")
             {
                 // A truncated file declares more data than it holds; e.g. size 1,000,000 with
                 // 400,000 bytes left counts 400,000.
-                long available = fileLength - data;
+                long available = fileLength - bodyStart;
                 long bytes = Math.Min(size, available);
 
                 return byteRate == 0 || bytes <= 0 ? null : TimeSpan.FromSeconds((double)bytes / byteRate);
@@ -131,13 +131,13 @@ public static class SoundLength
 
             // Chunks are padded to even sizes, so an odd size of 11 advances 20 bytes. The clamp
             // stops a huge declared size overflowing int and ends the loop.
-            position = (int)Math.Min(int.MaxValue, (long)data + size + size % 2);
+            position = (int)Math.Min(int.MaxValue, (long)bodyStart + size + size % 2);
         }
 
         return null;
     }
 
-    // Sample rate and bitrate tables: PROTOCOL.md, "Sound files".
+    // Sample rate and bitrate tables.
     private static readonly int[] Mpeg1Layer3Kbps = [0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320];
     private static readonly int[] Mpeg2Layer3Kbps = [0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160];
 

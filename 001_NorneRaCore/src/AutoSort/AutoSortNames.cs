@@ -1,7 +1,7 @@
 namespace NorneRa.Core.AutoSort
 {
     /// <summary>
-    /// Shortens Quick Tags names so they fit a category length limit,
+    /// Shortens sound-library category names so they fit a category length limit,
     /// and so the boxes of one set don't all wear the same name.
     ///
     /// Prefixing the species is the difference between four boxes called "Snoring"
@@ -139,7 +139,7 @@ namespace NorneRa.Core.AutoSort
         /// </summary>
         public static string OtherName(string tag, int maxLength, Func<string, bool> isTaken)
         {
-            // Given an empty tag, this is " Other" with its leading space.
+            // Given an empty tag, Legal trims " Other" to "Other".
             return Unique(Legal(tag + " Other", maxLength), maxLength, isTaken);
         }
 
@@ -254,10 +254,9 @@ namespace NorneRa.Core.AutoSort
 
         private static string Legal(string name, int maxLength)
         {
-            var sanitized = NorneRa.Core.Naming.NameRules.SanitizeCategoryName(
+            return NorneRa.Core.Naming.NameRules.SanitizeCategoryName(
                 name.Length > maxLength ? name[..maxLength].TrimEnd() : name,
                 maxLength);
-            return sanitized;
         }
 
         private static string Unique(string name, int maxLength, Func<string, bool> isTaken)

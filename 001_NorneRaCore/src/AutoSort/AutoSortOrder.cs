@@ -42,7 +42,7 @@ public static class AutoSortOrder
     /// its index within that family's categories, compared case-insensitively after trimming.
     /// An unknown category gets the last family and <see cref="int.MaxValue"/>.
     /// </summary>
-    public static (int, int) PositionOf(string apiCategory)
+    public static (int Family, int Index) PositionOf(string apiCategory)
     {
         // Null becomes an empty string, and trimming lets " Fox " match "Fox". An empty or blank
         // name matches nothing and falls through to the unknown position.
@@ -53,8 +53,8 @@ public static class AutoSortOrder
         {
             for (int index = 0; index < Families[family].ApiCategories.Count; index++)
             {
-                // Ordinal comparison is culture-independent, so "CROW" and "crow" both match
-                // "Crow".
+                // OrdinalIgnoreCase ignores case without culture rules, so "CROW" and "crow" both
+                // match "Crow".
                 if (string.Equals(Families[family].ApiCategories[index], name, StringComparison.OrdinalIgnoreCase))
                     return (family, index);
             }
@@ -66,5 +66,5 @@ public static class AutoSortOrder
 
     /// <summary>Whether any family in <see cref="Families"/> lists the category.</summary>
     public static bool IsKnown(string apiCategory)
-        => PositionOf(apiCategory).Item2 != int.MaxValue;
+        => PositionOf(apiCategory).Index != int.MaxValue;
 }

@@ -4,7 +4,7 @@ namespace NorneRa.Core.AutoSort;
 
 /// <summary>
 /// Builds an <see cref="AutoSortPlan"/>: each matched sound goes to the group its category and sub-category point to.
-/// Small groups are pooled into a <c>~</c> catch-all. When there are still more groups than the device has categories,
+/// Small groups are pooled into a catch-all. When there are still more groups than the device has categories,
 /// groups are merged within a category first and within a family after that.
 /// See <see cref="AutoSortGroups"/> for where each match is sent.
 /// </summary>
@@ -37,8 +37,8 @@ public static class AutoSortPlanner
         List<LayoutSound> all = sounds.ToList();
         Dictionary<(string, string), Bucket> byGroup = new();
         List<LayoutSound> unmatched = new();
-        List<(LayoutSound Sound, string Guessed, Bucket Target)> similar = new();
-        int exact = 0, grouped = 0, ambiguous = 0, anyway = 0, missed = 0;
+        List<(LayoutSound Sound, string MatchedName, Bucket Target)> similar = new();
+        int exact = 0, similarCount = 0, ambiguous = 0, guessed = 0, missed = 0;
 
         foreach (LayoutSound s in all)
         {
@@ -74,13 +74,13 @@ public static class AutoSortPlanner
                     }
                     else if (m.Kind == SoundMatchKind.Guessed)
                     {
-                        anyway++;
+                        guessed++;
                     }
                     else
                     {
-                        grouped++;
-                        // A Contains match with no SimilarTo is reported with an empty guessed
-                        // name.
+                        similarCount++;
+                        // A Similar match always carries SimilarTo; the empty name only satisfies
+                        // the nullable type.
                         similar.Add((s, m.SimilarTo ?? "", bucket));
                     }
 
@@ -184,11 +184,11 @@ public static class AutoSortPlanner
             Categories = categories,
             TotalSounds = all.Count,
             ExactCount = exact,
-            SimilarCount = grouped,
+            SimilarCount = similarCount,
             AmbiguousCount = ambiguous,
             UnmatchedCount = missed,
-            GuessedCount = anyway,
-            SimilarMatches = similar.Select(s => new SimilarMatch(s.Sound, s.Guessed, s.Target.Final.Name)).ToList(),
+            GuessedCount = guessed,
+            SimilarMatches = similar.Select(s => new SimilarMatch(s.Sound, s.MatchedName, s.Target.Final.Name)).ToList(),
             Merges = merges,
             CouldNotFit = overflow,
             Warnings = warnings,
@@ -234,7 +234,7 @@ public static class AutoSortPlanner
     }
 
     /// <summary>
-    /// Pools each category's groups that are smaller than <paramref name="minSize"/> into that category's <c>~</c> catch-all.
+    /// Pools each category's groups that are smaller than <paramref name="minSize"/> into that category's catch-all.
     /// A new catch-all is only started for at least two small groups; an existing one takes even a single group.
     /// </summary>
     private static void FoldSmallGroups(List<Bucket> list, int minSize)
@@ -256,7 +256,7 @@ public static class AutoSortPlanner
     }
 
     /// <summary>
-    /// Pools the smallest groups of one shape (same category, or same family) into that shape's <c>~</c> catch-all, one merge per call.
+    /// Pools the smallest groups of one shape (same category, or same family) into that shape's catch-all, one merge per call.
     /// Returns false when nothing could be merged.
     /// </summary>
     private static bool TryFold(List<Bucket> list, Func<Bucket, string> keyOf, bool isFamilyLevel)
@@ -268,7 +268,7 @@ public static class AutoSortPlanner
             List<Bucket> members = group.ToList();
             Bucket? other = members.FirstOrDefault(b => isFamilyLevel ? b.IsFamilyOther : b.IsCategoryOther);
 
-            // Folding a group into a "~" that's already there takes one group; starting a new "~" takes two.
+            // Folding into a catch-all that's already there takes one group; starting a new one takes two.
             List<Bucket> fold = members.Where(b => !ReferenceEquals(b, other)).OrderBy(b => b.Sounds.Count).ToList();
             int minimumMembers = other == null ? 2 : 1;
             if (fold.Count < minimumMembers)

@@ -119,9 +119,8 @@ public sealed class SoundMatcher
             // Overrides skip the aliases and layout rules entirely; their names are only cleaned.
             if (SoundPlacementOverrides.TryGetValue(entry.FileName.Trim(), out (string OverrideCategory, string OverrideSubCategory) placement))
             {
-                string overriddenSubCategory = CleanName(placement.OverrideSubCategory);
                 category = CleanName(placement.OverrideCategory);
-                subCategory = overriddenSubCategory;
+                subCategory = CleanName(placement.OverrideSubCategory);
             }
             else
             {
@@ -154,13 +153,12 @@ public sealed class SoundMatcher
     /// </summary>
     public SoundMatch Match(string deviceName)
     {
-        string name = deviceName;
-        HashSet<Destination>? hits = ExactLookup(name);
+        HashSet<Destination>? hits = ExactLookup(deviceName);
 
-        string fuzzyInput = name;
+        string fuzzyInput = deviceName;
         if (hits is null)
         {
-            Match copy = CopySuffix.Match(name);
+            Match copy = CopySuffix.Match(deviceName);
             if (copy.Success)
             {
                 fuzzyInput = copy.Groups[1].Value;
@@ -168,7 +166,7 @@ public sealed class SoundMatcher
 
                 // Only a long name may prefix-match anything; short names must
                 // match whole names exactly.
-                if (hits is null && name.Length >= 30)
+                if (hits is null && deviceName.Length >= 30)
                 {
                     // Prefix matching runs only for names that carried a copy suffix and are at
                     // least 30 characters long, including the suffix.
@@ -288,28 +286,28 @@ public sealed class SoundMatcher
         int matches = 0;
         foreach (string token in device)
         {
-            int exact = -1;
+            int matchIndex = -1;
             // Exact token equality is searched first over all unused library tokens, so a prefix
             // match cannot consume a token that a later exact match needs.
-            for (int i = 0; i < candidate.Length && exact < 0; i++)
+            for (int i = 0; i < candidate.Length && matchIndex < 0; i++)
             {
                 if (!used[i] && candidate[i] == token)
                 {
-                    exact = i;
+                    matchIndex = i;
                 }
             }
 
-            for (int i = 0; i < candidate.Length && exact < 0; i++)
+            for (int i = 0; i < candidate.Length && matchIndex < 0; i++)
             {
                 if (!used[i] && TokensMatch(token, candidate[i]))
                 {
-                    exact = i;
+                    matchIndex = i;
                 }
             }
 
-            if (exact >= 0)
+            if (matchIndex >= 0)
             {
-                used[exact] = true;
+                used[matchIndex] = true;
                 matches++;
             }
         }
@@ -347,9 +345,9 @@ public sealed class SoundMatcher
                 }
             }
 
-            // This floor of 0.7 equals FuzzyMinScore minus FuzzyRunnerUpMargin, so every candidate
-            // that could fall inside the runner-up window of a passing top score is kept.
-            if (best.Score >= 0.7)
+            // This floor keeps every candidate that could fall inside the runner-up window of a
+            // passing top score.
+            if (best.Score >= FuzzyMinScore - FuzzyRunnerUpMargin)
             {
                 scored.Add((candidate.Destination, best.Score, best.Name));
             }

@@ -42,16 +42,16 @@ public static class DeviceRestore
             var files = ManagedFiles.Enumerate(profile, source).Select(Path.GetFileName).OfType<string>().ToList();
             var audio = files.Count(n => profile.IsKnownAudio(Path.GetExtension(n)));
             var seqs = files.Count(n => string.Equals(Path.GetExtension(n), ".seq", StringComparison.OrdinalIgnoreCase));
-            var cats = profile.SupportsCategories
+            var categoriesFileName = profile.SupportsCategories
                 ? files.FirstOrDefault(n => string.Equals(n, profile.CategoriesFileName, StringComparison.OrdinalIgnoreCase)) : null;
             // Only the category count is read from the file; a parse of unexpected text affects
             // only the count shown.
-            var categories = cats is null ? 0
-                : CategoriesFile.Parse(File.ReadAllText(Path.Combine(source, cats), DeviceContentsReader.TextEncoding)).Categories.Count;
+            var categories = categoriesFileName is null ? 0
+                : CategoriesFile.Parse(File.ReadAllText(Path.Combine(source, categoriesFileName), DeviceContentsReader.TextEncoding)).Categories.Count;
 
             // Any one kind of managed file is enough to call the folder a backup.
-            return audio > 0 || seqs > 0 || cats is not null
-                ? new RestorePreview(true, audio, categories, seqs, cats is not null, null)
+            return audio > 0 || seqs > 0 || categoriesFileName is not null
+                ? new RestorePreview(true, audio, categories, seqs, categoriesFileName is not null, null)
                 : Invalid($"This folder doesn't look like a backup: no {string.Join(", ", ExpectedContents(profile))} in it.");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -142,7 +142,7 @@ public static class DeviceRestore
 
         var failures = new List<string>();
         var restored = 0;
-        // Per-run prefix so orphaned temps from any prior run are recognisable as app-owned.
+        // Per-run id, so this run's temp names never meet orphaned temps from an earlier run.
         var runId = Guid.NewGuid().ToString("N")[..8];
         for (var i = 0; i < backupFiles.Count; i++)
         {
@@ -150,7 +150,7 @@ public static class DeviceRestore
             var name = Path.GetFileName(from);
             // The index keeps temp names unique within a run; the run id keeps them apart from
             // other runs.
-            var temp = Path.Combine(soundsRoot, $"~FXL-{runId}-{i}.tmp");
+            var temp = Path.Combine(soundsRoot, $"{SaveExecutor.TempPrefix}{runId}-{i}{SaveExecutor.TempExtension}");
             try
             {
                 File.Copy(from, temp);                      // copy beside the target first —

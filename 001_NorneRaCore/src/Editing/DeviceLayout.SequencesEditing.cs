@@ -149,8 +149,8 @@ public sealed partial class DeviceLayout
             // run is refused.
             for (var i = anchor + 1; i < commands.Count; i++)
             {
-                if (set.Find(commands[i])?.MustFollow is { } next
-                    && string.Equals(next, required, StringComparison.OrdinalIgnoreCase))
+                if (set.Find(commands[i])?.MustFollow is { } follows
+                    && string.Equals(follows, required, StringComparison.OrdinalIgnoreCase))
                 {
                     if (string.Equals(commands[i], command, StringComparison.OrdinalIgnoreCase))
                         return $"That step already has a {spec.Name}. Change it instead.";

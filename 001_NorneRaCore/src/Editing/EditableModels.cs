@@ -23,9 +23,9 @@ public sealed partial record LayoutStep(
     public int? Value =>
         !IsSoundStep && int.TryParse(Argument, out var number) ? number : null;
 
-    /// <summary>A sound step, as argument and sound from an embedder.</summary>
+    /// <summary>A sound step playing <paramref name="sound"/>; the argument is left out when it plays once.</summary>
     public static LayoutStep Play(LayoutSound sound, int times = 1) =>
-        new("S",
+        new(FoxCastLine.SoundCommand,
             times == 1 ? null : times.ToString(),
             sound);
 

@@ -218,7 +218,7 @@ public sealed class SavePlan
     {
         plan.Deletes.AddRange(layout.RemovedSequences.Select(s => s.OriginalFileName!));
 
-        var played = new List<(string Sequence, List<string> References)>();
+        var played = new List<(string Sequence, List<string> Warnings)>();
         for (int position = 0; position < layout.Sequences.Count; position++)
         {
             if (layout.Sequences[position] is not { } sequence)
@@ -267,36 +267,34 @@ public sealed class SavePlan
                 }
             }
 
-            List<string> each = SequenceSoundWarnings(layout, sequence, writeTo);
-            if (each.Count > 0)
+            List<string> soundWarnings = SequenceSoundWarnings(layout, sequence, writeTo);
+            if (soundWarnings.Count > 0)
             {
-                played.Add((writeTo, each));
+                played.Add((writeTo, soundWarnings));
             }
         }
 
         if (layout.Profile.RequiresContiguousSequences)
         {
-            // The gaps in the slots the sequences will hold after the save, despite the variable
-            // name.
-            IReadOnlyList<NumberRange> before = FoxCastNotes.FindGaps(layout.Sequences
+            // The gaps in the slots the sequences will hold after the save.
+            IReadOnlyList<NumberRange> gapsAfterSave = FoxCastNotes.FindGaps(layout.Sequences
                 .Select((s, i) => (s, i)).Where(x => x.s != null).Select(x => x.i));
             // The gaps in the slots the sequences held on the card, including the ones being
             // removed. The warning only appears when this save changes the gap pattern, so gaps
             // that were already there stay quiet.
-            IReadOnlyList<NumberRange> after = FoxCastNotes.FindGaps(
+            IReadOnlyList<NumberRange> gapsOnCard = FoxCastNotes.FindGaps(
                 layout.Sequences.Where(s => s?.OriginalSlot != null).Select(s => s!.OriginalSlot!.Value)
                     .Concat(layout.RemovedSequences.Where(s => s.OriginalSlot != null).Select(s => s.OriginalSlot!.Value)));
 
-            if (before.Count > 0 && !before.SequenceEqual(after))
+            if (gapsAfterSave.Count > 0 && !gapsAfterSave.SequenceEqual(gapsOnCard))
             {
-                plan.Warnings.Add(FoxCastNotes.GapMessage(layout.Profile.DisplayName, before));
+                plan.Warnings.Add(FoxCastNotes.GapMessage(layout.Profile.DisplayName, gapsAfterSave));
             }
         }
 
-        int? atMost = layout.Profile.FoxCastNeedsAtMostSounds;
         // This warns only when the save pushes the card past the limit. If the card was already
         // over the limit, the sequence was already being ignored.
-        if (atMost is { } limit && layout.Sequences.Any(s => s != null) && layout.SoundCount > limit
+        if (layout.Profile.FoxCastNeedsAtMostSounds is { } limit && layout.Sequences.Any(s => s != null) && layout.SoundCount > limit
             && layout.Snapshot.Sounds.Select(s => s.Number).Distinct().Count() <= limit)
         {
             plan.Warnings.Add($"After this save the card holds {layout.SoundCount} sounds. The "
@@ -313,7 +311,7 @@ public sealed class SavePlan
         }
         else
         {
-            plan.Warnings.AddRange(played.SelectMany(w => w.References));
+            plan.Warnings.AddRange(played.SelectMany(w => w.Warnings));
         }
     }
 
@@ -326,7 +324,7 @@ public sealed class SavePlan
         List<int> removed = sequence.Steps.Where(s => s.Sound != null && layout.NumberOf(s.Sound) == null)
             .Select(s => s.Sound.OriginalNumber!.Value).Distinct().ToList();
         // Above five removed sounds, one preview line replaces the per-sound messages.
-        if (removed.Count > 5)
+        if (removed.Count > IssueGrouping.CollapseAbove)
         {
             warnings.Add($"\"{fileName}\" plays {removed.Count} sounds that are being removed "
                 + $"({IssueGrouping.Preview(removed)}). "

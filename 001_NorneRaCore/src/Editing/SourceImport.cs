@@ -19,8 +19,7 @@ public static partial class SourceImport
     /// </summary>
     public static IReadOnlyList<SourceFile> ListFolder(DeviceProfile profile, string folder)
     {
-        var dir = new DirectoryInfo(folder);
-        return dir.EnumerateFiles()
+        return new DirectoryInfo(folder).EnumerateFiles()
             .Where(f => profile.IsKnownAudio(f.Extension))
             .Select(f => Describe(profile, f.FullName, f.Length))
             .OrderBy(f => f.FileName, StringComparer.OrdinalIgnoreCase)

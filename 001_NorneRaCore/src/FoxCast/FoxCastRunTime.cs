@@ -64,7 +64,7 @@ public static class FoxCastRunTime
     private const string RepeatCommand = "R";
 
     /// <param name="commands">The set the script was read against.</param>
-    /// <param name="steps">The script, in file order. Sound steps keep their own numbers, so a remapped buffer is followed.</param>
+    /// <param name="steps">The script, in file order. Sound steps hold their sound, so a sound moved to another slot is still timed.</param>
     /// <param name="lengthOf">How long a sound lasts, or null when its file can't be read or decoded.</param>
     public static RunTime Estimate(
         FoxCastCommandSet commands,
@@ -84,7 +84,7 @@ public static class FoxCastRunTime
         var unknown = 0;
         var ending = RunEnding.None;
         var inLoop = false;
-        var loopRepeats = TimeSpan.Zero;
+        var loopLength = TimeSpan.Zero;
 
         foreach (var step in steps)
         {
@@ -128,7 +128,7 @@ public static class FoxCastRunTime
                     // prices the loop at ten minutes no matter what sounds or waits sit inside it.
                     // A second loop start inside an open loop is ignored and the first length
                     // stands.
-                    loopRepeats = TimeSpan.FromMinutes(values[0]);
+                    loopLength = TimeSpan.FromMinutes(values[0]);
                 }
                 continue;
             }
@@ -138,7 +138,7 @@ public static class FoxCastRunTime
                 // A loop end before any loop start doesn't change the length.
                 if (inLoop)
                 {
-                    Add(loopRepeats, loopRepeats);
+                    Add(loopLength, loopLength);
                     inLoop = false;
                 }
                 continue;
@@ -169,7 +169,7 @@ public static class FoxCastRunTime
 
         // A loop with no end at all: price it once.
         if (inLoop)
-            Add(loopRepeats, loopRepeats);
+            Add(loopLength, loopLength);
 
         return new RunTime(shortest, longest, unknown, ending);
     }

@@ -199,16 +199,16 @@ public static class FoxCastValidator
             return;
         }
 
-        for (int a = 0; a < args.Count; a++)
+        for (int argIndex = 0; argIndex < args.Count; argIndex++)
         {
-            var argSpec = spec.Args[a];
+            var argSpec = spec.Args[argIndex];
 
-            if (!int.TryParse(args[a], out int value))
+            if (!int.TryParse(args[argIndex], out int value))
             {
                 findings.Add(new FoxCastFinding(
                     IssueSeverity.Error,
                     IssueCode.FoxCastBadArguments,
-                    $"{spec.Name} ({spec.Letter}): \"{args[a]}\" isn't a number.",
+                    $"{spec.Name} ({spec.Letter}): \"{args[argIndex]}\" isn't a number.",
                     index));
                 // A value that isn't a number gets one finding and no range check; the other
                 // values are still checked.
@@ -256,8 +256,8 @@ public static class FoxCastValidator
             return;
         }
 
-        // The anchor search sees the whole script, including lines after the current one and after
-        // the ending.
+        // The letters cover the whole script, but the anchor search only looks back from the
+        // current line.
         var letters = lines.Select(l => l.Command).ToList();
         int anchorAt = commands.AnchorIndex(letters, index, anchor);
 
@@ -338,7 +338,7 @@ public static class FoxCastValidator
     private static string DescribeEndings(FoxCastCommandSet commands) =>
         DescribeCommands(commands, commands.Commands.Where(c => c.IsEnding).Select(c => c.Letter).ToList());
 
-    /// <summary>Renders a list of command letters as "Replay (R) or End (E)".</summary>
+    /// <summary>Renders a list of command letters as "Repeat (R) or Quit (Q)".</summary>
     private static string DescribeCommands(FoxCastCommandSet commands, IReadOnlyList<string> letters)
     {
         // Letters the model doesn't know are shown as they stand rather than failing.

@@ -23,12 +23,12 @@ public static class NameRules
     /// </summary>
     private static readonly HashSet<char> TypedNameDisallowed = [.. FileNameDisallowed, '.', '+'];
 
-    /// <summary>Cleans <paramref name="name"/> into something <see cref="SoundFileName.GetFileName"/> accepts.</summary>
+    /// <summary>Cleans <paramref name="name"/> into something <see cref="SoundFileName.TryParse"/> accepts.</summary>
     public static string SanitizeName(string name, int maxLength)
     {
         // Turned into spaces before filtering so "Red+Fox" becomes "Red Fox" rather than "RedFox".
-        var withoutRemotePadding = new string([.. name.Select(c => c == '+' ? ' ' : c)]); // '+' means a space on the remote
-        var clean = new string([.. withoutRemotePadding.Where(c => !FileNameDisallowed.Contains(c) && c != '.')]);
+        var plusAsSpace = new string([.. name.Select(c => c == '+' ? ' ' : c)]); // '+' means a space on the remote
+        var clean = new string([.. plusAsSpace.Where(c => !FileNameDisallowed.Contains(c) && c != '.')]);
         clean = CollapseSpaces(clean).Trim();
         // Cut after collapsing so the limit counts final characters; TrimEnd keeps the cut from
         // leaving a trailing space, so the result can be shorter than maxLength.

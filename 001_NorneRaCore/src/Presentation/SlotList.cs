@@ -33,10 +33,10 @@ public static class SlotList
                 var format = FormatStatus(snapshot.Profile, file.Extension);
                 // An unsupported format outranks a conflict, so a slot shared by two files where
                 // one is unsupported shows Unsupported for that file and DuplicateNumber for the other.
-                var statusOverride = format != SlotStatus.Ok ? format : multiple ? SlotStatus.DuplicateNumber : SlotStatus.Ok;
+                var status = format != SlotStatus.Ok ? format : multiple ? SlotStatus.DuplicateNumber : SlotStatus.Ok;
                 // A file missing from FileSizes shows no size rather than zero.
                 var size = snapshot.FileSizes.TryGetValue(file.FileName, out var bytes) ? (long?)bytes : null;
-                rows.Add(new SlotRow(number, file, size, statusOverride, false, null, false, multiple));
+                rows.Add(new SlotRow(number, file, size, status, false, null, false, multiple));
             }
         }
         return rows;

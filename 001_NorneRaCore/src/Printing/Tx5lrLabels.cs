@@ -38,23 +38,23 @@ public static class Tx5lrLabels
         rects.Add(new LabelRect(Margin, Margin, LabelWidth, 36));
         texts.Add(new LabelText(unitId, Margin + Padding, Margin + 22, 11, LabelFont.Bold));
 
-        var pages = sounds.Chunk(LinesPerLabel).ToList();
-        for (var i = 0; i < pages.Count; i++)
+        var labels = sounds.Chunk(LinesPerLabel).ToList();
+        for (var i = 0; i < labels.Count; i++)
         {
             var x = Margin + i % Columns * (LabelWidth + Gap);
             var y = i / LabelsPerPage * PageHeight + Margin + 36 + Gap + i % LabelsPerPage / Columns * (LabelHeight + Gap);
             rects.Add(new LabelRect(x, y, LabelWidth, LabelHeight));
-            var heading = pages.Count == 1 ? title : $"{title} ({i + 1}/{pages.Count})";
+            var heading = labels.Count == 1 ? title : $"{title} ({i + 1}/{labels.Count})";
             texts.Add(new LabelText(heading, x + Padding, y + Padding + TitleSize, TitleSize, LabelFont.Bold));
             var baseline = y + Padding + TitleSize + 4;
-            foreach (var (number, name) in pages[i])
+            foreach (var (number, name) in labels[i])
             {
                 baseline += LineHeight;
                 texts.Add(new LabelText($"{number:D3} {name}", x + Padding, baseline, LineSize));
             }
         }
 
-        return new LabelSheet($"{sounds.Count} sounds on {pages.Count} {(pages.Count == 1 ? "label" : "labels")} for the {profile.Remote.DisplayName()} remote, and one for the unit",
+        return new LabelSheet($"{sounds.Count} sounds on {labels.Count} {(labels.Count == 1 ? "label" : "labels")} for the {profile.Remote.DisplayName()} remote, and one for the unit",
             rects, texts);
     }
 }

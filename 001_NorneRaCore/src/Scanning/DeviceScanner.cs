@@ -146,9 +146,9 @@ public static class DeviceScanner
             issues.Add(new DeviceIssue(IssueSeverity.Warning, IssueCode.TooManyCategories,
                 $"There are {document.Categories.Count} categories, but the remote holds {profile.MaxCategories}; {overflow}.", file));
 
-        foreach (var name in document.Categories.GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+        foreach (var sameName in document.Categories.GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
             issues.Add(new DeviceIssue(IssueSeverity.Warning, IssueCode.DuplicateCategoryName,
-                $"{name.Count()} categories are called \"{name.Key}\".", file));
+                $"{sameName.Count()} categories are called \"{sameName.Key}\".", file));
 
         foreach (var category in document.Categories)
         {

@@ -33,7 +33,7 @@ public sealed class Tx1000PendingStore
 
     public string Folder { get; }
 
-    public string SoundListPath => Path.Combine(Folder, "snd_list.fls");
+    public string SoundListPath => Path.Combine(Folder, Tx1000Update.SoundListFileName);
     public string CategoriesPath => Path.Combine(Folder, CategoriesFileName);
     private string InfoPath => Path.Combine(Folder, InfoFileName);
 

@@ -8,7 +8,7 @@ public sealed record Tx1000TransferResult(bool Succeeded, string? Error);
 /// </summary>
 public static class Tx1000Transfer
 {
-    /// <param name="remoteRoot">e.g. /Volumes/VTECH_UG</param>
+    /// <param name="remoteRoot">e.g. /Volumes/TX1000</param>
     public static Tx1000TransferResult Run(Tx1000PendingStore store, string remoteRoot)
     {
         // Unreadable staging also gives null here, so it is reported as nothing waiting.
@@ -27,7 +27,7 @@ public static class Tx1000Transfer
         {
             // If a later step throws, this copy may already be on the unit. The staging is kept,
             // so a retry sends everything again.
-            File.Copy(store.SoundListPath, Path.Combine(remoteRoot, "snd_list.fls"), overwrite: true);
+            File.Copy(store.SoundListPath, Path.Combine(remoteRoot, Tx1000Update.SoundListFileName), overwrite: true);
 
             // Without a staged categories file, any old one on the unit is removed.
             var categoriesDestination = Path.Combine(remoteRoot, "categories.txt");

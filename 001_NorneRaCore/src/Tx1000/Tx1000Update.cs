@@ -23,9 +23,9 @@ public static class Tx1000Update
     public const string SoundListFileName = "snd_list.fls";
 
     /// <summary>
-    /// The volume label of a stick the TX-1000 reads directly. A stick with
-    /// this label is treated as an update package rather than an offer of
-    /// a names list.
+    /// The volume label of the TX-1000 itself when it mounts as a drive:
+    /// a drive with this label is the remote a pending update is sent to,
+    /// not a device.
     /// </summary>
     public const string RemoteVolumeLabel = "TX1000";
 
@@ -104,7 +104,7 @@ public static class Tx1000Update
         // Same rule as for sounds: an unparsed name leaves FileName null and is dropped before the
         // slot check, and for a repeated number the first name ignoring case is kept.
         var sequences = contents.FoxCastTexts.Keys
-            .Select(name => FoxCastFile.TryParseFileName(name, out var number, out var baseName)
+            .Select(name => FoxCastFile.TryParseFileName(name, out var number, out _)
                 ? (Number: number, FileName: name)
                 : default)
             .Where(x => x.FileName is not null && x.Number < profile.FoxCastSlotCount)
