@@ -10,13 +10,14 @@ public static class AutoSortGroups
     public const string RodentName = "Rodent & Coaxers";
 
     /// <summary>
-    /// Name is null only when no rule matched, marking the file as left in its own category.
+    /// Name is null only when no rule matched; the planner then builds one from category and
+    /// sub-category.
     /// </summary>
     public readonly record struct Group(string Category, string SubCategory, string? Name);
 
     /// <summary>
-    /// Bucket for a file by its <c>Category</c> ini field: names starting "Rodent", "Domestic",
-    /// "Raccoon" or "Bird" get their own folder; "Coyote Vocals" is keyed on <c>SubCategory</c>;
+    /// Group for a library match by its category: names starting "Rodent", "Domestic",
+    /// "Raccoon" or "Bird" each gather into one group with no sub-category; "Coyote Vocals" is keyed on <c>SubCategory</c>;
     /// "Ravens & Magpies", "Fox", "Turkey", "African Sounds", "Rabbits & Hares", "Hogs",
     /// "Waterfowl" and "Deer Family" get a name. Anything else keeps its fields and no name.
     /// </summary>

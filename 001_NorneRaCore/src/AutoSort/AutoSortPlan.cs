@@ -38,8 +38,8 @@ public sealed class AutoSortPlan
     /// </summary>
     public required int AmbiguousCount { get; init; }
 
-    /// <summary>How many sounds were given a home by guessing rather than by anything their
-    /// name says.</summary>
+    /// <summary>How many sounds the library didn't know were given a home by the animal word in
+    /// their name.</summary>
     public int GuessedCount { get; init; }
     /// <summary>
     /// For example, 3 ambiguous plus 2 unmatched gives an UnsortedCount of 5.
@@ -57,7 +57,7 @@ public sealed class AutoSortPlan
     public required IReadOnlyList<string> Merges { get; init; }
 
     /// <summary>
-    /// Whether the sounds could not be arranged the way the user asked.
+    /// Whether there are still more categories than the device holds after every possible merge.
     /// </summary>
     public required bool CouldNotFit { get; init; }
 

@@ -15,6 +15,6 @@ public sealed record SoundMatch(
     /// <summary>Shared singleton for a name that matched more than one entry.</summary>
     public static SoundMatch Ambiguous { get; } = new(SoundMatchKind.Ambiguous);
 
-    /// <summary>True when a destination was resolved.</summary>
+    /// <summary>True when a library sound was matched (Exact or Similar).</summary>
     public bool IsMatched => Kind is SoundMatchKind.Exact or SoundMatchKind.Similar;
 }

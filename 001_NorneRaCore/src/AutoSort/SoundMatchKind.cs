@@ -1,24 +1,23 @@
 namespace NorneRa.Core.AutoSort;
 
 /// <summary>
-/// How a sound in the folder being sorted was matched to one of the device's sounds.
-/// Exact matches are done by device number in the file name; the rest by what the
-/// sound's name says.
+/// How one of the device's sounds was matched to the sound library, by what the sound's
+/// name says.
 /// </summary>
 public enum SoundMatchKind
 {
-    /// <summary>The file carries its device number.</summary>
+    /// <summary>The name is a library sound's name, written the library's way or clipped.</summary>
     Exact,
 
     /// <summary>The same words, written differently - "Vandalism Alarm" and "Vandalism-Alarm".</summary>
     Similar,
 
-    /// <summary>Nothing was matched by name.</summary>
+    /// <summary>No library sound matched; the family was guessed from an animal word in the name.</summary>
     Guessed,
 
-    /// <summary>Two or more device sounds say the same words.</summary>
+    /// <summary>The name matches library sounds in two or more places.</summary>
     Ambiguous,
 
-    /// <summary>No device sound says these words. Filed under unknowns.</summary>
+    /// <summary>No library sound says these words. Filed under Unsorted.</summary>
     Unmatched
 }

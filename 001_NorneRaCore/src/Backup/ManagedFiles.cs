@@ -7,13 +7,13 @@ using NorneRa.Core.Devices;
 namespace NorneRa.Core.Backup;
 
 /// <summary>
-/// Which files belong to the game — the only files a backup copies, a restore touches, or an
-/// uploader considers. Stray files on the card are left alone.
+/// Which files on the device the app manages — the only files a backup copies or a restore
+/// touches. Stray files on the card are left alone.
 /// </summary>
 internal static class ManagedFiles
 {
     /// <summary>
-    /// Game extensions, plus the categories file (whose name the profile knows).
+    /// Known audio extensions, plus the categories file (whose name the profile knows).
     /// FoxCast profiles also keep their <c>.seq</c> sequences here.
     /// </summary>
     public static bool IsManaged(DeviceProfile profile, string fileName)

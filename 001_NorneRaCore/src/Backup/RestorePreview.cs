@@ -7,7 +7,7 @@ namespace NorneRa.Core.Backup;
 /// <param name="IsValidBackup">Whether the folder passed structural validation at all.</param>
 /// <param name="SoundFileCount">How many sound files are present.</param>
 /// <param name="CategoryCount">How many category entries the backup holds.</param>
-/// <param name="FoxCastFileCount">How many other .CSV files the backup holds.</param>
+/// <param name="FoxCastFileCount">How many FOXCAST sequence (.seq) files the backup holds.</param>
 /// <param name="HasCategoriesFile">Whether a category file was captured too.</param>
 /// <param name="Problem">Why validation failed, if it did.</param>
 public sealed record RestorePreview(

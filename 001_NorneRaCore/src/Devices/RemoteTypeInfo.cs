@@ -1,7 +1,7 @@
 namespace NorneRa.Core.Devices;
 
 /// <summary>
-/// Per-remote-type specification data: what each BelteLix mini-flasher does
+/// Per-remote-type specification data: what each BelteLix remote does
 /// with categories, gaps, and naming.
 /// </summary>
 /// <remarks>
@@ -63,8 +63,8 @@ public static class RemoteTypeInfo
         };
 
     /// <summary>
-    /// Whether the gap-filling enumerator may insert gap-marker rows into
-    /// this remote's category lists.
+    /// Whether gaps in the sound numbers are fine on this remote, so no
+    /// gap warning is raised.
     /// </summary>
     public static bool AllowsGaps(this RemoteType remote) => remote is
         RemoteType.None or RemoteType.Tx433 or RemoteType.Tx433Xl or RemoteType.Tx915;

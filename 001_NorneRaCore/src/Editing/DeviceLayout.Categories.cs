@@ -3,7 +3,7 @@ using NorneRa.Core.Naming;
 
 namespace NorneRa.Core.Editing;
 
-/// <summary>The <i>categories.ini</i> editing methods of a <see cref="DeviceLayout"/>.</summary>
+/// <summary>The category sort of a <see cref="DeviceLayout"/>.</summary>
 public sealed partial class DeviceLayout
 {
     /// <summary>

@@ -9,7 +9,7 @@ namespace NorneRa.Core.Editing;
 
 /// <summary>
 /// The whole device laid out as the editing app sees it: every slot on the card, what sits in
-/// each, and the <c>categories.ini</c> editor's own groups.
+/// each, and the categories file's own groups.
 /// </summary>
 public sealed partial class DeviceLayout
 {
@@ -33,7 +33,7 @@ public sealed partial class DeviceLayout
     /// <summary>Every slot, index = sound number. Empty slots are <c>null</c>.</summary>
     public IReadOnlyList<LayoutSound?> Slots => _slots;
 
-    /// <summary>Whether the next save writes a <c>categories.ini</c>.</summary>
+    /// <summary>Whether the next save writes a categories file.</summary>
     public bool HasCategoriesFile { get; private set; }
 
     /// <summary>Whether anything has changed since the layout was read.</summary>

@@ -4,7 +4,7 @@ using NorneRa.Core.Scanning;
 namespace NorneRa.Core.Editing;
 
 /// <summary>
-/// A rename: move the sound currently called <see cref="From"/> to <see cref="To"/>.
+/// A rename: move the file currently called <see cref="From"/> to <see cref="To"/>.
 /// A path's directory never changes.
 /// </summary>
 public sealed record FileRename(string From, string To);

@@ -6,7 +6,7 @@ namespace NorneRa.Core.Editing;
 /// </summary>
 public enum SaveStepKind
 {
-    /// <summary>Remove a sound file.</summary>
+    /// <summary>Remove a file.</summary>
     Delete,
 
     /// <summary>Move a kept file out of the way, so an exchange cannot overwrite it.</summary>
@@ -15,7 +15,7 @@ public enum SaveStepKind
     /// <summary>A renamed-away file moving on to its destination.</summary>
     RenameFromTemp,
 
-    /// <summary>Place a sound file (a new one, or a kept one's second landing).</summary>
+    /// <summary>Copy a new sound file onto the device.</summary>
     Copy,
 
     /// <summary>Write a text file.</summary>

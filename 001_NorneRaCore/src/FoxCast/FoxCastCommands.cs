@@ -8,8 +8,8 @@ namespace NorneRa.Core.FoxCast;
 /// One argument of a FOXCAST macro command, with its allowed range.
 /// </summary>
 /// <param name="Default">The value an optional argument takes when it is left out.</param>
-/// <param name="Labels">An optional argument's names for its values: AUTO's "0 - 2, 0=NO
-/// AUTO, 1=ON, 2=SUSPEND". Null when Max is a count instead.</param>
+/// <param name="Labels">Names for the argument's values, indexed from Min, such as Off and On.
+/// Null when the value is a plain number.</param>
 public sealed record FoxCastArgSpec(string Name, int Min, int Max, bool Optional = false, int Default = 0,
     IReadOnlyList<string>? Labels = null)
 {
@@ -21,9 +21,9 @@ public sealed record FoxCastArgSpec(string Name, int Min, int Max, bool Optional
         Labels is not null && value >= Min && value - Min < Labels.Count ? Labels[value - Min] : null;
 }
 
-/// <param name="MustFollow">Another command that has to already be in the macro for this one
-/// to run — AUTO's "must have had an ART command first".</param>
-/// <param name="Loop">The command's role in a loop/while construct.</param>
+/// <param name="MustFollow">The command this one must come straight after; only other commands
+/// that follow the same one may sit between.</param>
+/// <param name="Loop">The command's role in a loop.</param>
 /// <param name="SecondMustExceedFirst">The second value must be bigger than the first.</param>
 public sealed record FoxCastCommandSpec(
     string Letter, string Name, string Description, IReadOnlyList<FoxCastArgSpec> Args,
@@ -49,7 +49,7 @@ public sealed class FoxCastCommandSet
     public string? VolumeCommand { get; init; }
     /// <summary>The program length limit, if the build has one.</summary>
     public int? MaxSteps { get; init; }
-    /// <summary>Whether '&amp;' is read as a comment.</summary>
+    /// <summary>Whether ';' starts a comment.</summary>
     public bool AllowsComments { get; init; }
     /// <summary>The jukebox command, if the build has one.</summary>
     public string? JukeboxCommand { get; init; }

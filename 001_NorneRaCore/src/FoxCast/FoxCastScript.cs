@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace NorneRa.Core.FoxCast;
 
 /// <summary>
-/// One command line in an .SNN script, as two halves: the letter and
+/// One command line in an <c>S##</c> .seq script, as two halves: the letter and
 /// what follows it. <c>S 07 3</c> is the command S with argument 07 3;
 /// for S the second number is how often the sound repeats.
 ///
@@ -18,14 +18,14 @@ public sealed record FoxCastLine(string Command, string? Argument, string? Comme
 
     public bool IsSound => string.Equals(Command, SoundCommand, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>What follows the S, split the way BelteLix splits it.</summary>
+    /// <summary>What follows the command letter, split the way BelteLix splits it.</summary>
     public IReadOnlyList<string> Args => Argument is null
         ? Array.Empty<string>()
         : Argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>
     /// The first argument as a number, or null when there isn't one or
-    /// it isn't a number. For S that's the sound's two-digit number.
+    /// it isn't a number. For S that's the sound's number.
     /// </summary>
     public int? Value => Args.Count > 0 && int.TryParse(Args[0], out var n) ? n : null;
 
@@ -39,7 +39,7 @@ public sealed record FoxCastLine(string Command, string? Argument, string? Comme
 
     /// <summary>
     /// The line as it's written to disk, with its comments reattached.
-    /// CRLF rather than LF: an .SNN is a DOS file and BelteLix was keyed
+    /// CRLF rather than LF: a .seq is a DOS file and BelteLix was keyed
     /// on that.
     /// </summary>
     public string ToFileText()
@@ -62,7 +62,7 @@ public sealed record FoxCastLine(string Command, string? Argument, string? Comme
 
 /// <summary>
 /// A line the parser couldn't read. Carried through rather than dropped:
-/// a script with a typo in it is one the kiosk still has to be able to
+/// a script with a typo in it is one the app still has to be able to
 /// open and point at.
 /// </summary>
 public sealed record FoxCastParseProblem(int LineNumber, string Line, string Message);
@@ -104,14 +104,14 @@ public sealed class FoxCastScript
     }
 
     /// <summary>
-    /// Point the script at a different buffer anywhere a sound number is
+    /// Point the script at a different sound anywhere a sound number is
     /// named, keeping each line's repeat count. Lines whose number the
     /// mapping leaves alone are left exactly as they were. Returns
     /// whether anything changed.
     ///
     /// This is what keeps a script matching the layout it travels with:
-    /// the same situation can land in a different buffer on another
-    /// box.
+    /// the same sound can land in a different slot once the sounds
+    /// move.
     /// </summary>
     public bool RemapSounds(Func<int, int?> map)
     {
@@ -137,9 +137,9 @@ public sealed class FoxCastScript
 }
 
 /// <summary>
-/// Reads and writes <c>S##</c> FoxCast scripts in the shape the kiosk's
+/// Reads and writes <c>S##</c> FoxCast scripts in the shape the device's
 /// own files are in (seq/S00 DEFAULT.seq and the rest of seq/):
-/// a filename of the sound's number and comment, and one command per
+/// a filename of the sequence's slot number and name, and one command per
 /// CRLF-terminated line.
 /// </summary>
 public static partial class FoxCastFile
@@ -189,7 +189,7 @@ public static partial class FoxCastFile
     /// line that follows it (a run of them attach together), so a
     /// reviewed script's doc lines survive being opened and saved again.
     /// Off by default, because BelteLix itself has no notion of comments
-    /// and the kiosk's own scripts don't use them.
+    /// and the device's own scripts don't use them.
     /// </summary>
     public static FoxCastScript Parse(string text, bool allowComments = false)
     {
@@ -230,8 +230,8 @@ public static partial class FoxCastFile
             var match = LinePattern().Match(line);
             if (!match.Success)
             {
-                // The problem keeps the raw, untrimmed line so the Sounds screen shows exactly
-                // what is in the file; i + 1 makes the number start from 1.
+                // The problem keeps the raw, untrimmed line as it is in the file; i + 1 makes the
+                // number start from 1.
                 script.Problems.Add(new FoxCastParseProblem(i + 1, lines[i], "Unrecognized FoxCast line."));
                 continue;
             }
@@ -270,7 +270,7 @@ public static partial class FoxCastFile
 }
 
 /// <summary>
-/// A workspace-wide structural issue tied to a script line when possible.
+/// A problem the validator found in one sequence, tied to a step when possible.
 /// </summary>
 public sealed record FoxCastFinding(
     NorneRa.Core.Scanning.IssueSeverity Severity,

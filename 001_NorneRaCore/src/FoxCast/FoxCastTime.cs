@@ -5,7 +5,7 @@ namespace NorneRa.Core.FoxCast;
 /// </summary>
 public enum FoxCastTime
 {
-    /// <summary>Play as soon as the run becomes active.</summary>
+    /// <summary>The command takes no time.</summary>
     None,
 
     /// <summary>Whole seconds.</summary>

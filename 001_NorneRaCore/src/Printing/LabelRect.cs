@@ -1,4 +1,4 @@
 namespace NorneRa.Core.Printing;
 
-/// <summary>A rectangle drawn on the label sheet; points from the page's top-left corner.</summary>
+/// <summary>A rectangle drawn on the label sheet; points from the first page's top-left corner.</summary>
 public sealed record LabelRect(double X, double Y, double Width, double Height);

@@ -6,10 +6,10 @@ namespace NorneRa.Core.Scanning;
 /// compact form.</summary>
 public static class IssueGrouping
 {
-    /// <summary>The threshold above which equivalent issues collapse.</summary>
+    /// <summary>How many numbers a preview lists before the rest collapse into "…".</summary>
     public const int CollapseAbove = 5;
 
-    /// <summary>A short, comma-separated preview of file numbers — up to
+    /// <summary>A short, comma-separated preview of sound numbers — up to
     /// five, "…" for the rest.</summary>
     public static string Preview(IEnumerable<int> numbers)
     {
