@@ -2,11 +2,6 @@ using NorneRa.Core.Scanning;
 
 namespace NorneRa.App.ViewModels;
 
-/// <summary>
-/// A piece of text in a format being written, flagged when it is a separator.
-/// </summary>
-public sealed record FormatToken(string Text, bool IsSeparator);
-
 /// <summary>One issue row: severity, message and file.</summary>
 public sealed record IssueItem(IssueSeverity Severity, string Message, string? File = null)
 {
