@@ -7,7 +7,7 @@ using NorneRa.Core.Devices;
 
 namespace NorneRa.App.Converters;
 
-/// Resolves a device model to its picture, bound to
+/// Resolves a device model to its picture, named by
 /// <see cref="DeviceModelInfo.ImageName"/>.
 ///
 /// <para>

@@ -5,8 +5,8 @@ using NorneRa.Core.Scanning;
 
 namespace NorneRa.App.Converters;
 
-/// Maps a scan issue's severity to an accent colour — bound on the leading pip's
-/// <c>Background</c> so a list of dozens of issues reads from the edge alone.
+/// Maps a scan issue's severity to an accent colour — bound on the severity label's
+/// <c>Foreground</c> so a list of dozens of issues reads from the edge alone.
 ///
 /// <para>
 /// Builds its own <see cref="SolidColorBrush"/> rather than resolving a
@@ -20,14 +20,14 @@ public class IssueSeverityBrushConverter : IValueConverter
     /// </summary>
     public static readonly IssueSeverityBrushConverter Instance = new();
 
-    /// Strong accents, so they still read as colour when shown faint.
+    /// Strong accents.
     private static readonly IBrush Error = new SolidColorBrush(Color.Parse("#F87171"));
     private static readonly IBrush Warning = new SolidColorBrush(Color.Parse("#FBBF24"));
     private static readonly IBrush Info = new SolidColorBrush(Color.Parse("#5A9CF0"));
 
     /// <summary>
     /// Null, non-severity values and any unlisted severity all fall back to the Info colour, so the
-    /// pip is never left without a colour.
+    /// label is never left without a colour.
     /// </summary>
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         value is IssueSeverity s

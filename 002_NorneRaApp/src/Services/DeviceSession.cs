@@ -246,7 +246,7 @@ public sealed class DeviceSession : IDeviceSession
                 var saved = SaveExecutor.Execute(layout.Profile, device.RootPath, plan, progress,
                     availableFreeBytes: device.FreeBytes);
 
-                // FAT sticks end up with AppleDouble sidecars that fill the text files.
+                // A Mac leaves AppleDouble sidecars and other metadata on FAT sticks; they go here.
                 NorneRa.Core.Devices.MacOsMetadataCleaner.Clean(device.RootPath);
 
                 return saved;
@@ -254,8 +254,8 @@ public sealed class DeviceSession : IDeviceSession
         }
         finally
         {
-            // Only cancel this attempt's busy flag: the rescan below has to be able to
-            // claim it.
+            // Cleared whether the save finished or threw, so the re-read below runs with it
+            // cleared.
             IsSaving = false;
             StateChanged?.Invoke(this, EventArgs.Empty);
         }

@@ -1,6 +1,6 @@
 namespace NorneRa.App.ViewModels;
 
 /// <summary>
-/// A piece of text in a format being written, flagged when it is a separator.
+/// One chip of the playable formats: a format label such as WAV, or the "|" divider between two.
 /// </summary>
 public sealed record FormatToken(string Text, bool IsSeparator);

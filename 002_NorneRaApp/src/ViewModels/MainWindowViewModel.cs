@@ -39,7 +39,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private string _deviceStatusSubtitle = DisconnectedSubtitle;
 
-    /// <summary>False while a device without FOXCAST support is connected; hides the FOXCAST nav item.</summary>
+    /// <summary>False while a device without FOXCAST support is connected; disables the FOXCAST nav item.</summary>
     [ObservableProperty]
     private bool _supportsFoxCast = true;
 
@@ -110,7 +110,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 ? "Build and edit FOXCAST sequences"
                 : $"The {device.Profile.DisplayName} doesn't support FOXCAST";
 
-            // If FOXCAST is the open section and the new device lost the nav item, drop back to Sounds.
+            // If FOXCAST is the open section and the new device doesn't support it, drop back to Sounds.
             if (!device.Profile.SupportsFoxCast && CurrentSection == NavSection.FoxCast)
             {
                 // This has to follow the SupportsFoxCast update; the guard in NavigateTo would
@@ -126,7 +126,7 @@ public partial class MainWindowViewModel : ViewModelBase
             CurrentDeviceModel = null;
 
             // With nothing connected, FOXCAST is shown as available again so the nav item doesn't
-            // stay hidden from a previous device.
+            // stay disabled from a previous device.
             SupportsFoxCast = true;
             FoxCastButtonTip = "Build and edit FOXCAST sequences";
         };

@@ -62,8 +62,8 @@ public sealed class SequenceRowViewModel
 }
 
 /// <summary>
-/// One cell in the palette below the canvas. Greyed-out ones need
-/// the step they go after selected first.
+/// One button in the command palettes below the step list. Greyed-out
+/// ones can't be added here; the tooltip says why.
 /// </summary>
 public sealed class PaletteItemViewModel
 {
@@ -90,7 +90,7 @@ public sealed class PaletteItemViewModel
 }
 
 /// <summary>
-/// One cell in the step strip. <see cref="Problem"/> is set when the
+/// One row in the step list. <see cref="Problem"/> is set when the
 /// step has a problem.
 /// </summary>
 public sealed class StepRowViewModel

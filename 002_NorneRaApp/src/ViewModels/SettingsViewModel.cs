@@ -16,7 +16,7 @@ public partial class SettingsViewModel : ViewModelBase
     public const double ExtraLargeScale = 1.3;
 
     private readonly ISettingsService _settingsService;
-    // Support tools — both optional, so the settings test's two-argument construction
+    // Support tools — both optional, so the settings test's one-argument construction
     // leaves the diagnostics section simply empty.
     private readonly IDiagnosticsService? _diagnostics;
     private readonly IUpdateCheckService? _updateCheck;
@@ -88,7 +88,7 @@ public partial class SettingsViewModel : ViewModelBase
         SupportMessage = _diagnostics.OpenLogFolder() ?? "";
     }
 
-    // ---- Update check (v0.9.3 foundation) ----
+    // ---- Update check ----
     // Informational only: it reports what's out there and opens the download page;
     // it never installs, patches or overwrites anything.
     public bool HasUpdateCheck => _updateCheck != null;

@@ -4,7 +4,7 @@ using NorneRa.Core.Presentation;
 namespace NorneRa.App.ViewModels;
 
 /// <summary>
-/// One row of the 0–199 slot table — a thin view over the Core's
+/// One row of the slot table — a thin view over the Core's
 /// <see cref="SlotRow"/>. Display strings only; every decision (duplicate, move, rename,
 /// paired groups) was already made in the Core with Core tests.
 /// </summary>
@@ -48,7 +48,7 @@ public sealed class SlotRowViewModel
 
     public bool HasBadge => BadgeText != null;
 
-    /// <summary>A slot that also duplicates another slot's sound (non-blocking).</summary>
+    /// <summary>Another file also carries this number, shown beside a badge that says something else.</summary>
     public bool HasDuplicateBadge => _row.IsDuplicate && _row.Status != SlotStatus.DuplicateNumber;
 
     public bool IsBadgeError =>

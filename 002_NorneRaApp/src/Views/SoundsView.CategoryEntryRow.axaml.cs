@@ -12,14 +12,7 @@ using NorneRa.Core.Audio;
 namespace NorneRa.App.Views;
 
 /// <summary>
-/// First-class "Sounds" workspace, modeled on the other workspace views
-/// (Parts / Schematic): header -> toolbar -> columns -> body. It mirrors the
-/// supplier "Manage Custom Sounds" screen: a category tree on the left ("All
-/// Sounds" plus one branch per original sound category), a slot table in the
-/// middle, and a 5-button audio panel on the right (Play / Stop / In / Out /
-/// Delete).
-///
-/// Behaviour lives in the companion partial part (<c>SoundsView.cs</c>). This
+/// The "Sounds" workspace. Behaviour lives in <c>SoundsView.axaml.cs</c>; this
 /// partial builds the category entry row: slot number, name, badges and the
 /// trailing detail text, wired for selection and drag-and-drop.
 /// </summary>

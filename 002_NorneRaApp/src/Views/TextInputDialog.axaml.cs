@@ -19,7 +19,7 @@ namespace NorneRa.App.Views;
 ///     confirmButtonText: "Create",
 ///     initialValue: "New Folder",
 ///     maxLength: 255,
-///     validate: name => ServerFileService.ValidateServerEntryName(name));
+///     validate: name => name.Length == 0 ? "Enter a name." : null);
 /// var result = await dialog.ShowDialog&lt;string?&gt;(parentWindow);
 /// </code>
 /// </para>
