@@ -92,9 +92,9 @@ public static class DiagnosticsReport
 
     public static string AppVersion()
     {
-        var v = typeof(DiagnosticsReport).Assembly.GetName().Version;
+        var version = typeof(DiagnosticsReport).Assembly.GetName().Version;
         // Only three parts are shown; the revision number is left out.
-        return v is null ? "unknown" : $"{v.Major}.{v.Minor}.{v.Build}";
+        return version is null ? "unknown" : $"{version.Major}.{version.Minor}.{version.Build}";
     }
 
     public static string Build(

@@ -25,7 +25,7 @@ public sealed class LabelPrintService : ILabelPrintService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return (string?)$"The labels couldn't be written to {path}: {ex.Message}";
+            return $"The labels couldn't be written to {path}: {ex.Message}";
         }
 
         try

@@ -17,7 +17,7 @@ public sealed class SoundStoreApiService(string baseUrl, HttpClient httpClient) 
     public static string DefaultBaseUrl => new Uri(UpdateCheckService.EndpointUrl).GetLeftPart(UriPartial.Authority);
 
     private const string ApiKeyHeader = "X-Api-Key";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private string Url(string path) => baseUrl.TrimEnd('/') + "/api/1.0/store/" + path;
 
@@ -26,11 +26,11 @@ public sealed class SoundStoreApiService(string baseUrl, HttpClient httpClient) 
         try
         {
             // Sent with its length rather than chunked, so any plain HTTP server reads it.
-            using var body = new StringContent(JsonSerializer.Serialize(new { username, password }, Json), Encoding.UTF8, "application/json");
+            using var body = new StringContent(JsonSerializer.Serialize(new { username, password }, JsonOptions), Encoding.UTF8, "application/json");
             using var response = await httpClient.PostAsync(Url("login"), body);
             if (response.IsSuccessStatusCode)
             {
-                var login = await response.Content.ReadFromJsonAsync<LoginReply>(Json);
+                var login = await response.Content.ReadFromJsonAsync<LoginReply>(JsonOptions);
                 return new SoundStoreLoginResult(login?.ApiKey is not null, login?.ApiKey,
                     login?.ApiKey is null ? "The store sent no sign-in key." : null);
             }
@@ -51,7 +51,7 @@ public sealed class SoundStoreApiService(string baseUrl, HttpClient httpClient) 
             using var response = await httpClient.SendAsync(request);
             if (response.IsSuccessStatusCode)
             {
-                var packs = await response.Content.ReadFromJsonAsync<List<SoundPack>>(Json) ?? [];
+                var packs = await response.Content.ReadFromJsonAsync<List<SoundPack>>(JsonOptions) ?? [];
                 return new SoundStoreCollectionResult(true, packs, null, false);
             }
             return new SoundStoreCollectionResult(false, [], await ErrorTextAsync(response),
@@ -89,7 +89,7 @@ public sealed class SoundStoreApiService(string baseUrl, HttpClient httpClient) 
     {
         try
         {
-            if (await response.Content.ReadFromJsonAsync<ErrorReply>(Json) is { Error: { Length: > 0 } error })
+            if (await response.Content.ReadFromJsonAsync<ErrorReply>(JsonOptions) is { Error: { Length: > 0 } error })
                 return error;
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException)

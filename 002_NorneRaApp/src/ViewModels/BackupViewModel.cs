@@ -35,7 +35,7 @@ public partial class BackupViewModel : ViewModelBase, IDisposable
     [ObservableProperty, NotifyPropertyChangedFor(nameof(WhatIsBackedUp))]
     private bool _supportsFoxCast = true;
     /// <summary>"sounds, categories and FOXCAST sequences", adapting to the connected
-    /// device — e.g. a V-70 has no FOXCAST, so that's left out of the wording.</summary>
+    /// device — e.g. an XR6 has no FOXCAST, so that's left out of the wording.</summary>
     public string WhatIsBackedUp => (SupportsCategories, SupportsFoxCast) switch
     {
         (true, true) => "sounds, categories and FOXCAST sequences",
@@ -191,7 +191,7 @@ public partial class BackupViewModel : ViewModelBase, IDisposable
 
     /// <summary>Recomputed on every change that could affect it — destination path,
     /// the timestamp toggle, or which device is connected — so
-    /// <see cref="ResolvedPathPreview"/> always matches what clicking Backup Now would
+    /// <see cref="ResolvedPathPreview"/> always matches what clicking Perform Backup would
     /// actually do right now.</summary>
     private void UpdateResolvedPathPreview()
     {
@@ -287,7 +287,6 @@ public partial class BackupViewModel : ViewModelBase, IDisposable
             // disables Cancel through OnIsBackingUpChanged.
             IsBackingUp = false;
             IsCancellingBackup = false;
-            // Null-conditional because Dispose may also have touched this source.
             _backupCts?.Dispose();
             _backupCts = null;
         }
@@ -432,11 +431,11 @@ public partial class BackupViewModel : ViewModelBase, IDisposable
 
         // After a fully successful restore, let the update service record the change
         // when one is available, and append whatever note it returns.
-        var tx1000Archive = result.DeviceWasChanged && result.Failures.Count == 0
+        var tx1000Note = result.DeviceWasChanged && result.Failures.Count == 0
                             && _tx1000 != null
             ? await _tx1000.RecordAfterChangeAsync(device)
             : null;
-        if (tx1000Archive != null) RestoreResultMessage += " " + tx1000Archive;
+        if (tx1000Note != null) RestoreResultMessage += " " + tx1000Note;
     }
 
     private static string Plural(int count, string noun) => count == 1 ? $"1 {noun}" : $"{count} {noun}s";

@@ -25,8 +25,8 @@ public partial class CategoryNodeViewModel : ViewModelBase
         // Both counts are taken once here; the node keeps no link to later changes in the entries,
         // so a changed category needs a new node.
         MissingCount = Entries.Count(e => e.IsMissing);
-        // A slot counts once even if it is both unsupported and a duplicate, since only one badge
-        // word is shown per row.
+        // A slot counts once even if it is both unsupported and a duplicate, since the count is of
+        // rows with a status badge.
         ProblemCount = Entries.Count(e => e.HasBadge);
     }
 
@@ -105,7 +105,7 @@ public partial class CategoryEntryViewModel : ViewModelBase
     public bool IsMissing => _entry.IsMissing;
 
     /// <summary>
-    /// True when the sound here was just assigned to this number.
+    /// True when the sound is about to be uploaded (added since the last save).
     /// </summary>
     public bool IsNew => _entry.IsNew;
 
@@ -144,7 +144,7 @@ public partial class CategoryEntryViewModel : ViewModelBase
         {
             // The switch keys on the badge word, so renaming a word in BadgeText without changing
             // it here falls through to the empty text.
-            string first = BadgeText switch
+            return BadgeText switch
             {
                 "UNSUPPORTED" when HasDuplicateBadge =>
                     "The device can't play this format, and another file "
@@ -155,7 +155,6 @@ public partial class CategoryEntryViewModel : ViewModelBase
                     "Another file shares this number. See the Sound List.",
                 _ => "",
             };
-            return first;
         }
     }
 

@@ -23,7 +23,7 @@ public partial class FoxCastViewModel : ViewModelBase
     private readonly IDeviceSession _session;
     private readonly IDialogService _dialogs;
 
-    // The screen's own cache of sound lengths, separate from the session's.
+    // The screen's own cache of sound lengths, keyed by sound.
     private readonly ConcurrentDictionary<LayoutSound, TimeSpan?> _lengths = new();
 
     /// <summary>The sounds on the connected device.</summary>
@@ -238,8 +238,7 @@ public partial class FoxCastViewModel : ViewModelBase
 
         // The kept slot may no longer exist, for example after a move past either end. An
         // out-of-range slot leaves nothing selected instead of throwing.
-        var selected = keepSlot is { } k && k >= 0 && k < rows.Count ? rows[k] : null;
-        SelectedSequence = selected;
+        SelectedSequence = keepSlot is { } k && k >= 0 && k < rows.Count ? rows[k] : null;
 
         // Steps are rebuilt after SelectedSequence is set. Setting it already rebuilds them with
         // no step kept, so this second pass restores the kept step.
@@ -303,8 +302,7 @@ public partial class FoxCastViewModel : ViewModelBase
         // A kept index past the end is clamped to the last step. For example, keeping index 5 in a
         // sequence with 3 steps selects index 2. This lets a removal select the step that moved
         // into its place, or the new last one.
-        var kept = keepStepIndex is { } k && Steps.Count > 0 ? Steps[System.Math.Clamp(k, 0, Steps.Count - 1)] : null;
-        SelectedStep = kept;
+        SelectedStep = keepStepIndex is { } k && Steps.Count > 0 ? Steps[System.Math.Clamp(k, 0, Steps.Count - 1)] : null;
 
         var items = findings.Select(f => new IssueItem(
             f.Severity,
@@ -315,11 +313,11 @@ public partial class FoxCastViewModel : ViewModelBase
         {
             // The current slot holds a sequence, so First always finds one here. The wrap target
             // is the lowest numbered slot in use.
-            var useLast = layout.Sequences
+            var firstSlot = layout.Sequences
                 .Select((s, i) => (Sequence: s, Slot: i))
                 .First(x => x.Sequence is not null).Slot;
             items.Add(new IssueItem(IssueSeverity.Info,
-                FoxCastNotes.JukeboxWrapsMessage(slotIndex, useLast)));
+                FoxCastNotes.JukeboxWrapsMessage(slotIndex, firstSlot)));
         }
 
         Findings = items;
@@ -697,7 +695,7 @@ public partial class FoxCastViewModel : ViewModelBase
     {
         // The play command has its own prompt, which picks a sound and a count instead of asking
         // for plain numbers.
-        if (string.Equals(spec.Letter, "S", System.StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(spec.Letter, FoxCastLine.SoundCommand, System.StringComparison.OrdinalIgnoreCase))
         {
             return await PromptSoundStepAsync(layout, spec, existing);
         }

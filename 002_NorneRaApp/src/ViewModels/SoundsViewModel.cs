@@ -65,7 +65,7 @@ public partial class SoundsViewModel : ViewModelBase
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand), nameof(DiscardChangesCommand))]
     private bool _isDirty;
 
-    /// <summary>True while the pending changes are being written; locks the device open and Save/Discard.</summary>
+    /// <summary>True while the pending changes are being written; blocks editing, Rescan, Save and Discard.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanEdit))]
     [NotifyCanExecuteChangedFor(nameof(RescanCommand), nameof(SaveCommand), nameof(DiscardChangesCommand))]
     private bool _isSaving;
@@ -258,7 +258,6 @@ public partial class SoundsViewModel : ViewModelBase
         // Falls back to the platform folder when the caller passes none.
         _defaultSourceFolder = defaultSourceFolder ?? UserFolders.DefaultSourceFolder;
 
-        // Tests and design-time have no desktop folders; the app window passes the stored choice.
         SourceFolderPath = _defaultSourceFolder;
         _session = session;
         _deviceDetectionService = deviceDetectionService;
@@ -316,15 +315,15 @@ public partial class SoundsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Folder for the Browse picker: the user's choice, or (creating it) the platform default
-    /// on first use — so Browse always opens somewhere sensible.
+    /// The source folder: the user's choice, or (creating it) the platform default on first
+    /// use — so a Sound Store download always has somewhere to go.
     /// </summary>
     public string EnsureSourceFolder()
     {
         var folder = SourceFolderPath ?? _defaultSourceFolder;
         // Creating the folder when it already exists does nothing, so this is harmless to repeat.
         Directory.CreateDirectory(folder);
-        SourceFolderPath = folder; // remembered even when the user cancels the picker
+        SourceFolderPath = folder; // remembered, so the source panel shows where the download went
         return folder;
     }
 
@@ -503,7 +502,7 @@ public partial class SoundsViewModel : ViewModelBase
             orderby g.Key descending
             select $"{g.Count()} {IssueItem.SeverityWord(g.Key, g.Count())}");
 
-        // HasClosableGaps has no change notification of its own, so the command is told directly.
+        // HasClosableGaps doesn't notify the command itself, so the command is told directly.
         CloseGapsCommand.NotifyCanExecuteChanged();
     }
 
@@ -588,8 +587,7 @@ public partial class SoundsViewModel : ViewModelBase
             .ToList();
         // Indexing by slot number assumes the rows are numbered from 0 in order. A slot is
         // selected only while a layout exists, so the read-only scan shows none.
-        var slotRow = keepSlot is int number && _layout is not null ? SlotRows[number] : null;
-        SelectedSlot = slotRow;
+        SelectedSlot = keepSlot is int number && _layout is not null ? SlotRows[number] : null;
         DeviceSounds = SlotRows.Where(r => r.IsFilled).ToList();
 
         // Expansion is remembered by category instance, or by name for nodes without one, so the
@@ -744,7 +742,7 @@ public partial class SoundsViewModel : ViewModelBase
             // Planning runs off the UI thread; it reads the layout but changes nothing until the
             // edit below.
             var plan = await System.Threading.Tasks.Task.Run(() =>
-                AutoSortPlanner.Plan(layout, new SoundMatcher(entries), 3));
+                AutoSortPlanner.Plan(layout, new SoundMatcher(entries), AutoSortPlanner.DefaultMinGroupSize));
 
             // When the plan doesn't fit the profile's category limit, nothing is applied.
             if (plan.CouldNotFit)
@@ -1072,7 +1070,7 @@ public partial class SoundsViewModel : ViewModelBase
         var profile = layout.Profile;
 
         // In Categories mode a missing entry can't be renamed, since it has no sound in a slot.
-        if ((IsSoundListMode ? SelectedSlot?.Number : (_selectedEntry is { } e && !e.IsMissing ? (int?)e.Number : null)) is { } number &&
+        if ((IsSoundListMode ? SelectedSlot?.Number : (_selectedEntry is { } e && !e.IsMissing ? e.Number : null)) is { } number &&
             layout.Slots[number] is { } sound)
         {
             var name = await _dialogs.ShowTextInputAsync(
@@ -1337,13 +1335,12 @@ public partial class SoundsViewModel : ViewModelBase
 
         // Null means after the last entry; each sound then goes one place after the previous one.
         var position = index ?? category.Entries.Count;
-        int? inserted = null;
         string? Edit(DeviceLayout l)
         {
-            string? first = null;
+            string? firstError = null;
             for (var i = 0; i < sounds.Count; i++)
-                first ??= l.DropOnCategory(category, sounds[i], out inserted, position + i);
-            return first;
+                firstError ??= l.DropOnCategory(category, sounds[i], out _, position + i);
+            return firstError;
         }
 
         if (ApplyEdit(Edit, problems))

@@ -72,11 +72,11 @@ public partial class FoxCastView : UserControl
     /// <summary>
     /// A WrapPanel lets the buttons flow onto further lines when the row runs out of width.
     /// </summary>
-    private static ITemplate<Panel?> CreateFavoritesPanelTemplate() =>
+    private static ITemplate<Panel?> CreateStepPalettePanelTemplate() =>
         new FuncTemplate<Panel?>(() => new WrapPanel());
 
     /// <summary>Palette button with a plus icon and a label.</summary>
-    private IDataTemplate CreateFavoriteButtonTemplate() =>
+    private IDataTemplate CreateStepPaletteButtonTemplate() =>
         new FuncDataTemplate<object>((_, _) =>
         {
             var b = new Button
@@ -118,11 +118,11 @@ public partial class FoxCastView : UserControl
             return b;
         });
 
-    private static ITemplate<Panel?> CreatePalettePanelTemplate() =>
+    private static ITemplate<Panel?> CreateEndingPalettePanelTemplate() =>
         new FuncTemplate<Panel?>(() => new WrapPanel());
 
     /// <summary>Palette button with a label only.</summary>
-    private IDataTemplate CreatePaletteButtonTemplate() =>
+    private IDataTemplate CreateEndingPaletteButtonTemplate() =>
         new FuncDataTemplate<object>((_, _) =>
         {
             var b = new Button

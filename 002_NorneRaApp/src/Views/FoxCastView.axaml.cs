@@ -13,10 +13,10 @@ public partial class FoxCastView : UserControl
         SequencesListBox.ItemTemplate = CreateSlotTemplate();
         StepsListBox.ItemTemplate = StepRowTemplate;
         FindingsItemsControl.ItemTemplate = IssueRowTemplate;
-        StepPaletteItemsControl.ItemsPanel = CreateFavoritesPanelTemplate();
-        StepPaletteItemsControl.ItemTemplate = CreateFavoriteButtonTemplate();
-        EndingPaletteItemsControl.ItemsPanel = CreatePalettePanelTemplate();
-        EndingPaletteItemsControl.ItemTemplate = CreatePaletteButtonTemplate();
+        StepPaletteItemsControl.ItemsPanel = CreateStepPalettePanelTemplate();
+        StepPaletteItemsControl.ItemTemplate = CreateStepPaletteButtonTemplate();
+        EndingPaletteItemsControl.ItemsPanel = CreateEndingPalettePanelTemplate();
+        EndingPaletteItemsControl.ItemTemplate = CreateEndingPaletteButtonTemplate();
     }
 
     private FoxCastViewModel? ViewModel => DataContext as FoxCastViewModel;

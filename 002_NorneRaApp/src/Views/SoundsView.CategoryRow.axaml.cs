@@ -75,16 +75,14 @@ namespace NorneRa.App.Views
             };
             chevron.Child = chevronIcons;
 
-            // The icon size reuses the AutoScrollMaxSpeedPerTick constant, so changing that
-            // scrolling value also resizes both chevrons.
-            var closedIcon = new ChevronRightIcon { Width = AutoScrollMaxSpeedPerTick, Height = AutoScrollMaxSpeedPerTick };
+            var closedIcon = new ChevronRightIcon { Width = 14, Height = 14 };
             closedIcon.SetValue(IconBase.BrushProperty, this.FindResource("TextSecondaryBrush"));
             // The "!" negates IsExpanded. Only one of the two stacked chevrons is visible at a
             // time: right while closed, down while open.
             closedIcon.Bind(IsVisibleProperty, new Binding("!IsExpanded"));
             chevronIcons.Children.Add(closedIcon);
 
-            var openIcon = new ChevronDownIcon { Width = AutoScrollMaxSpeedPerTick, Height = AutoScrollMaxSpeedPerTick };
+            var openIcon = new ChevronDownIcon { Width = 14, Height = 14 };
             openIcon.SetValue(IconBase.BrushProperty, this.FindResource("TextSecondaryBrush"));
             openIcon.Bind(IsVisibleProperty, new Binding("IsExpanded"));
             chevronIcons.Children.Add(openIcon);

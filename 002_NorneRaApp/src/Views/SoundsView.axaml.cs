@@ -64,11 +64,11 @@ public partial class SoundsView : UserControl
     {
         InitializeComponent();
 
-        // The row templates are built in code: the slot row (XamlClosure_6), the category row
+        // The row templates are built in code: the slot row (SlotRowTemplate), the category row
         // (BuildCategoryRow) and the format chips.
         var templateServices = new TemplateServices(this);
         SlotListBox.ItemTemplate = new FuncDataTemplate<SlotRowViewModel>(
-            (_, _) => (Control)XamlClosure_6.Build_6(templateServices)!, supportsRecycling: true);
+            (_, _) => (Control)SlotRowTemplate.Build(templateServices)!, supportsRecycling: true);
         CategoryTreeItems.ItemTemplate = new FuncDataTemplate<CategoryNodeViewModel>((_, _) => BuildCategoryRow());
         PlayableFormatsItems.ItemsPanel = TokenChipsPanelTemplate;
         PlayableFormatsItems.ItemTemplate = TokenChipTemplate;
@@ -691,13 +691,13 @@ public partial class SoundsView : UserControl
     });
 
 
-    private partial class XamlClosure_6
+    private class SlotRowTemplate
     {
         /// <summary>
         /// Builds one slot row; all bindings are relative to the row's data context, so each row
         /// reflects the slot item it is templated for.
         /// </summary>
-        public static object? Build_6(IServiceProvider serviceProvider)
+        public static object? Build(IServiceProvider serviceProvider)
         {
             // The root object is the SoundsView, which owns the pointer and drag handlers wired
             // below; the cast fails if the template is hosted under another root.
@@ -805,24 +805,24 @@ public partial class SoundsView : UserControl
                 FontWeight = FontWeight.SemiBold
             };
 
-            var firstDetail = new TextBlock();
-            row.Children.Add(firstDetail);
-            Grid.SetColumn(firstDetail, 3);
-            firstDetail.Bind(TextBlock.TextProperty, new Binding("Format"));
-            firstDetail.FontSize = 11;
-            firstDetail.VerticalAlignment = VerticalAlignment.Center;
+            var formatText = new TextBlock();
+            row.Children.Add(formatText);
+            Grid.SetColumn(formatText, 3);
+            formatText.Bind(TextBlock.TextProperty, new Binding("Format"));
+            formatText.FontSize = 11;
+            formatText.VerticalAlignment = VerticalAlignment.Center;
             // The brush is looked up once while the row is built, so a later change to
             // TextSecondaryBrush does not reach existing rows.
-            firstDetail.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
+            formatText.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
 
-            var secondDetail = new TextBlock();
-            row.Children.Add(secondDetail);
-            Grid.SetColumn(secondDetail, 4);
-            secondDetail.Bind(TextBlock.TextProperty, new Binding("SizeText"));
-            secondDetail.FontSize = 11;
-            secondDetail.VerticalAlignment = VerticalAlignment.Center;
-            secondDetail.HorizontalAlignment = HorizontalAlignment.Right;
-            secondDetail.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
+            var sizeText = new TextBlock();
+            row.Children.Add(sizeText);
+            Grid.SetColumn(sizeText, 4);
+            sizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+            sizeText.FontSize = 11;
+            sizeText.VerticalAlignment = VerticalAlignment.Center;
+            sizeText.HorizontalAlignment = HorizontalAlignment.Right;
+            sizeText.Foreground = new StaticResourceExtension("TextSecondaryBrush").ProvideValue(serviceProvider) as IBrush;
 
             return row;
         }
